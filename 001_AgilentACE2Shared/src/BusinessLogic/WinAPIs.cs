@@ -1,0 +1,16 @@
+using System;
+using System.Runtime.InteropServices;
+namespace Agilent.ACE2.Shared.BusinessLogic
+{
+    public class WinAPIs
+    {
+        [DllImportAttribute("kernel32", EntryPoint = "LoadLibrary")]
+        public static extern IntPtr LoadLibrary(string lpLibFileName);
+        [DllImportAttribute("kernel32", EntryPoint = "FreeLibrary")]
+        public static extern bool FreeLibrary(IntPtr hLibModule);
+        [DllImportAttribute("kernel32", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi)]
+        public static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+        [DllImportAttribute("kernel32", EntryPoint = "GetLastError", CharSet = CharSet.Ansi)]
+        public static extern int GetLastError();
+    }
+}

@@ -1,0 +1,9 @@
+using ACE2_UI.Model;
+using Microsoft.Practices.Prism.Events;
+
+namespace ACE2_UI.Infrastructure
+{
+    public class ModelAddressRemovedEvent : CompositePresentationEvent<Address>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.Practices.Prism.Events;
+
+namespace ACE2_UI.Infrastructure
+{
+    public class ModelChassisUpdatedEvent : CompositePresentationEvent<int>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Practices.Prism.Events;
+
+namespace ACE2_UI.Infrastructure
+{
+    public class ModelVisaAliasChangedEvent : CompositePresentationEvent<string>
+    {
+
+    }
+}
