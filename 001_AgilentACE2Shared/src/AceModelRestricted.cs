@@ -402,7 +402,7 @@ namespace Agilent.ACE2.Shared
         {
             lock (_lock)
             {
-                return GetInterfacesOfVisaType(interfaceType.ToString());
+                return GetInterfacesOfVisaType(VisaInfo.GetVisaInterfaceTypeString(interfaceType));
             }
         }
 
@@ -429,7 +429,7 @@ namespace Agilent.ACE2.Shared
         {
             lock (_lock)
             {
-                string typeCode = parentType.ToString();
+                string typeCode = VisaInfo.GetVisaInterfaceTypeString(parentType);
                 var allOfType = from d in GetDevices()
                                 where (d.VisaName.StartsWith(typeCode, StringComparison.InvariantCultureIgnoreCase))
                                 select d;

@@ -356,6 +356,7 @@ namespace Agilent.ACE2.Shared
         {
             PXISA_WarningGeneric = 1,
             PXISA_Success = 0,
+            NoError = PXISA_Success,
             PXISA_ErrorGeneric = -1,
             PXISA_ErrorUnsupported = -2,
             PXISA_ErrorInvalidParameter = -3,

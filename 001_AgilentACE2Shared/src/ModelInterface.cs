@@ -135,7 +135,7 @@ namespace Agilent.ACE2.Shared
                 if (!string.IsNullOrEmpty(value))
                 {
                     VisaName = _visaInterfaceId;
-                    int interfaceTypeLength = VisaInterfaceType.ToString().Length;
+                    int interfaceTypeLength = VisaInfo.GetVisaInterfaceTypeString(VisaInterfaceType).Length;
                     string mainBoardNumberText = _visaInterfaceId.Substring(interfaceTypeLength);
                     int mainBoardNumber = -1;
                     if (Int32.TryParse(mainBoardNumberText, out mainBoardNumber))

@@ -59,13 +59,13 @@ namespace Agilent.ACE2.Shared
         {
             get
             {
-                return VisaInterfaceType.ToString() + PxiInterfaceNumber.ToString();
+                return VisaInfo.GetVisaInterfaceTypeString(VisaInterfaceType) + PxiInterfaceNumber.ToString();
             }
             set
             {
                 if (!String.IsNullOrEmpty(value))
                 {
-                    int l = VisaInterfaceType.ToString().Length;
+                    int l = VisaInfo.GetVisaInterfaceTypeString(VisaInterfaceType).Length;
                     string num = value.Substring(l);
 
                     int pxiInterfaceNumber = -1;

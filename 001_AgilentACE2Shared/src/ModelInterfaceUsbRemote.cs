@@ -81,7 +81,7 @@ namespace Agilent.ACE2.Shared
         /// </summary>
         public override VisaInterfaceType VisaInterfaceType
         {
-            get { return VisaInterfaceType.TCPIP; }
+            get { return VisaInterfaceType.USB; }
         }
 
         /// <summary>

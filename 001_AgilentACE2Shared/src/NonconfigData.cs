@@ -54,7 +54,7 @@ namespace Agilent.ACE2.Shared
             _iolsInfo[name] = value;
         }
 
-        public string GetIolsInfo(string name, string defaultValue)
+        public string GetIolsInfo(string name, string defaultValue = "")
         {
             if (_iolsInfo.ContainsKey(name))
                 return _iolsInfo[name];
@@ -122,7 +122,7 @@ namespace Agilent.ACE2.Shared
             _visaInfo[name] = value;
         }
 
-        public string GetVisaInfo(string name, string defaultValue)
+        public string GetVisaInfo(string name, string defaultValue = "")
         {
             if (_visaInfo.ContainsKey(name))
                 return _visaInfo[name];

@@ -278,8 +278,8 @@ namespace ModularDriverWizard
 
         private void UpdateStorageLocationPaths()
         {
-            this.tbNewKernelDriverName.Text = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + ".inf";
-            this.tbNewKernelDriverX64Name.Text = tbDirName.Text + @"\" + mtbFileNamePrefix.Text + ".ini";
+            this.tbNewInfName.Text = mtbFileNamePrefix.Text + ".inf";
+            this.tbNewIniName.Text = mtbFileNamePrefix.Text + ".ini";
         }
 
         private void mtbDeviceModelName_TextChanged(object sender, RoutedEventArgs e)
@@ -354,7 +354,7 @@ namespace ModularDriverWizard
                     return false;
                 }
             }
-            string NewIniFileName = tbNewIniName.Text;
+            string NewIniFileName = tbDirName.Text + @"\" + tbNewIniName.Text;
             if (System.IO.File.Exists(NewIniFileName))
             {
                 try
@@ -383,7 +383,7 @@ namespace ModularDriverWizard
                 outputStream.WriteLine("; It is an INF file used to associate the kernel driver with a module or chassis.");
                 outputStream.WriteLine("; ");
                 outputStream.Close();
-                System.IO.File.Delete(tbNewInfName.Text);
+                System.IO.File.Delete(tbDirName.Text + @"\" + tbNewInfName.Text);
             }
             catch (Exception e)
             {
@@ -522,7 +522,7 @@ namespace ModularDriverWizard
             }
             else if (m_StepOperation == StepOperation.AddStepBefore)
             {
-                ar.Insert(selectedAr, newStep);
+                ar.Insert(Math.Max(selectedAr, 0), newStep);
             }
             UpdateGridTextBlocks(steps);
         }
@@ -2711,6 +2711,9 @@ namespace ModularDriverWizard
                                     m_interruptDetectSteps = steps;
                                 }
                             }
+                            while (lbInterruptDetectSequence.Items.Count > numDetectSequences) lbInterruptDetectSequence.Items.RemoveAt(lbInterruptDetectSequence.Items.Count - 1);
+                            while (lbInterruptDetectSequence.Items.Count < numDetectSequences) lbInterruptDetectSequence.Items.Add(String.Format("Sequence {0:D}", lbInterruptDetectSequence.Items.Count));
+                            lbInterruptDetectSequence.SelectedIndex = 0;
                         }
                         // InterruptQuiesce
                         s = parse.readVaue(visaRegistration, "InterruptQuiesce");

@@ -299,7 +299,7 @@ public class ResourceManager : IResourceManager, IDisposable
                     case HardwareInterfaceType.Pxi:
                         session = new PxiSession(resourceName, accessModes, timeoutMilliseconds);
                         break;
-                    case HardwareInterfaceType.Tcpip:
+                    case HardwareInterfaceType.Tcp:
                         session = new TcpipSession(resourceName, accessModes, timeoutMilliseconds);
                         break;
                     case HardwareInterfaceType.Usb:
@@ -345,7 +345,7 @@ public class ResourceManager : IResourceManager, IDisposable
             case "SOCKET":
                 switch(result.InterfaceType)
                 {
-                    case HardwareInterfaceType.Tcpip:
+                    case HardwareInterfaceType.Tcp:
                         session = new TcpipSocketSession(resourceName, accessModes, timeoutMilliseconds);
                         break;
                     default:

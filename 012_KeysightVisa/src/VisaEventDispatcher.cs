@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Ivi.Visa;
 
-using Keysight.Visa.NativeWrapper;
+using static Keysight.Visa.NativeWrapper;
 
 namespace Keysight.Visa
 {

@@ -2,7 +2,7 @@ using System;
 
 using Ivi.Visa;
 
-using Keysight.Visa.NativeWrapper;
+using static Keysight.Visa.NativeWrapper;
 namespace Keysight.Visa
 {
     internal abstract class AbstractVisaEventListener<T> : IVisaEventListener where T : VisaEventArgs 

@@ -198,7 +198,7 @@ namespace Keysight.Visa
         /// One of the <see cref="VxiTriggerProtocol">VxiTriggerProtocol</see> enumeration values.</param>
         public void AssertTrigger(TriggerLine line, VxiTriggerProtocol protocol)
         {
-            CheckDisposed(); NativeWrapper.AssertTrigger(InternalHandle, protocol);
+            CheckDisposed(); _native.SetAttributeInt16(KeysightAttributeInt16.TriggerId, (short)line); NativeWrapper.AssertTrigger(InternalHandle, protocol);
         }
 
         /// <summary>

@@ -406,6 +406,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
             WorkItem ownWorkItem = new WorkItem(work);
             ownWorkItem.Intent = WorkItemIntent.NormalItemProcessing;
             work.Tracker = null;
+            work.Acknowledgment = null;
             ownWorkItem.ManualReleaseVisaId = arrivingVisaInterfaceId;
             ownWorkItem.ManualReleaseSiclId = arrivingSiclInterfaceId;
             server.RequestDataUpdate(ownWorkItem);
@@ -726,7 +727,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                     var verifyElement = verifyAgent.DoVerify(w.Element, workingModel);
                     if (verifyElement == null)
                         return null;
-                    var rc = new WorkItem(verifyElement, w.Intent, verifyAgent as IBasicAgent, w.Tracker);
+                    var rc = new WorkItem(verifyElement, w.Intent, verifyAgent as IBasicAgent, w.Tracker) { Acknowledgment = w.Acknowledgment };
                     return rc;
                 }
                 catch (Exception ex)

@@ -113,6 +113,28 @@ namespace Agilent.ACE2.Shared.DataStore
         }
 
         /// <summary>
+        /// Saves the records given; a record already stored is replaced, as SaveOrUpdate does.
+        /// </summary>
+        public void UpdateConfigData(ConfigData elements)
+        {
+            AddConfigData(elements);
+        }
+
+        /// <summary>
+        /// Removes every device that is not statically defined.
+        /// </summary>
+        public void RemoveTemporaryDevices()
+        {
+            foreach (var device in GetConfigData().AllDevices())
+            {
+                if (!device.GetBool("StaticallyDefined"))
+                {
+                    DeleteConfigElement(device.Key);
+                }
+            }
+        }
+
+        /// <summary>
         /// Just pulls the data from the SQLite database/manager.
         /// </summary>
         private static void GetIolsData(ConfigData configData, IPersistedDataAccess database)
@@ -172,7 +194,7 @@ namespace Agilent.ACE2.Shared.DataStore
                     case "AliasName":
                         aliasName = value.Properties[key];
                         break;
-                    case "SiclAddress":
+                    case "AliasSiclId":
                         siclAddress = value.Properties[key];
                         break;
                     case "AliasVisaId":

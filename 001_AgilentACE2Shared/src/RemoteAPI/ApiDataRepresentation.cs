@@ -128,7 +128,7 @@ namespace Agilent.ACE2.Shared.RemoteAPI
                     connection["Action"] = PublicActionTypeString(connDev);
                     connection["IO Type"] = PublicIoTypeString(connDev);
                     connection["ConnectionState"] = PublicStateTypeString(connDev);
-                    ModelVisaAlias[] modelAliases = aliases.GetAliasesByVisaName(connDev.PersistentId);
+                    ModelVisaAlias[] modelAliases = aliases.GetAliasesByVisaName(connDev.VisaName);
                     if (modelAliases.Length > 0)
                     {
                         ArgList convertedAliases = new ArgList();
@@ -180,6 +180,14 @@ namespace Agilent.ACE2.Shared.RemoteAPI
                 chassisChanges.Add(chassisRepresentation);
             }
 
+            ModelElement[] nonTraditionalDevices = model.GetNonTraditionalDevices();
+            foreach (ModelElement element in nonTraditionalDevices)
+            {
+                ModelDeviceSdi device = element as ModelDeviceSdi;
+                ArgMap deviceRepresenation = MakeSingleAceInstrumentRepresentation(device, MergeAction.Snapshot, aliases);
+                deviceChanges.Add(deviceRepresenation);
+            }
+
             if (deviceChanges.Count > 0)
             {
                 snapshot.Add("DeviceChanges", deviceChanges);
@@ -188,14 +196,6 @@ namespace Agilent.ACE2.Shared.RemoteAPI
             if (chassisChanges.Count > 0)
             {
                 snapshot.Add("ChassisChanges", chassisChanges);
-            }
-
-            ModelElement[] nonTraditionalDevices = model.GetNonTraditionalDevices();
-            foreach (ModelElement element in nonTraditionalDevices)
-            {
-                ModelDeviceSdi device = element as ModelDeviceSdi;
-                ArgMap deviceRepresenation = MakeSingleAceInstrumentRepresentation(device, MergeAction.Snapshot, aliases);
-                deviceChanges.Add(deviceRepresenation);
             }
 
             return snapshot;
@@ -230,7 +230,7 @@ namespace Agilent.ACE2.Shared.RemoteAPI
 
             if (aliases != null && aliases.Length > 0)
             {
-                List<String> localAliases = (from a in aliases where a.VisaTarget == device.PersistentId select a.Name).ToList();
+                List<String> localAliases = (from a in aliases where a.VisaTarget == device.VisaName select a.Name).ToList();
                 ArgList localAliasList = new ArgList();
                 foreach (String s in localAliases)
                 {
@@ -716,7 +716,7 @@ namespace Agilent.ACE2.Shared.RemoteAPI
             else
             {
                 // Pull from the interface element
-                visaInterfaceType = ((ModelInterface)dev.Parent).VisaInterfaceType.ToString();
+                visaInterfaceType = CommonUtilities.VisaInfo.GetVisaInterfaceTypeString(((ModelInterface)dev.Parent).VisaInterfaceType);
             }
 
             return visaInterfaceType;

@@ -15,7 +15,7 @@ namespace Agilent.ACE2.Shared.Utilities
         /// depend on.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogElements(IAceLog log, object thisObject, string title, ModelElement[] elements)
+        public static void LogElements(IAceLog log, object thisObject, string title, params ModelElement[] elements)
         {
             if (log != null)
             {

@@ -209,7 +209,7 @@ namespace Agilent.Ccl.Application.Gui.Commands
                 case CommandId.MarkerPointer:
                     return Resources.MarkerPointerCmdText;
                 case CommandId.MarkerScale:
-                    return Resources.MarkerPointerCmdText;
+                    return Resources.MarkerScaleCmdText;
 
                 default:
                     {
@@ -255,7 +255,7 @@ namespace Agilent.Ccl.Application.Gui.Commands
                 case CommandId.MarkerPointer:
                     return Resources.MarkerPointerCmdText;
                 case CommandId.MarkerScale:
-                    return Resources.MarkerPointerCmdText;
+                    return Resources.MarkerScaleCmdText;
                 default:
                     {
                         var message = string.Format("MarkerCommands.CommandId {0} is not recognized", commandId);

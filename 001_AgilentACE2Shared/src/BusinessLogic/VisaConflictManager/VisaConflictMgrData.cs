@@ -212,7 +212,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic.VisaConflictManager
                 if (basicname.ToString().Length > 0 && instr_number >= 0)
                 {
                     int instr_type = VCMUtility.GetInterfaceTypeNumberFromString(basicname.ToString());
-                    if (instr_type != (int)VisaINTFType.VI_INTF_UNKNOWN)
+                    if (instr_type != (int)VisaINTFType.VI_UNKNOWN)
                     {
                         List<HardwareInterface> hw_list = new List<HardwareInterface>();
                         if (isServantRsrc)

@@ -1,6 +1,6 @@
 namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibNi488
 {
-    using Agilent.ACE2.Connectivity.CommonOsAbstractions;
+    using Connectivity.CommonOsAbstractions;
     using Agilent.ACE2.Shared.Discovery;
     using Agilent.ACE2.Shared.Interface_Definitions;
     using Agilent.ACE2.Shared.Utilities;

@@ -25,7 +25,7 @@ using Agilent.ACE2.Shared.OtherAgents;
 using Agilent.ACE2.Shared.RemoteAPI;
 using Agilent.ACE2.Shared.Utilities;
 using Agilent.ACE2.SharedNames;
-using Agilent.Connectivity.CommonOsAbstractions;
+using Connectivity.CommonOsAbstractions;
 using Microsoft.Practices.Prism.Logging;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Unity;

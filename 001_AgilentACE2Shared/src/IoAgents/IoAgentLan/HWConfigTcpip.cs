@@ -291,7 +291,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
         /// <returns>a list of all devices available</returns>
         private ModelDevice[] FindAvailableDevices(ModelInterface modelInterface)
         {
-            IPAddressEX[] foundServers = IOServer.GetServerList.GetLocalServers(IPAddressEX.LanProtocolEnum.VXI11, 500);
+            IPAddressEX[] foundServers = Agilent.TMFramework.Connectivity.IOServer.GetServerList.GetLocalServers(IPAddressEX.LanProtocolEnum.VXI11, 500);
             List<ModelDevice> itf = new List<ModelDevice>();
             foreach (IPAddressEX dev in foundServers)
             {

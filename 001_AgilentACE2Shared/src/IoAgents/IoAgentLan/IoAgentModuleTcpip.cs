@@ -851,6 +851,11 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                         copy.FailedReason = "Unrecognized discovery type.";
                         break;
                 }
+                if (copy != device)
+                {
+                    copy.Parent = device.Parent;
+                    device = (ModelDeviceTcpip)copy;
+                }
                 if (!copy.Failed)
                 {
                     DoDnsLookupIfNeeded(copy);

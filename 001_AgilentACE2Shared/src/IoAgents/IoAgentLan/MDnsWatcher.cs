@@ -13,7 +13,7 @@ using Agilent.ACE2.Shared.Framework.Initialization;
 using Agilent.ACE2.Shared.Interface_Definitions;
 using Agilent.ACE2.Shared.Utilities;
 using Agilent.TMFramework.Connectivity;
-using Agilent.TMFramework.Connectivity.CommonOsAbstractions;
+using Connectivity.CommonOsAbstractions;
 using Agilent.TMFramework.Connectivity.MdnsBrowser;
 #endregion
 
@@ -89,11 +89,12 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             {
                 if (!s_monitoring)
                 {
+                    this.GetDefaultInterface();
+                    bool autoDiscoverDevices = _interface.AutoDiscoverDevices;
+
                     s_monitoring = true;
 
-                    this.GetDefaultInterface();
-
-                    if(_interface.AutoDiscoverDevices)  // Only start scanning on AutoDiscoverDevices
+                    if(autoDiscoverDevices)  // Only start scanning on AutoDiscoverDevices
                     {
                         WaitForStaticDeviceVerificationSuccess();
 

@@ -3,7 +3,7 @@ using Agilent.ACE2.Shared.DataStore;
 using Agilent.ACE2.Shared.Discovery;
 using Agilent.ACE2.Shared.Interface_Definitions;
 using Agilent.ACE2.Shared.Utilities;
-using Agilent.Connectivity.CommonOsAbstractions;
+using Connectivity.CommonOsAbstractions;
 using Agilent.Tlo.Kf.Comm;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Unity;

@@ -9,7 +9,7 @@ using Agilent.ACE2.Shared.Interface_Definitions;
 using Agilent.ACE2.Shared.RemoteAPI;
 using Agilent.ACE2.Shared.Sdi;
 using Agilent.ACE2.Shared.Utilities;
-using Agilent.TMFramework.Connectivity.CommonOsAbstractions;
+using Connectivity.CommonOsAbstractions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,72 @@
+using System;
+using Agilent.ACE2.CommonUtilities;
+using Agilent.ACE2.Shared;
+using Xunit;
+
+namespace Core.Tests
+{
+    public class ModelTests
+    {
+        private static ModelInterfaceGpibPci GpibInterface(string visaId)
+        {
+            return new ModelInterfaceGpibPci { VisaInterfaceId = visaId, SiclInterfaceId = "gpib" + visaId.Substring(4) };
+        }
+
+        private static ModelDeviceGpib GpibDevice(ModelInterface parent, int address)
+        {
+            return new ModelDeviceGpib(parent.AgentName) { Parent = parent, ParentId = parent.PersistentId, PrimaryAddress = address };
+        }
+
+        [Fact]
+        public void AddFindAndReplaceElements()
+        {
+            var model = new AceModel();
+            var intf = GpibInterface("GPIB0");
+            var device = GpibDevice(intf, 9);
+            model.AddElement(intf);
+            model.AddElement(device);
+
+            Assert.Same(device, model.FindElementById(device.PersistentId));
+            Assert.Same(device, model.FindElementByVisaName("gpib0::9::instr"));
+            Assert.Equal(new ModelElement[] { device }, model.GetChildren(intf));
+
+            // An equivalent element (same address on the same interface) replaces the one in the model.
+            var again = GpibDevice(intf, 9);
+            model.AddElement(again);
+            Assert.Equal(2, model.Count);
+            Assert.Null(model.FindElementById(device.PersistentId));
+            Assert.Same(again, model.FindEquivalentElement(device));
+
+            // The lookups by VISA interface type go by the address prefix ("GPIB"), whatever name the type is written with.
+            Assert.Equal(new ModelElement[] { intf }, model.GetInterfacesOfVisaType(VisaInterfaceType.GpibPci));
+            Assert.Equal(new ModelElement[] { again }, model.GetDevicesOfVisaType(VisaInterfaceType.Gpib));
+            Assert.Empty(model.GetDevicesOfVisaType(VisaInterfaceType.TCPIP));
+        }
+
+        // The board number of an interface is read from its VISA interface id after the type prefix.
+        [Theory]
+        [InlineData(typeof(ModelInterfaceUsbRemote), null, 1)]
+        [InlineData(typeof(ModelInterfaceAsrlRemote), null, 2)]
+        [InlineData(typeof(ModelInterfaceGpibPci), "GPIB3", 3)]
+        [InlineData(typeof(ModelInterfaceAsrl), "ASRL4", 4)]
+        [InlineData(typeof(ModelInterfaceVxi11Server), "GPIB27", 27)]
+        public void InterfaceBoardNumberFollowsItsVisaId(Type type, string visaId, int board)
+        {
+            var intf = (ModelInterface)Activator.CreateInstance(type);
+            if (visaId != null)
+            {
+                intf.VisaInterfaceId = visaId;
+            }
+            Assert.Equal(board, intf.MainBoardNumber);
+        }
+
+        [Fact]
+        public void PxiInterfaceIdIsBuiltFromItsNumber()
+        {
+            var pxi = new ModelInterfacePxi();
+            pxi.VisaInterfaceId = "PXI2";
+            Assert.Equal("PXI2", pxi.VisaInterfaceId);
+            Assert.Equal("PXI2", pxi.VisaName);
+        }
+    }
+}
