@@ -35,8 +35,6 @@ namespace Agilent.TMFramework.InstrumentIO
 		private ICommand mWriteCommand;
 		private ICommand mReadCommand;
 		private ICommand mQueryCommand;
-		private ICommand mDeviceClearCommand;
-		private ICommand mReadStatusByteCommand;
 		private ICommand mSystemErrorCommand;
 		private ICommand mClearHistoryCommand;
 		private ICommand mOptionsCommand;
@@ -153,38 +151,6 @@ namespace Agilent.TMFramework.InstrumentIO
 					mQueryCommand = new RelayCommand(() => RunIo(() => { Write(CommandText); Read(); }), IsConnected);
 				}
 				return mQueryCommand;
-			}
-		}
-
-		public ICommand DeviceClearCommand
-		{
-			get
-			{
-				if (mDeviceClearCommand == null)
-				{
-					mDeviceClearCommand = new RelayCommand(() => RunIo(() =>
-					{
-						mSession.Clear();
-						mMessageWriter.WriteLine(DeviceClearName);
-					}), IsConnected);
-				}
-				return mDeviceClearCommand;
-			}
-		}
-
-		public ICommand ReadStatusByteCommand
-		{
-			get
-			{
-				if (mReadStatusByteCommand == null)
-				{
-					mReadStatusByteCommand = new RelayCommand(() => RunIo(() =>
-					{
-						int stb = (int)mSession.ReadStatusByte();
-						mMessageWriter.WriteLine(ReadStatusByteName + ": 0x" + stb.ToString("X2"));
-					}), IsConnected);
-				}
-				return mReadStatusByteCommand;
 			}
 		}
 

@@ -68,5 +68,14 @@ namespace Core.Tests
             Assert.Equal("PXI2", pxi.VisaInterfaceId);
             Assert.Equal("PXI2", pxi.VisaName);
         }
+
+        [Fact]
+        public void InterfaceNeedingRestartSaysSoInItsWarning()
+        {
+            var intf = new ModelInterfaceGpibPci { VisaInterfaceId = "GPIB0", RebootRequired = true, WarningReason = "Driver updated" };
+            string[] lines = intf.WarningReason.Split('\n');
+            Assert.Equal("Driver updated", lines[1]);
+            Assert.DoesNotContain("?", lines[0]);
+        }
     }
 }

@@ -14,6 +14,10 @@ namespace Connectivity.CommonOsAbstractions
         /// <summary>The root key, the one parts 008 and 013 read too.</summary>
         public const string IolsRootKeyPath = @"SOFTWARE\Agilent\IO Libraries Suite\CurrentVersion";
 
+        // Mono's registry emulation off Windows keeps key names in lower case only; the I/O libraries' key names are
+        // upper case (INTF0, GPIB0::9::INSTR) and are compared as such.
+        private static readonly bool KeyNamesLoseCase = Environment.OSVersion.Platform == PlatformID.Unix;
+
         private RegistryKey _key;
 
         /// <summary>Opens (creating if needed and allowed) the I/O libraries' root key.</summary>
@@ -94,7 +98,9 @@ namespace Connectivity.CommonOsAbstractions
 
         public string[] GetSubKeyNames()
         {
-            return _key == null ? new string[0] : _key.GetSubKeyNames();
+            if (_key == null) return new string[0];
+            string[] names = _key.GetSubKeyNames();
+            return KeyNamesLoseCase ? names.Select(n => n.ToUpperInvariant()).ToArray() : names;
         }
 
         public string[] GetValueNames()

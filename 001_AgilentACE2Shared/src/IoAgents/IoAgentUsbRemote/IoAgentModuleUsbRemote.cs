@@ -136,6 +136,13 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
             _container.RegisterInstance<IManuallyAdd>(AgentId, this, new ContainerControlledLifetimeManager());
             _container.RegisterInstance<IFindAvailableRemoteDevices>(AgentId, this, new ContainerControlledLifetimeManager());
 
+            if (!_container.IsRegistered<IDiscoveryBackgroundProcess>(AgentId) && _container.IsRegistered<IRequestService>())
+            {
+                IWatcher watcher = _container.Resolve<IWatcher>(new ParameterOverride("name", _container.Resolve<IAppConfig>().UsbRegistryPath));
+                var bgProcess = new BackgroundProcessUsbRemote(0, _container.Resolve<IRequestService>(), watcher, _container.Resolve<IConfigDll>(AgentId), this, _log);
+                _container.RegisterInstance<IDiscoveryBackgroundProcess>(AgentId, bgProcess, new ContainerControlledLifetimeManager());
+            }
+
             _visaIdManager = _container.Resolve<InterfaceIdManager>("VISAInterfaceIds");
             _siclIdManager = _container.Resolve<InterfaceIdManager>("SICLInterfaceIds");
         }

@@ -19,12 +19,6 @@ namespace Agilent.TMFramework.Connectivity.IOServer
         /// <summary>A made-up remote name: a server that opens it accepts any remote name.</summary>
         public const string cUniversalRemoteName = "RemoteName";
 
-        /// <summary>The server lives as long as its client process; no lease expires it.</summary>
-        public override object InitializeLifetimeService()
-        {
-            return null;
-        }
-
         public abstract void SetUseAgilentVisa(bool useAgilentVisa);
         public abstract bool GetUseAgilentVisa();
         public abstract void Exit();

@@ -1,0 +1,81 @@
+// Stand-in for Prism 4 (Microsoft.Practices.Prism, not served): delegate and composite commands.
+namespace Microsoft.Practices.Prism.Commands
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Windows.Input;
+
+    public class DelegateCommand : ICommand
+    {
+        private readonly Action executeMethod;
+        private readonly Func<bool> canExecuteMethod;
+
+        public DelegateCommand(Action executeMethod) : this(executeMethod, () => true) { }
+
+        public DelegateCommand(Action executeMethod, Func<bool> canExecuteMethod)
+        {
+            if (executeMethod == null || canExecuteMethod == null) throw new ArgumentNullException("executeMethod");
+            this.executeMethod = executeMethod;
+            this.canExecuteMethod = canExecuteMethod;
+        }
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute() { return canExecuteMethod(); }
+
+        public void Execute() { executeMethod(); }
+
+        public void RaiseCanExecuteChanged()
+        {
+            EventHandler handler = CanExecuteChanged;
+            if (handler != null) handler(this, EventArgs.Empty);
+        }
+
+        bool ICommand.CanExecute(object parameter) { return CanExecute(); }
+
+        void ICommand.Execute(object parameter) { Execute(); }
+    }
+
+    /// <summary>Executes every registered command; it can execute when there is at least one and all can.</summary>
+    public class CompositeCommand : ICommand
+    {
+        private readonly List<ICommand> commands = new List<ICommand>();
+
+        public event EventHandler CanExecuteChanged;
+
+        public virtual void RegisterCommand(ICommand command)
+        {
+            lock (commands) commands.Add(command);
+            command.CanExecuteChanged += OnChildCanExecuteChanged;
+            OnChildCanExecuteChanged(this, EventArgs.Empty);
+        }
+
+        public virtual void UnregisterCommand(ICommand command)
+        {
+            lock (commands) commands.Remove(command);
+            command.CanExecuteChanged -= OnChildCanExecuteChanged;
+            OnChildCanExecuteChanged(this, EventArgs.Empty);
+        }
+
+        public virtual bool CanExecute(object parameter)
+        {
+            ICommand[] current;
+            lock (commands) current = commands.ToArray();
+            return current.Length > 0 && current.All(c => c.CanExecute(parameter));
+        }
+
+        public virtual void Execute(object parameter)
+        {
+            ICommand[] current;
+            lock (commands) current = commands.ToArray();
+            foreach (ICommand c in current) c.Execute(parameter);
+        }
+
+        private void OnChildCanExecuteChanged(object sender, EventArgs e)
+        {
+            EventHandler handler = CanExecuteChanged;
+            if (handler != null) handler(this, EventArgs.Empty);
+        }
+    }
+}
