@@ -305,6 +305,7 @@ namespace Agilent.TMToolkit.Apps {
 
                 try {
                     connectingView.Show();
+                    DispatcherExtensions.DoEvents();
 
                     Connect(StartupAddress);
                 }

@@ -13,7 +13,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
         private System.Timers.Timer aTimer;
 
 
-        private Dictionary<String, SimpleMessage> mMessageQueue = new Dictionary<String, SimpleMessage>();
+        private SortedDictionary<String, SimpleMessage> mMessageQueue = new SortedDictionary<String, SimpleMessage>();
 
         public  static IOMonitorPublicAPIs Instance
         {
@@ -124,10 +124,11 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                 sim.Address = m == null ? "NULL" : m.Address;
                 sim.Program = m.Program;
                 sim.ElapsedTime = m.ElapsedTime;
-                sim.TimeStamp = args.message.TimeStamp.TimeStamp;
+                sim.TimeStamp = m.TimeStamp;
                 mMessageQueue.Remove(s);
 
-                ActionMessageReceived(source, sim);
+                if (ActionMessageReceived != null)
+                    ActionMessageReceived(source, sim);
 
                 CatchMessage = false;
 
