@@ -1,10 +1,10 @@
 /*
  * The interactive I/O view model. Connect opens the address as a message-based VISA session
  * through the VISA resource manager; the commands write what the user typed (with the line ending
- * of the options appended), read the reply or both, clear the device, read its status byte or ask
- * for its next system error. Everything sent and received goes to MessageWriter; an I/O failure is
- * written there as " ! message". The options' timeout and line ending are applied to the session
- * whenever it opens or the options change.
+ * of the options appended), read the reply or both, or ask for the next system error. Everything
+ * sent and received goes to MessageWriter; an I/O failure is written there as " ! message". The
+ * options' timeout and line ending are applied to the session whenever it opens or the options
+ * change.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -44,21 +44,6 @@ namespace Agilent.TMFramework.InstrumentIO
 			mOptions.Timeout = DefaultTimeout;
 			mOptions.EolSequence = "\n";
 			mOptions.PropertyChanged += OnOptionsChanged;
-		}
-
-		public string ControlName
-		{
-			get { return SR.GetString(SR.ControlName); }
-		}
-
-		public string DeviceClearName
-		{
-			get { return SR.GetString(SR.DeviceClear); }
-		}
-
-		public string ReadStatusByteName
-		{
-			get { return SR.GetString(SR.ReadStatusByte); }
 		}
 
 		/// <summary>

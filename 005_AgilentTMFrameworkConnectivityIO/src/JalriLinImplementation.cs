@@ -836,6 +836,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                 {
                     result = 11;
                 }
+                Sicl.iclose(session);
             }
             else
             {
@@ -1663,7 +1664,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
         }
 
         public override int VISACM_FindChosenHandler(Int16 interfaceType, Int16 interfaceNumber,
-                                                String sessionType, StringBuilder guid_SRM,
+                                                String sessionType, ref StringBuilder guid_SRM,
                                                 out Int16 conflictHandlerType)
         {
             int result;

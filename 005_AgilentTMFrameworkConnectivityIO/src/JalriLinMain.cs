@@ -91,7 +91,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
         private static void Initialize()
         {
             string portName = argList[1]; // catch conditions that will cause a fatal exception
-            bool testMode = (argList.Length > 3 && argList[2].ToLower() == "true") ? true : false;
+            bool testMode = (argList.Length > 2 && argList[2].ToLower() == "true") ? true : false;
 
             JalriLinImplementation.VerboseLevel = AgDebugSettings.GetAttributeValueInt("JalriLin", "Verbosity", 0);
             // Verbosity argument overrules the debug setting
@@ -114,9 +114,9 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                 try
                 {
                     // construct log file path and save
-                    string fileName = string.Format(@"IoServerLog_{0}", Process.GetCurrentProcess().Id);
+                    string fileName = string.Format(@"IoServerLog_{0}.log", Process.GetCurrentProcess().Id);
                     string logDir = @"IoServerLogs";
-                    string sharedAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                    string sharedAppData = Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                     string shareDir = Path.Combine(sharedAppData, @"Keysight\Keysight IO Libraries", logDir);
                     if (!Directory.Exists(shareDir))
                     {

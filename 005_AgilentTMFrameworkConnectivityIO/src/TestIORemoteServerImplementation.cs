@@ -51,7 +51,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
             int j = colon.Length - 1;
             bool digit = false;
 
-            while (char.IsDigit(colon, j))
+            while (j >= 0 && char.IsDigit(colon, j))
             {
                 digit = true;
                 j--;

@@ -13,7 +13,7 @@ namespace ExampleCustomIoAgent
     /// The agent: its configuration is the file ExampleCustomIoAgent.devices beside the plug-in, one device per line
     /// "DeviceId,Manufacturer,Model" (e.g. "EXAMPLE0::1::INSTR,Example Co,EX-100"). A device is present while its line is.
     /// </summary>
-    public class ExampleAgent : ICustomIoAgent, ICustomIoAgentDiscoveryBackgroundProcess
+    public class ExampleAgent : ICustomIoAgent, ICustomManuallyAdd, ICustomIoAgentDiscoveryBackgroundProcess
     {
         private readonly ExampleConfig _config = new ExampleConfig();
 
@@ -41,6 +41,21 @@ namespace ExampleCustomIoAgent
             bool present = device != null && _config.GetAvailableDevices().Any(d => d.DeviceId == device.DeviceId);
             failedReason = present ? string.Empty : "The device is not in the example agent's device file.";
             return present;
+        }
+
+        public List<string> GetManuallyAddableViewNames()
+        {
+            return new List<string> { ExampleDevice.View };
+        }
+
+        public ICustomDevice GetDefaultDevice(string viewName)
+        {
+            return new ExampleDevice(new Dictionary<string, string> { { ExampleDevice.IdKey, "EXAMPLE0::1::INSTR" } });
+        }
+
+        public IEnumerable<ICustomDevice> GetManuallyEditableDevices()
+        {
+            return _config.GetAvailableDevices();
         }
 
         /// <summary>Polls the device file once a second and tells the server which devices came and went.</summary>
@@ -105,19 +120,27 @@ namespace ExampleCustomIoAgent
             get { return false; }
         }
 
-        /// <summary>The file is the user's: the server's deletions and additions are not written back.</summary>
+        /// <summary>Removes the device's line from the file.</summary>
         public void DeleteDevice(ICustomDevice device)
         {
+            Write(GetAvailableDevices().Where(d => d.DeviceId != device.DeviceId));
         }
 
+        /// <summary>Adds the device's line to the file, or replaces the line of the same device.</summary>
         public void AddOrUpdateDevice(ICustomDevice device)
         {
+            Write(GetAvailableDevices().Where(d => d.DeviceId != device.DeviceId).Concat(new[] { device }));
+        }
+
+        private static void Write(IEnumerable<ICustomDevice> devices)
+        {
+            File.WriteAllLines(DeviceFile, devices.Select(d => string.Join(",", d.DeviceId, d.Manufacturer, d.ModelNumber)));
         }
     }
 
     public class ExampleDevice : ICustomDevice
     {
-        internal const string IdKey = "ExampleDeviceId", ManufacturerKey = "ExampleManufacturer", ModelKey = "ExampleModel";
+        internal const string IdKey = "ExampleDeviceId", ManufacturerKey = "ExampleManufacturer", ModelKey = "ExampleModel", View = "Example";
 
         public ExampleDevice(Dictionary<string, string> properties)
         {
@@ -131,7 +154,7 @@ namespace ExampleCustomIoAgent
 
         public string ViewName
         {
-            get { return "Example"; }
+            get { return View; }
         }
 
         public string Manufacturer

@@ -20,7 +20,7 @@ namespace Ivi.ConfigServer.Interop
     /// <summary>The IVI configuration store.</summary>
     public interface IviConfigStore
     {
-        /// <summary>The store file in use: the IVI_CONFIG_STORE setting, else the standard file; empty when there is none.</summary>
+        /// <summary>The store file in use: the IVI_CONFIG_STORE setting, else the standard file (it need not exist yet).</summary>
         string MasterLocation { get; }
 
         /// <summary>Loads the store's contents from an XML file.</summary>
@@ -45,7 +45,7 @@ namespace Ivi.ConfigServer.Interop
                     location = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                             "IVI Foundation", "IVI", "IviConfigurationStore.xml");
                 }
-                return File.Exists(location) ? location : string.Empty;
+                return location;
             }
         }
 
@@ -54,11 +54,16 @@ namespace Ivi.ConfigServer.Interop
             get { return _modules; }
         }
 
+        /// <summary>Loads the store's contents from an XML file; a store file not written yet holds no module.</summary>
         public void Deserialize(string location)
         {
+            _modules.Clear();
+            if (!File.Exists(location))
+            {
+                return;
+            }
             XmlDocument document = new XmlDocument();
             document.Load(location);
-            _modules.Clear();
             foreach (XmlElement module in document.GetElementsByTagName("IviSoftwareModule"))
             {
                 _modules.Add(new SoftwareModule(module));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
 {
     /// <summary>
     /// The discovery server: the Unity container with the services part 001 resolves, the interface agents, the model
-    /// and the SQLite store, and the pipeline auto-configuration → discovery → verify → model update. It is the
+    /// and the SQLite store, and the pipeline auto-configuration → model update, discovery → verify → model update. It is the
     /// IRequestService the agents ask for work and the IInternalServerServices the model-update stage commits through.
     /// </summary>
     public class AceServer : IRequestService, IInternalServerServices, IIntegrationService, IDisposable
@@ -63,6 +64,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
         private AutoConfigProcessor _autoConfig;
         private DoDiscoveryProcessor _discovery;
         private DoVerifyProcessor _verify;
+        private TransformBlock<WorkItem, WorkItem> _toVerify;
         private DoModelUpdateProcessor _update;
         private BufferAceNotifications _aceNotifications;
         private BufferPublicApiNotification _publicNotifications;
@@ -103,13 +105,29 @@ namespace Agilent.ACE2.Shared.ACE_Service
             Register();
 
             var scheduler = TaskScheduler.Default;
-            _autoConfig = new AutoConfigProcessor(_cancel.Token, scheduler, _model, () => _autoConfigTracker, _log);
+            _autoConfig = new AutoConfigProcessor(_cancel.Token, scheduler, _model, _autoConfigTracker, _log);
             _discovery = new DoDiscoveryProcessor(_cancel.Token, scheduler, _container);
             _verify = new DoVerifyProcessor(_cancel.Token, scheduler, _container, _model);
             _update = new DoModelUpdateProcessor(_cancel.Token, scheduler, _model, _model, this, _log);
-            _autoConfig.ProcessingBlock.LinkTo(_verify.ProcessingBlock);
-            _discovery.ProcessingBlock.LinkTo(_verify.ProcessingBlock);
-            _verify.ProcessingBlock.LinkTo(_update.ProcessingBlock);
+            // Auto-configured interfaces go straight into the model; what discovery finds is verified first.
+            _autoConfig.ProcessingBlock.LinkTo(_update.ProcessingBlock);
+            // Verification keeps the order of its work, so each result (null when the agent drops the element) pairs
+            // with the work sent in; a dropped element is released from its tracker here.
+            var sent = new ConcurrentQueue<WorkItem>();
+            _toVerify = new TransformBlock<WorkItem, WorkItem>(w => { sent.Enqueue(w); return w; });
+            var verified = new TransformBlock<WorkItem, WorkItem>(w =>
+            {
+                WorkItem work;
+                if (sent.TryDequeue(out work) && w == null && work != null && work.Tracker != null)
+                {
+                    work.Tracker.RemoveTracking(work.Element);
+                }
+                return w;
+            });
+            _discovery.ProcessingBlock.LinkTo(_toVerify);
+            _toVerify.LinkTo(_verify.ProcessingBlock);
+            _verify.ProcessingBlock.LinkTo(verified);
+            verified.LinkTo(_update.ProcessingBlock);
 
             var publisher = _container.Resolve<IPublishApiNotification>();
             _aceNotifications = new BufferAceNotifications(publisher, NotificationBufferMs);
@@ -261,7 +279,8 @@ namespace Agilent.ACE2.Shared.ACE_Service
             _log.Message(string.Format("Agents loaded: {0}", string.Join(", ", Agents.Select(a => a.AgentId))), "AceServer.LoadAgents");
         }
 
-        private T AgentService<T>(string agentName) where T : class
+        /// <summary>The named agent's service of that type; null when the agent offers none.</summary>
+        public T ResolveAgent<T>(string agentName) where T : class
         {
             if (string.IsNullOrEmpty(agentName) || !_container.IsRegistered<T>(agentName))
             {
@@ -270,19 +289,10 @@ namespace Agilent.ACE2.Shared.ACE_Service
             return _container.Resolve<T>(agentName);
         }
 
-        private IEnumerable<T> AgentServices<T>() where T : class
-        {
-            return Agents.Select(a => AgentService<T>(a.AgentId)).Where(s => s != null).Distinct();
-        }
-
-        public T ResolveAgent<T>(string agentName) where T : class
-        {
-            return AgentService<T>(agentName);
-        }
-
+        /// <summary>The services of that type the loaded agents offer.</summary>
         public IEnumerable<T> ResolveAgents<T>() where T : class
         {
-            return AgentServices<T>();
+            return Agents.Select(a => ResolveAgent<T>(a.AgentId)).Where(s => s != null).Distinct();
         }
 
         public IUnityContainer Container
@@ -303,10 +313,10 @@ namespace Agilent.ACE2.Shared.ACE_Service
         private void LoadDataStore()
         {
             ConfigData data = ConfigDataManager.GetConfigData();
-            var agents = AgentServices<IInterfaceAgent>().ToList();
+            var agents = ResolveAgents<IInterfaceAgent>().ToList();
             foreach (InterfaceDataRecord record in data.AllInterfaces())
             {
-                IInterfaceAgent agent = AgentService<IInterfaceAgent>(record.AgentName) ?? agents.FirstOrDefault(a => a.CanReconstituteThis(record));
+                IInterfaceAgent agent = ResolveAgent<IInterfaceAgent>(record.AgentName) ?? agents.FirstOrDefault(a => a.CanReconstituteThis(record));
                 ModelInterface intf = agent != null && agent.CanReconstituteThis(record) ? agent.ReconstituteInterface(record) : null;
                 if (intf == null)
                 {
@@ -321,7 +331,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
             }
             foreach (DeviceDataRecord record in data.AllDevices())
             {
-                IInterfaceAgent agent = AgentService<IInterfaceAgent>(record.AgentName) ?? agents.FirstOrDefault(a => a.CanReconstituteThis(record));
+                IInterfaceAgent agent = ResolveAgent<IInterfaceAgent>(record.AgentName) ?? agents.FirstOrDefault(a => a.CanReconstituteThis(record));
                 ModelDevice device = agent != null && agent.CanReconstituteThis(record) ? agent.ReconstituteDevice(record) : null;
                 if (device == null)
                 {
@@ -342,7 +352,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
         private ConfigData Representation(ModelElement element)
         {
             var data = new ConfigData();
-            IInterfaceAgent agent = AgentService<IInterfaceAgent>(element.AgentName);
+            IInterfaceAgent agent = ResolveAgent<IInterfaceAgent>(element.AgentName);
             if (agent == null)
             {
                 return data;
@@ -395,7 +405,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
             }
             try
             {
-                foreach (IPreRefresh agent in AgentServices<IPreRefresh>())
+                foreach (IPreRefresh agent in ResolveAgents<IPreRefresh>())
                 {
                     try
                     {
@@ -406,7 +416,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
                         _log.Error("Pre-refresh failed:\n" + e, "AceServer.Scan");
                     }
                 }
-                AutoConfigure(AgentServices<IInterfaceAgent>().OrderBy(a => a.AutoConfigurePriority)).Wait();
+                AutoConfigure(ResolveAgents<IInterfaceAgent>().OrderBy(a => a.AutoConfigurePriority)).Wait();
 
                 var tracker = new RequestTracker();
                 foreach (ModelElement intf in _model.GetInterfaces())
@@ -497,7 +507,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
         /// <summary>Verifies the work's element and merges the result into the model.</summary>
         public void RequestVerify(WorkItem work)
         {
-            _verify.ProcessingBlock.Post(work);
+            _toVerify.Post(work);
         }
 
         public void RequestDataUpdate(WorkItem item)
@@ -507,7 +517,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
 
         public void RequestNonTraditionalDiscovery()
         {
-            foreach (INonTraditionalAgent agent in AgentServices<INonTraditionalAgent>())
+            foreach (INonTraditionalAgent agent in ResolveAgents<INonTraditionalAgent>())
             {
                 RequestDiscovery(new WorkItem(null, WorkItemIntent.NormalItemProcessing, agent as IBasicAgent));
             }

@@ -12,19 +12,18 @@ namespace Agilent.ACE2.Shared.ACE_Service
 {
     /// <summary>
     /// First stage of the pipeline: asks an interface agent for the interfaces it finds that the model does not hold
-    /// yet, and hands each on as work for verification (intent AutoConfigurePost: added without publishing, then
+    /// yet, and hands each on as work for the model update (intent AutoConfigurePost: added without publishing, then
     /// discovered by the server). A tracker, when given, holds the agent's Marker until its interfaces are tracked.
     /// </summary>
     public class AutoConfigProcessor : IAutoConfigProcessor
     {
         private readonly TransformManyBlock<IInterfaceAgent, WorkItem> _block;
 
-        public AutoConfigProcessor(CancellationToken ct, TaskScheduler scheduler, AceModelRestricted model, Func<RequestTracker> tracker, IAceLog log)
+        public AutoConfigProcessor(CancellationToken ct, TaskScheduler scheduler, AceModelRestricted model, RequestTracker tracker, IAceLog log)
         {
             _block = new TransformManyBlock<IInterfaceAgent, WorkItem>(agent =>
             {
                 var result = new List<WorkItem>();
-                RequestTracker pending = tracker();
                 try
                 {
                     ModelInterface[] found = agent.AutoConfig(model);
@@ -32,10 +31,10 @@ namespace Agilent.ACE2.Shared.ACE_Service
                     {
                         foreach (ModelInterface intf in found)
                         {
-                            var work = new WorkItem(intf, WorkItemIntent.AutoConfigurePost, agent as IBasicAgent, pending);
-                            if (pending != null)
+                            var work = new WorkItem(intf, WorkItemIntent.AutoConfigurePost, agent as IBasicAgent, tracker);
+                            if (tracker != null)
                             {
-                                pending.AddTracking(intf);
+                                tracker.AddTracking(intf);
                             }
                             result.Add(work);
                         }
@@ -50,9 +49,9 @@ namespace Agilent.ACE2.Shared.ACE_Service
                 }
                 finally
                 {
-                    if (pending != null)
+                    if (tracker != null)
                     {
-                        pending.RemoveTracking(Marker(agent));
+                        tracker.RemoveTracking(Marker(agent));
                     }
                 }
                 return result;
@@ -60,7 +59,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
             new ExecutionDataflowBlockOptions { CancellationToken = ct, TaskScheduler = scheduler });
         }
 
-        /// <summary>Stands for the agent's pending auto-configuration in a tracker until its interfaces are tracked.</summary>
+        /// <summary>Stands for the agent's pending auto-configuration in the tracker until its interfaces are tracked.</summary>
         public static ModelElement Marker(IInterfaceAgent agent)
         {
             return new ModelElement { PersistentId = "AutoConfig " + agent.AgentName };

@@ -20,6 +20,8 @@ namespace Agilent.ACE2.Shared.ACE_Service
                 Console.Error.WriteLine("Settings file {0} not found", settingsFile);
                 return 1;
             }
+            // The agents block pool threads while they wait for instruments; the bus serves each call on a pool thread too.
+            ThreadPool.SetMinThreads(64, 64);
             var settings = new AppConfig(settingsFile);
             CommMgr.Port = settings.BusPort;
             var log = new AceLog(settings);

@@ -40,6 +40,15 @@ namespace Agilent.ACE2.CommonUtilities
                 count--;
             }
             ParamArray = parts.Skip(1).Take(count).ToArray();
+            isTcpip = intf.StartsWith("TCPIP", StringComparison.Ordinal);
+        }
+
+        private readonly bool isTcpip;
+
+        /// <summary>The host (name or IP address) of a TCPIP address; empty for other interfaces.</summary>
+        public string HostnameOrIpAddress
+        {
+            get { return isTcpip ? GetStringParam(0) : string.Empty; }
         }
 
         /// <summary>The parameters between the interface and the resource class.</summary>

@@ -208,6 +208,7 @@ namespace Agilent.ACE2.Shared.DataStore
                 if (alias != null)
                 {
                     alias.SiclId = siclAddress;
+                    alias.Key = value.Key;
                     string key = aliasName.ToUpperInvariant();
                     configData.AddAlias(key, alias);
                 }

@@ -314,8 +314,11 @@ namespace Agilent.ACE2.Shared.Discovery
                 // logged, and responding stays false.
                 _server.Start();
                 // Waits up to 20 seconds for the child to reach an idle input state. A timeout
-                // returns false, and the child is then killed below.
-                responding = _server.WaitForInputIdle(20000); // 20 sec
+                // returns false, and the child is then killed below. Mono has no input-idle state
+                // (false at once), so there a child still running counts; Initialize's Ready tries
+                // then find out whether it serves.
+                responding = _server.WaitForInputIdle(20000) // 20 sec
+                    || (Type.GetType("Mono.Runtime") != null && !_server.HasExited);
                 // Refresh discards cached process information, so the status read next is current.
                 _server.Refresh();
                 bool hasExited = _server.Responding;
@@ -1605,14 +1608,14 @@ namespace Agilent.ACE2.Shared.Discovery
 
         public virtual int VISACM_FindChosenHandler(Int16 interfaceType, Int16 interfaceNumber, string sessionType, ref StringBuilder guid_SRM, out Int16 conflictHandlerType)
         {
-            // Only conflictHandlerType is reset beforehand; guid_SRM is passed to the proxy as the
-            // caller's builder reference.
+            // Only conflictHandlerType is reset beforehand; guid_SRM goes by reference, so the
+            // builder the server filled comes back to the caller.
             int result = -1073807360;
             conflictHandlerType = 0;
             try
             {
                 result = this.RemoteLibraryObject.VISACM_FindChosenHandler(interfaceType, interfaceNumber, sessionType, 
-                                                                           guid_SRM, out conflictHandlerType);
+                                                                           ref guid_SRM, out conflictHandlerType);
             }
             catch (Exception ex)
             {

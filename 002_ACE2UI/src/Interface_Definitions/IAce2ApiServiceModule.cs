@@ -20,6 +20,8 @@ namespace ACE2_UI.Interface_Definitions
         void GetAllVisaAliasesAsync(int timeoutMSec, Action<ArgMap> success, Action<string> error);
         void ProcessAliasData(ArgMap data);
         void GetDriverUpdatesAsync(int timeoutMSec, Action<ArgMap> success, Action<string> error);
+        List<DriverRecord> GetPublishedDriverInfo(ArgMap rep);
+        List<SfpRecord> GetPublishedSfpInfo(ArgMap rep);
         void GetOutstandingMitigationSettingsAsync(Action<ArgMap> success, Action<string> error);
         void UpdateAllOutstandingServiceMitigations(ArgMap payload);
         void DoRefreshAll();

@@ -444,7 +444,7 @@ namespace ACE2_UI.ModulesUiAgents
         {
             IsEdit();
 
-            _editData.PropertiesAsArgMap.Add("TcpipDetailsSource", string.Empty);
+            _editData.PropertiesAsArgMap["TcpipDetailsSource"] = string.Empty;
 
             base.DoAccept();
         }
@@ -474,7 +474,7 @@ namespace ACE2_UI.ModulesUiAgents
         //
         public override void DoTestInstrument()
         {
-            _editData.PropertiesAsArgMap.Add("TcpipDetailsSource", string.Empty);
+            _editData.PropertiesAsArgMap["TcpipDetailsSource"] = string.Empty;
 
             base.DoTestInstrument();
         }

@@ -24,6 +24,7 @@ using ACE2_UI.Properties;
 using ACE2_UI.Model;
 using ACE2_UI.Utilities;
 using ACE2_UI.Interface_Definitions;
+using ACE2_UI.Modules.ChassisInformationModule;
 
 using Microsoft.Practices.Prism.Events;
 using Agilent.ACE2.SharedNames;
@@ -629,6 +630,77 @@ namespace ACE2_UI.Services
             }
 
             return (buslist);
+        }
+
+        /// <summary>
+        /// Decodes the server's trigger information of a chassis (its "TriggerInformation" bus list, as the
+        /// trigger manager reads it) into the segments the trigger manager view shows; every per-line list is
+        /// as long as the bus has lines.
+        /// </summary>
+        public ChassisInfo DecodeChassisInfomation(int chassisNumber, ArgMap triggerInformationData)
+        {
+            ChassisInfo info = new ChassisInfo();
+            info.ChassisNumber = chassisNumber;
+            if (triggerInformationData == null) { return info; }
+
+            info.IsRoutingSupported = triggerInformationData.GetBool("RoutingSupported", info.IsRoutingSupported);
+            ArgList busList = triggerInformationData.GetArgList("TriggerInformation", null);
+            if (busList == null) { return info; }
+
+            foreach (ArgMap bus in busList.OfType<ArgMap>())
+            {
+                ArgList reserved = bus.GetArgList("ReservedLines", new ArgList());
+                int count = bus.GetInt("NumberOfTriggerLines", reserved.Count);
+
+                SegmentInfo segment = new SegmentInfo();
+                segment.Number = bus.GetInt("TriggerBus", 1);
+                segment.TriggerCount = count;
+                segment.Reservations = ListOf(reserved, count, false, x => System.Convert.ToBoolean(x));
+                segment.DefaultReservations = ListOf(bus.GetArgList("KCEChangeable", null), count, false, x => System.Convert.ToBoolean(x));
+                segment.RoutingSourceBus = ListOf(bus.GetArgList("RoutingSrcBuses", null), count, 0, x => System.Convert.ToInt32(x));
+                segment.RoutingSourceTrigger = ListOf(bus.GetArgList("RoutingSrcLines", null), count, 0, x => System.Convert.ToInt32(x));
+                segment.TriggerOwners = ListOf(bus.GetArgList("ClientLabels", null), count, string.Empty, x => System.Convert.ToString(x));
+                segment.Messages = ListOf(bus.GetArgList("Errors", null), 0, string.Empty, x => System.Convert.ToString(x));
+                segment.Slots = ListOf(bus.GetArgList("TriggerSlotList", null), 0, 0, x => System.Convert.ToInt32(x));
+                info.AddSegment(segment);
+            }
+
+            return (info);
+        }
+
+        /// <summary>
+        /// Sends the trigger reservations and routes of a chassis, as edited in the trigger manager, to the server.
+        /// </summary>
+        public void UpdateChassisInformation(ChassisInfo chassisInfo, Action<ArgMap> success, Action<string> error)
+        {
+            ArgList buslist = new ArgList();
+            foreach (SegmentInfo segment in chassisInfo.Segments)
+            {
+                ArgMap triggerBusItem = new ArgMap();
+                triggerBusItem["TriggerBus"] = segment.Number;
+                triggerBusItem["NumberOfTriggerLines"] = segment.TriggerCount;
+                triggerBusItem["ReservedLines"] = new ArgList(segment.Reservations);
+                triggerBusItem["RoutingSrcBuses"] = new ArgList(segment.RoutingSourceBus);
+                triggerBusItem["RoutingSrcLines"] = new ArgList(segment.RoutingSourceTrigger);
+                triggerBusItem["ClientLabels"] = new ArgList(segment.TriggerOwners);
+                buslist.Add(triggerBusItem);
+            }
+
+            ArgMap parms = new ArgMap();
+            parms.Add("ChassisNumber", chassisInfo.ChassisNumber);
+            parms.Add("TriggerInformation", buslist);
+
+            this.CallApi("Ace-UpdateTriggerInformation", parms
+                        , (ArgMap arg) => { success(arg); }
+                        , (string msg) => { error(msg); }
+                        , ApiTimeout);
+        }
+
+        private static List<T> ListOf<T>(ArgList values, int count, T fill, Func<object, T> convert)
+        {
+            List<T> list = values == null ? new List<T>() : values.Cast<object>().Select(convert).ToList();
+            while (list.Count < count) { list.Add(fill); }
+            return list;
         }
 
         public void GetAllUsedInterfaceIdsAsync(Action<ArgMap> success, Action<string> error)

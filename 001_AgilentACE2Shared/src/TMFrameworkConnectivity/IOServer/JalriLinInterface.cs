@@ -81,7 +81,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
         public abstract int VISACM_DeleteHandler(Int16 interfaceType, Int16 interfaceNumber, String sessionType, String guid_SRM);
         public abstract int VISACM_DeleteHandlerByGUID(String guid_SRM);
         public abstract int VISACM_DeleteResourceByIndex(int resourceIndex);
-        public abstract int VISACM_FindChosenHandler(Int16 interfaceType, Int16 interfaceNumber, String sessionType, StringBuilder guid_SRM, out Int16 conflictHandlerType);
+        public abstract int VISACM_FindChosenHandler(Int16 interfaceType, Int16 interfaceNumber, String sessionType, ref StringBuilder guid_SRM, out Int16 conflictHandlerType);
         public abstract int VISACM_QueryResource(int resourceIndex, out Int16 interfaceType, out Int16 interfaceNumber, ref StringBuilder sessionType, out Int16 numHandlers);
         public abstract int VISACM_QueryResourceHandler(int resourceIndex, int handlerIndex, ref StringBuilder guid_SRM, out Int16 conflictHandlerType, ref StringBuilder comments);
         public abstract int VISACM_GetVisaPreferred(ref StringBuilder guid_SRM);

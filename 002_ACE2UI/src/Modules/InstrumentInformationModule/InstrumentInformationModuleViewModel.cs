@@ -980,7 +980,7 @@ namespace ACE2_UI.Modules.InstrumentInformationModule
                         // EXECUTE
                         (e) =>
                         {
-                            this.OnGoToInstrumentPageOnADotCom(this.Id);
+                            this.OnGoToInstrumentPageOnADotCom(this.TargetInstrument.Model);
                         })));
             }
 

@@ -17,6 +17,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
             _vm = new Agilent488OptionsViewModel(container, regionManager);
             DataContext = _vm;
             InitializeComponent();
+            this.Loaded += (s, e) => _vm.ViewLoaded();
         }
     }
 }

@@ -17,6 +17,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
   public partial class ManageAliasesView : UserControl
   {
     ManageAliasesViewModel _mViewModel;
+    UiModel _model;
 
     /// <summary>
     /// Initializes a new instance of the ManageAliasesView class.
@@ -27,6 +28,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
     public ManageAliasesView(IUnityContainer container, UiModel model, IEventAggregator ea)
     {
       this._mViewModel = new ManageAliasesViewModel(container, model, ea);
+      this._model = model;
 
       this.DataContext = this._mViewModel;
 
@@ -38,6 +40,23 @@ namespace ACE2_UI.Modules.VisaSettingsModule
       // This fires on every selection change of the list, so the details panel animates whenever a
       // different alias is shown.
       this.AliasDetailsView.InvokeUIElementAnimationsBehavior();
+    }
+
+    private void VisaAddressesComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+      // A new alias's address, or another address than the selected alias maps to, is an edit to accept.
+      if (this._mViewModel.IsCreatingNewAlias)
+      {
+        this._mViewModel.SetDirty();
+        return;
+      }
+
+      AliasRecord alias = this._model.GetVisaAliasFromName(this._mViewModel.SelectedAlias);
+      if (alias != null && alias.Target != this._mViewModel.VisaAddressForSelectedAlias)
+      {
+        this._mViewModel.AliasMappingUpdated = true;
+        this._mViewModel.SetDirty();
+      }
     }
   }
 }

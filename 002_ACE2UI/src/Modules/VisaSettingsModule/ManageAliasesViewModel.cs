@@ -30,6 +30,9 @@ namespace ACE2_UI.Modules.VisaSettingsModule
   /// </summary>
   public class ManageAliasesViewModel : CommonUIViewModelBase, IHelper
   {
+    /// <summary>The longest alias name the alias text box accepts.</summary>
+    public const int MAX_ALIAS_NAME_LENGTH = 64;
+
     /// <summary>
     /// Starts empty rather than null. The SelectedAlias setter treats null as "no selection" and
     /// skips its lookup, but any other value is looked up in the model.

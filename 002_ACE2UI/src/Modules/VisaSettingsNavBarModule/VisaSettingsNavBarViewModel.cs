@@ -311,11 +311,12 @@ using System.Runtime.CompilerServices;
 
                         return;
                     }
+
+                    return;
                 }
             }
 
-            // Reached when no page needs to be asked or the page allowed the switch, so Prism is
-            // told to continue.
+            // Reached when no page needs to be asked, so Prism is told to continue.
             continuationCallback(true);
         }
     }

@@ -1,0 +1,8 @@
+// Namespaces that files of part 002 import although they use nothing from them; declaring them lets those
+// using directives resolve.
+namespace ACE2_UI.Adapters { }
+namespace ACE2_UI.Annotations { }
+namespace ACE2_UI.UiAgentCommonClasses { }
+namespace ACE2_UI.Modules.UUTSettingsModule { }
+namespace ACE2_UI.Modules.DiscoverChassisModule { }
+namespace ACE2_Common.Utils { }
