@@ -65,6 +65,7 @@ namespace ACE2_UI
         {
             Container.Resolve<UiModel>();
             base.InitializeModules();
+            ((MainNavBarViewModel)Container.Resolve<MainNavBarView>().DataContext).NavigateToSelf(MainNavBarViewModel.Instruments, null, null);
 
             var session = new ServerSession(Container.Resolve<IAce2ApiServiceModule>(), Container.Resolve<IEventAggregator>());
             new Thread(session.Start) { IsBackground = true, Name = "ServerSession" }.Start();

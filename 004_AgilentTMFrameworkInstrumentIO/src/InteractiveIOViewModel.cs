@@ -257,16 +257,12 @@ namespace Agilent.TMFramework.InstrumentIO
 		}
 
 		/// <summary>
-		/// Sends the text. The line ending is not appended while the display format is Hex.
+		/// Sends the text with the line ending of the options.
 		/// </summary>
 		private void Write(string text)
 		{
 			AddToHistory(text);
-			string data = text;
-			if (DisplayFormat != TextBoxWriterDisplayFormat.Hex)
-			{
-				data += mOptions.EolSequence;
-			}
+			string data = text + mOptions.EolSequence;
 			mSession.RawIO.Write(data);
 			mMessageWriter.WriteData("-> ", data);
 		}

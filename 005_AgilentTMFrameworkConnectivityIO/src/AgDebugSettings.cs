@@ -10,7 +10,7 @@ namespace Agilent.TMFramework.Connectivity.Common.AgilentIO
     /// </summary>
     public static class AgDebugSettings
     {
-        public const string FileName = "AgDebugSettings.xml";
+        private const string FileName = "AgDebugSettings.xml";
 
         /// <summary>The integer attribute of the first element of that name; the default when the file or entry is absent.</summary>
         public static int GetAttributeValueInt(string element, string attribute, int defaultValue)

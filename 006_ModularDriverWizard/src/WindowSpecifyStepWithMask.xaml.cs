@@ -5,8 +5,9 @@ using System.Windows.Controls;
 namespace ModularDriverWizard
 {
     /// <summary>
-    /// Edits one step of an interrupt detect, removal or disable sequence. Window1 opens it modeless
-    /// and disables itself; OK hands the step to Window1.AddStep, and closing enables Window1 again.
+    /// Edits one step of an interrupt detect, removal or disable sequence, or of the geographical address
+    /// read (a read or a masked read). Window1 opens it modeless and disables itself; OK hands the step to
+    /// Window1.AddStep, and closing enables Window1 again.
     /// </summary>
     public partial class WindowSpecifyStepWithMask : Window
     {
@@ -33,9 +34,15 @@ namespace ModularDriverWizard
             {
                 Title = "Specify Interrupt Disable Step";
             }
+            else if (stepType == StepType.GeographicalAddress)
+            {
+                Title = "Specify Geographical Address Step";
+            }
 
-            cbxAccess.ItemsSource = new SequenceStepAccessType[] { SequenceStepAccessType.Read, SequenceStepAccessType.Write,
-                SequenceStepAccessType.Compare, SequenceStepAccessType.NotEqualsCompare, SequenceStepAccessType.MaskedRW };
+            cbxAccess.ItemsSource = stepType == StepType.GeographicalAddress
+                ? new SequenceStepAccessType[] { SequenceStepAccessType.Read, SequenceStepAccessType.MaskedReadOfGeoAddr }
+                : new SequenceStepAccessType[] { SequenceStepAccessType.Read, SequenceStepAccessType.Write,
+                    SequenceStepAccessType.Compare, SequenceStepAccessType.NotEqualsCompare, SequenceStepAccessType.MaskedRW };
             cbxAccess.SelectedItem = step.AccessType;
             cbxWidth.SelectedIndex = Array.IndexOf(DataWidths, step.DataWidth);
             cbxSpace.SelectedIndex = step.BarNum;

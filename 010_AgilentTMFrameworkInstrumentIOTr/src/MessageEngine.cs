@@ -54,10 +54,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
     {
         public ESMonitoringCoordinator(IOMonitorSettings settings)
         {
-            Settings = settings;
         }
-
-        public IOMonitorSettings Settings { get; private set; }
 
         public Action<object, MessageReceivedEventArgs> ActionMessageReceived { get; set; }
 

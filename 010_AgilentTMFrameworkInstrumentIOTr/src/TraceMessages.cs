@@ -15,14 +15,11 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
     {
         public IOMonitorSettings(CallingProgram callingProgram)
         {
-            CallingProgram = callingProgram;
             EventServerPort = TraceEventServer.Port;
         }
 
-        public CallingProgram CallingProgram { get; private set; }
-
         /// <summary>Loopback port of the trace event server.</summary>
-        public int EventServerPort { get; set; }
+        public int EventServerPort { get; private set; }
     }
 
     public enum MessageType { ClientSend, ClientReceive, ServerSend }

@@ -11,7 +11,6 @@ namespace Keysight.Visa
         internal const int VI_SUCCESS_TRIG_MAPPED = 0x3FFF007E;
         internal const int VI_SUCCESS_SYNC = 0x3FFF009B;
         internal const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
-        internal const int VI_ERROR_TMO = unchecked((int)0xBFFF0015);
         internal const int VI_ERROR_ABORT = unchecked((int)0xBFFF0030);
 
         internal const uint VI_EVENT_IO_COMPLETION = 0x3FFF2009;

@@ -83,22 +83,6 @@ namespace Keysight.Visa
         public bool SynchronizeCallbacks { get; set; }
 
         /// <summary>
-        /// Gets the resource name of this session.
-        /// </summary>
-        public string ResourceName
-        {
-            get { CheckDisposed(); return NativeWrapper.GetAttributeString(InternalHandle, (int)NativeVisaAttribute.ResourceName); }
-        }
-
-        /// <summary>
-        /// Gets the hardware interface of this session.
-        /// </summary>
-        public HardwareInterfaceType HardwareInterfaceType
-        {
-            get { CheckDisposed(); return (HardwareInterfaceType)NativeWrapper.GetAttributeInt16(InternalHandle, (int)NativeVisaAttribute.InterfaceType); }
-        }
-
-        /// <summary>
         /// Gets or sets the I/O timeout in milliseconds.
         /// </summary>
         public int TimeoutMilliseconds

@@ -31,11 +31,10 @@ namespace ActiproSoftware.Windows.Controls.Editors
                 CaretIndex = Math.Min(caret, m_acceptedText.Length);
                 return;
             }
-            string oldText = m_acceptedText;
             m_acceptedText = text;
             if (TextChanged != null)
             {
-                TextChanged(this, new StringPropertyChangedRoutedEventArgs(oldText, text));
+                TextChanged(this, new StringPropertyChangedRoutedEventArgs());
             }
         }
     }

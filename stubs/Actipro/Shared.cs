@@ -6,14 +6,6 @@ namespace ActiproSoftware.Windows
 {
     public class StringPropertyChangedRoutedEventArgs : RoutedEventArgs
     {
-        public StringPropertyChangedRoutedEventArgs(string oldValue, string newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public string OldValue { get; private set; }
-        public string NewValue { get; private set; }
     }
 }
 

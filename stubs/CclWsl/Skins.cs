@@ -4,12 +4,11 @@ namespace Agilent.Ccl.Wsl.UI.Resources.Skins
     using System;
     using System.Collections.Generic;
     using System.Windows;
-    using System.Windows.Markup;
 
     [Flags]
     public enum SkinCategories
     {
-        None = 0, Bistra = 1, Styles = 2, Text = 4, ColorPalette = 8, Colors = 16, Editors = 32, Fonts = 64,
+        Bistra = 1, Styles = 2, Text = 4, ColorPalette = 8, Colors = 16, Editors = 32, Fonts = 64,
         Generics = 128, Grids = 256, Icons = 512, Inspection = 1024, Navigation = 2048, RightToLeft = 4096
     }
 
@@ -23,7 +22,7 @@ namespace Agilent.Ccl.Wsl.UI.Resources.Skins
     public enum SkinMiscRelationships { None, High, Medium }
 
     /// <summary>A named resource dictionary that is merged into the application's resources, with the
-    /// skins related to it. A skin with markup loads it here.</summary>
+    /// skins related to it.</summary>
     public class Skin : ResourceDictionary
     {
         private readonly List<KeyValuePair<Type, SkinMergeOrder>> relationships = new List<KeyValuePair<Type, SkinMergeOrder>>();
@@ -31,13 +30,9 @@ namespace Agilent.Ccl.Wsl.UI.Resources.Skins
         public Skin(string name, SkinCategories categories)
         {
             Name = name;
-            Categories = categories;
-            IComponentConnector markup = this as IComponentConnector;
-            if (markup != null) markup.InitializeComponent();
         }
 
         public string Name { get; private set; }
-        public SkinCategories Categories { get; private set; }
 
         public void RegisterSkinRelationship(Type skinType, SkinMergeOrder mergeOrder, SkinCompatibility compatibility, SkinMiscRelationships misc)
         {
@@ -147,13 +142,11 @@ namespace Agilent.Ccl.Wsl.UI
 
         public static string Skin
         {
-            get { return skin; }
             set { skin = value; Apply(); }
         }
 
         public static string ColorScheme
         {
-            get { return colorScheme; }
             set { colorScheme = value; Apply(); }
         }
 

@@ -124,10 +124,8 @@ namespace Ivi.Visa
 
     public enum NativeVisaAttribute
     {
-        ResourceName = unchecked((int)0xBFFF0002),
         TerminationCharacter = 0x3FFF0018,
         TimeoutValue = 0x3FFF001A,
-        InterfaceType = 0x3FFF0171,
         TerminationCharacterEnabled = 0x3FFF0038,
         SignalProcessorStatusId = 0x3FFF4011,
         ReceivedTriggerId = 0x3FFF4012,

@@ -22,10 +22,7 @@ namespace Ivi.Visa
 
     public interface IVisaSession : IDisposable
     {
-        string ResourceName { get; }
-        HardwareInterfaceType HardwareInterfaceType { get; }
         int TimeoutMilliseconds { get; set; }
-        bool SynchronizeCallbacks { get; set; }
     }
 
     public interface IMessageBasedSession : IVisaSession

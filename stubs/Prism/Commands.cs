@@ -22,8 +22,6 @@ namespace Microsoft.Practices.Prism.Commands
 
         public event EventHandler CanExecuteChanged;
 
-        public bool CanExecute() { return canExecuteMethod(); }
-
         public void Execute() { executeMethod(); }
 
         public void RaiseCanExecuteChanged()
@@ -32,7 +30,7 @@ namespace Microsoft.Practices.Prism.Commands
             if (handler != null) handler(this, EventArgs.Empty);
         }
 
-        bool ICommand.CanExecute(object parameter) { return CanExecute(); }
+        bool ICommand.CanExecute(object parameter) { return canExecuteMethod(); }
 
         void ICommand.Execute(object parameter) { Execute(); }
     }
@@ -48,13 +46,6 @@ namespace Microsoft.Practices.Prism.Commands
         {
             lock (commands) commands.Add(command);
             command.CanExecuteChanged += OnChildCanExecuteChanged;
-            OnChildCanExecuteChanged(this, EventArgs.Empty);
-        }
-
-        public virtual void UnregisterCommand(ICommand command)
-        {
-            lock (commands) commands.Remove(command);
-            command.CanExecuteChanged -= OnChildCanExecuteChanged;
             OnChildCanExecuteChanged(this, EventArgs.Empty);
         }
 

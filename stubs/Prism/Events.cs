@@ -6,7 +6,7 @@ namespace Microsoft.Practices.Prism.Events
     using System.Reflection;
     using System.Threading;
 
-    public enum ThreadOption { PublisherThread, UIThread, BackgroundThread }
+    public enum ThreadOption { PublisherThread, UIThread }
 
     public class SubscriptionToken { }
 
@@ -87,8 +87,6 @@ namespace Microsoft.Practices.Prism.Events
                 if (action == null || (filter != null && !filter(payload))) continue;
                 if (s.ThreadOption == ThreadOption.UIThread && UIContext != null)
                     UIContext.Post(_ => action(payload), null);
-                else if (s.ThreadOption == ThreadOption.BackgroundThread)
-                    ThreadPool.QueueUserWorkItem(_ => action(payload));
                 else
                     action(payload);
             }

@@ -16,7 +16,6 @@ namespace Microsoft.Practices.Prism.Modularity
     public sealed class ModuleAttribute : Attribute
     {
         public string ModuleName { get; set; }
-        public bool OnDemand { get; set; }
     }
 
     /// <summary>A module that must be initialized before the marked one.</summary>
@@ -39,13 +38,10 @@ namespace Microsoft.Practices.Prism.Modularity
     {
         private readonly List<ModuleInfo> modules = new List<ModuleInfo>();
 
-        public IEnumerable<ModuleInfo> Modules { get { return modules; } }
-
-        public ModuleCatalog AddModule(Type moduleType, params string[] dependsOn)
+        public ModuleCatalog AddModule(Type moduleType)
         {
             ModuleAttribute named = (ModuleAttribute)Attribute.GetCustomAttribute(moduleType, typeof(ModuleAttribute));
             ModuleInfo info = new ModuleInfo { ModuleName = named != null && named.ModuleName != null ? named.ModuleName : moduleType.Name, ModuleType = moduleType };
-            info.DependsOn.AddRange(dependsOn);
             info.DependsOn.AddRange(moduleType.GetCustomAttributes(typeof(ModuleDependencyAttribute), false).Cast<ModuleDependencyAttribute>().Select(a => a.ModuleName));
             modules.Add(info);
             return this;

@@ -3,7 +3,6 @@
 namespace Microsoft.Practices.Prism
 {
     using System;
-    using System.Collections;
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Linq;
@@ -13,7 +12,7 @@ namespace Microsoft.Practices.Prism
     using Microsoft.Practices.ServiceLocation;
 
     /// <summary>The query part of a navigation URI: ToString gives "?a=1&amp;b=2".</summary>
-    public class UriQuery : IEnumerable<KeyValuePair<string, string>>
+    public class UriQuery
     {
         private readonly List<KeyValuePair<string, string>> entries = new List<KeyValuePair<string, string>>();
 
@@ -32,14 +31,9 @@ namespace Microsoft.Practices.Prism
         public string this[string key]
         {
             get { return entries.Where(e => e.Key == key).Select(e => e.Value).FirstOrDefault(); }
-            set { entries.RemoveAll(e => e.Key == key); Add(key, value); }
         }
 
         public void Add(string key, string value) { entries.Add(new KeyValuePair<string, string>(key, value)); }
-
-        public IEnumerator<KeyValuePair<string, string>> GetEnumerator() { return entries.GetEnumerator(); }
-
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         public override string ToString()
         {
@@ -87,10 +81,6 @@ namespace Microsoft.Practices.Prism
 
         public abstract void Run(bool runWithDefaultConfiguration);
 
-        protected virtual ILoggerFacade CreateLogger() { return new TextLogger(); }
-
-        protected virtual ModuleCatalog CreateModuleCatalog() { return new ModuleCatalog(); }
-
         protected virtual void ConfigureModuleCatalog() { }
 
         protected abstract DependencyObject CreateShell();
@@ -112,8 +102,8 @@ namespace Microsoft.Practices.Prism
         /// <summary>The common run: logger, modules catalogue, container (by the subclass), shell, modules.</summary>
         protected void RunSequence(Action createAndConfigureContainer)
         {
-            Logger = CreateLogger();
-            ModuleCatalog = CreateModuleCatalog();
+            Logger = new TextLogger();
+            ModuleCatalog = new ModuleCatalog();
             ConfigureModuleCatalog();
             createAndConfigureContainer();
             Shell = CreateShell();

@@ -9,7 +9,6 @@ namespace Microsoft.Practices.Prism.Regions
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
-    using System.Windows.Controls.Primitives;
     using Microsoft.Practices.ServiceLocation;
 
     public interface IRegionManager
@@ -39,7 +38,6 @@ namespace Microsoft.Practices.Prism.Regions
         IViewsCollection Views { get; }
         IViewsCollection ActiveViews { get; }
         IRegionManager Add(object view);
-        void Remove(object view);
         void Activate(object view);
         void Deactivate(object view);
         void RequestNavigate(Uri target, Action<NavigationResult> navigationCallback);
@@ -186,17 +184,15 @@ namespace Microsoft.Practices.Prism.Regions
         }
     }
 
-    /// <summary>Views of a region, with the active ones. A single-active region (a ContentControl's)
-    /// activates its first view and keeps one active view.</summary>
+    /// <summary>Views of a region, with the one active view: the first view added, or the last activated.</summary>
     public class Region : IRegion
     {
         private readonly ViewsCollection views = new ViewsCollection();
         private readonly ViewsCollection activeViews = new ViewsCollection();
 
-        public Region(string name, bool singleActive) { Name = name; SingleActive = singleActive; }
+        public Region(string name) { Name = name; }
 
         public string Name { get; private set; }
-        public bool SingleActive { get; private set; }
         public IRegionManager RegionManager { get; set; }
         public IViewsCollection Views { get { return views; } }
         public IViewsCollection ActiveViews { get { return activeViews; } }
@@ -205,21 +201,15 @@ namespace Microsoft.Practices.Prism.Regions
         {
             if (views.Contains(view)) throw new InvalidOperationException("The view is already in region " + Name);
             views.Add(view);
-            if (!SingleActive || activeViews.Count == 0) Activate(view);
+            if (activeViews.Count == 0) Activate(view);
             return RegionManager;
-        }
-
-        public void Remove(object view)
-        {
-            Deactivate(view);
-            views.Remove(view);
         }
 
         public void Activate(object view)
         {
             if (!views.Contains(view)) throw new ArgumentException("The view is not in region " + Name);
             if (activeViews.Contains(view)) return;
-            if (SingleActive) foreach (object other in activeViews.ToArray()) Deactivate(other);
+            foreach (object other in activeViews.ToArray()) Deactivate(other);
             activeViews.Add(view);
             SetActive(view, true);
         }
@@ -287,34 +277,14 @@ namespace Microsoft.Practices.Prism.Regions
             foreach (IActiveAware a in Parts(view).OfType<IActiveAware>()) a.IsActive = active;
         }
 
-        /// <summary>The region of a control: a ContentControl shows the active view, a Selector lists the
-        /// views and selects the active one, an ItemsControl lists the views.</summary>
+        /// <summary>The region of a ContentControl, which shows the active view.</summary>
         internal static Region Adapt(DependencyObject control, string name)
         {
             ContentControl content = control as ContentControl;
-            if (content != null)
-            {
-                Region single = new Region(name, true);
-                single.activeViews.CollectionChanged += (s, e) => content.Content = single.activeViews.FirstOrDefault();
-                return single;
-            }
-            Selector selector = control as Selector;
-            if (selector != null)
-            {
-                Region single = new Region(name, true);
-                selector.ItemsSource = single.views;
-                single.activeViews.CollectionChanged += (s, e) => selector.SelectedItem = single.activeViews.FirstOrDefault();
-                selector.SelectionChanged += (s, e) => { if (e.OriginalSource == selector && selector.SelectedItem != null && single.views.Contains(selector.SelectedItem)) single.Activate(selector.SelectedItem); };
-                return single;
-            }
-            ItemsControl items = control as ItemsControl;
-            if (items != null)
-            {
-                Region all = new Region(name, false);
-                items.ItemsSource = all.views;
-                return all;
-            }
-            return null;
+            if (content == null) return null;
+            Region single = new Region(name);
+            single.activeViews.CollectionChanged += (s, e) => content.Content = single.activeViews.FirstOrDefault();
+            return single;
         }
 
         private class ViewsCollection : ObservableCollection<object>, IViewsCollection { }

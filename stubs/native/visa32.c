@@ -88,8 +88,6 @@ typedef ViStatus (*ViHndlr)(ViSession vi, ViEventType eventType, ViEvent context
 #define VI_ERROR_CONN_LOST         ((ViStatus)0xBFFF00A6)
 
 /* Attributes */
-#define VI_ATTR_RSRC_CLASS         0xBFFF0001
-#define VI_ATTR_RSRC_NAME          0xBFFF0002
 #define VI_ATTR_SEND_END_EN        0x3FFF0016
 #define VI_ATTR_TERMCHAR           0x3FFF0018
 #define VI_ATTR_TMO_VALUE          0x3FFF001A
@@ -104,23 +102,17 @@ typedef ViStatus (*ViHndlr)(ViSession vi, ViEventType eventType, ViEvent context
 #define VI_ATTR_VXI_TRIG_STATUS    0x3FFF008D
 #define VI_ATTR_VXI_VME_SYSFAIL_STATE 0x3FFF0094
 #define VI_ATTR_VXI_LA             0x3FFF00D5
-#define VI_ATTR_INTF_TYPE          0x3FFF0171
-#define VI_ATTR_GPIB_PRIMARY_ADDR  0x3FFF0172
-#define VI_ATTR_INTF_NUM           0x3FFF0176
 #define VI_ATTR_TRIG_ID            0x3FFF0177
 #define VI_ATTR_VXI_TRIG_SUPPORT   0x3FFF0194
-#define VI_ATTR_TCPIP_PORT         0x3FFF0197
 #define VI_ATTR_PXI_CHASSIS        0x3FFF0206
 #define VI_ATTR_PXI_TRIG_BUS       0x3FFF020A
 #define VI_ATTR_PXI_SRC_TRIG_BUS   0x3FFF020D
 #define VI_ATTR_PXI_DEST_TRIG_BUS  0x3FFF020E
 #define VI_ATTR_JOB_ID             0x3FFF4006
-#define VI_ATTR_EVENT_TYPE         0x3FFF4010
 #define VI_ATTR_RECV_TRIG_ID       0x3FFF4012
 #define VI_ATTR_INTR_STATUS_ID     0x3FFF4023
 #define VI_ATTR_STATUS             0x3FFF4025
 #define VI_ATTR_RET_COUNT          0x3FFF4026
-#define VI_ATTR_BUFFER             0x3FFF4027
 #define VI_ATTR_RET_COUNT_64       0x3FFF4028
 #define VI_ATTR_RECV_INTR_LEVEL    0x3FFF4041
 /* Resource manager attributes of this implementation */
@@ -137,7 +129,6 @@ typedef ViStatus (*ViHndlr)(ViSession vi, ViEventType eventType, ViEvent context
 #define VI_EVENT_VXI_VME_SYSRESET  0x3FFF201E
 #define VI_EVENT_VXI_VME_INTR      0xBFFF2021
 #define VI_ALL_ENABLED_EVENTS      0x3FFF7FFF
-#define VI_QUEUE                   1
 #define VI_HNDLR                   2
 #define VI_EXCLUSIVE_LOCK          1
 #define VI_SHARED_LOCK             2
@@ -244,12 +235,12 @@ static int attr_size(ViAttr id)
         return 1;
     case VI_ATTR_SEND_END_EN: case VI_ATTR_TERMCHAR_EN: case VI_ATTR_DMA_ALLOW_EN:
     case RM_ATTR_FIND_EXPORTED_ONLY: case RM_ATTR_RETURN_ALL:
-    case VI_ATTR_INTF_TYPE: case VI_ATTR_INTF_NUM: case VI_ATTR_GPIB_PRIMARY_ADDR: case VI_ATTR_TRIG_ID:
+    case VI_ATTR_TRIG_ID:
     case VI_ATTR_MAINFRAME_LA: case VI_ATTR_VXI_LA: case VI_ATTR_VXI_VME_INTR_STATUS: case VI_ATTR_VXI_VME_SYSFAIL_STATE:
     case VI_ATTR_PXI_CHASSIS: case VI_ATTR_PXI_TRIG_BUS: case VI_ATTR_PXI_SRC_TRIG_BUS: case VI_ATTR_PXI_DEST_TRIG_BUS:
-    case VI_ATTR_RECV_TRIG_ID: case VI_ATTR_RECV_INTR_LEVEL: case VI_ATTR_TCPIP_PORT:
+    case VI_ATTR_RECV_TRIG_ID: case VI_ATTR_RECV_INTR_LEVEL:
         return 2;
-    case VI_ATTR_RET_COUNT_64: case VI_ATTR_BUFFER:
+    case VI_ATTR_RET_COUNT_64:
         return 8;
     default:
         return 4;
@@ -491,11 +482,6 @@ EXPORT ViStatus viParseRsrcEx(ViSession rm, ViConstRsrc name, ViUInt16 *intfType
     return VI_SUCCESS;
 }
 
-EXPORT ViStatus viParseRsrc(ViSession rm, ViConstRsrc name, ViUInt16 *intfType, ViUInt16 *intfNum)
-{
-    return viParseRsrcEx(rm, name, intfType, intfNum, NULL, NULL, NULL);
-}
-
 /* ---- Sessions ---- */
 
 static int locked_by_other(obj_t *o, int type)
@@ -511,10 +497,6 @@ static void seed(obj_t *o)
 {
     int msg = !strcmp(o->cls, "SOCKET") || (!strcmp(o->cls, "INSTR") && o->intf != VI_INTF_PXI);
     int reg = !strcmp(o->cls, "MEMACC") || (!strcmp(o->cls, "INSTR") && (o->intf == VI_INTF_VXI || o->intf == VI_INTF_PXI));
-    set_str(o, VI_ATTR_RSRC_NAME, o->name);
-    set_str(o, VI_ATTR_RSRC_CLASS, o->cls);
-    set_num(o, VI_ATTR_INTF_TYPE, o->intf);
-    set_num(o, VI_ATTR_INTF_NUM, o->num);
     set_num(o, VI_ATTR_TMO_VALUE, 2000);
     set_num(o, VI_ATTR_TRIG_ID, (ViUInt16)VI_TRIG_SW);
     set_str(o, VI_ATTR_MANF_NAME, "VISA stand-in");
@@ -524,7 +506,6 @@ static void seed(obj_t *o)
         set_num(o, VI_ATTR_TERMCHAR_EN, 0);
         set_num(o, VI_ATTR_SEND_END_EN, 1);
     }
-    if (o->intf == VI_INTF_TCPIP && o->port) set_num(o, VI_ATTR_TCPIP_PORT, o->port);
     if (reg) {
         set_num(o, VI_ATTR_DMA_ALLOW_EN, 0);
         set_num(o, VI_ATTR_SRC_INCREMENT, 1);
@@ -842,7 +823,6 @@ static void raise_event(ViSession vi, const char *rsrc, ViEventType type, const 
     ViEvent ctx = nc ? new_obj(K_EVENT) : 0;
     if (ctx) {
         obj_t *e = get(ctx, K_EVENT);
-        set_num(e, VI_ATTR_EVENT_TYPE, type);
         for (int i = 0; i < n; i++) set_num(e, kv[i].id, kv[i].v);
     }
     UNLOCK;
@@ -933,9 +913,8 @@ static void *job_main(void *arg)
     job_t *j = arg;
     ViUInt32 ret = 0;
     ViStatus st = j->write ? do_write(j->vi, j->buf, j->cnt, &ret) : do_read(j->vi, j->buf, j->cnt, &ret, &j->abort);
-    kv_t kv[] = {{VI_ATTR_JOB_ID, j->id}, {VI_ATTR_STATUS, (ViUInt32)st}, {VI_ATTR_RET_COUNT, ret},
-                 {VI_ATTR_RET_COUNT_64, ret}, {VI_ATTR_BUFFER, (ViAttrState)j->buf}};
-    raise_event(j->vi, NULL, VI_EVENT_IO_COMPLETION, kv, 5);
+    kv_t kv[] = {{VI_ATTR_JOB_ID, j->id}, {VI_ATTR_STATUS, (ViUInt32)st}, {VI_ATTR_RET_COUNT, ret}, {VI_ATTR_RET_COUNT_64, ret}};
+    raise_event(j->vi, NULL, VI_EVENT_IO_COMPLETION, kv, 4);
     LOCK;
     j->used = 0;
     UNLOCK;

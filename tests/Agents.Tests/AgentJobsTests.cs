@@ -26,7 +26,6 @@ namespace Agents.Tests
                 Process instrument = StartInstrument(scpiPort, "--portmap", server.Environment["ACE_PORTMAP_PORT"], "--lxi");
                 try
                 {
-                    server.Environment["VISA_SIM_RESOURCES"] = "TCPIP0::127.0.0.1::inst0::INSTR=" + scpiPort;
                     server.Settings["TimedDiscoveryTcpipVxi11Ms"] = "1000";
                     server.Start();
 
@@ -57,6 +56,30 @@ namespace Agents.Tests
         }
 
         [Fact]
+        public void LanInstrumentAnnouncedByMdnsAppearsWithItsIdentity()
+        {
+            using (var server = new ServerRun())
+            {
+                int scpiPort = FreeTcpPort();
+                Process instrument = StartInstrument(scpiPort, "--lxi", "--mdns", server.Environment["ACE_MDNS_PORT"]);
+                try
+                {
+                    server.Start();
+
+                    // Its _scpi-raw._tcp service, with the identity its TXT record gives.
+                    ArgMap found = server.WaitFor(() => server.Device("TCPIP0::localhost::" + scpiPort + "::SOCKET"),
+                        d => d != null && d.GetString("DisplayState", "") == "Verified", "the mDNS-announced socket service appears");
+                    Assert.Equal("VISA-STANDIN", found.GetString("Manufacturer"));
+                    Assert.Equal("INSTRUMENT-SIMULATOR", found.GetString("Model"));
+                }
+                finally
+                {
+                    Stop(instrument);
+                }
+            }
+        }
+
+        [Fact]
         public void SerialPortsBecomeAsrlInterfacesWithTheirBaudSettings()
         {
             using (var server = new ServerRun())
@@ -66,29 +89,51 @@ namespace Agents.Tests
                 server.Start();
 
                 Assert.Equal(new[] { "ASRL1", "ASRL2" }, InterfaceIds(server).Where(id => id.StartsWith("ASRL")).OrderBy(id => id));
-                ArgMap com2 = EditParameters(server, "IoAgentAsrl", "ASRL2");
+                ArgMap com2 = AddParameters(server, "IoAgentAsrl", "ASRL2");
                 Assert.Equal("19200", com2.GetString("BaudRate"));
                 Assert.Equal("EVEN", com2.GetString("Parity"));
-                Assert.Equal("9600", EditParameters(server, "IoAgentAsrl", "ASRL1").GetString("BaudRate"));
+                Assert.Equal("9600", AddParameters(server, "IoAgentAsrl", "ASRL1").GetString("BaudRate"));
             }
         }
 
         [Fact]
-        public void UsbAndGpibUsbHardwareFromTheRegistryAppearsAndARemovedInstrumentIsDeleted()
+        public void UsbInstrumentsFromTheRegistryAppearAndARemovedOneIsDeleted()
         {
             using (var server = new ServerRun())
             {
-                server.SeedRegistry(Iols + @"\UsbDevicePnPInfo\dev1", Value("VendorID", "2391"), Value("ProductID", "4660"), Value("SerialNumber", "MY001"));
-                server.SeedRegistry(Iols + @"\UsbDevicePnPInfo\dev2", Value("VendorID", "2391"), Value("ProductID", "22136"), Value("SerialNumber", "MY002"));
+                int scpiPort = FreeTcpPort();
+                Process instrument = StartInstrument(scpiPort);     // answers *IDN? for both USB instruments
+                try
+                {
+                    string usb1 = "USB0::0x0957::0x1234::MY001::0::INSTR", usb2 = "USB0::0x0957::0x5678::MY002::0::INSTR";
+                    server.Environment["VISA_SIM_RESOURCES"] = usb1 + "=" + scpiPort + ";" + usb2 + "=" + scpiPort;
+                    server.SeedRegistry(Iols + @"\UsbDevicePnPInfo\dev1", Value("VendorID", "2391"), Value("ProductID", "4660"), Value("SerialNumber", "MY001"));
+                    server.SeedRegistry(Iols + @"\UsbDevicePnPInfo\dev2", Value("VendorID", "2391"), Value("ProductID", "22136"), Value("SerialNumber", "MY002"));
+                    server.Start();
+
+                    server.WaitFor(() => server.Devices(), d => HasAddress(d, usb1) && HasAddress(d, usb2), "both USB instruments appear");
+                    Assert.Equal("INSTRUMENT-SIMULATOR", server.Device(usb1).GetString("Model"));     // identified by *IDN?
+
+                    server.RemoveRegistryKey(Iols + @"\UsbDevicePnPInfo\dev2");
+                    server.WaitFor(() => server.Devices(), d => HasAddress(d, usb1) && !HasAddress(d, usb2), "the removed USB instrument is deleted");
+                }
+                finally
+                {
+                    Stop(instrument);
+                }
+            }
+        }
+
+        [Fact]
+        public void AGpibUsbAdapterFromTheRegistryBecomesAnInterface()
+        {
+            using (var server = new ServerRun())
+            {
                 server.SeedRegistry(Iols + @"\GpibUsbPnpInfo\adapter1", Value("VendorID", 0x0957), Value("ProductID", 0x0718), Value("SerialNumber", "GU001"));
                 server.Start();
 
-                string usb1 = "USB0::0x0957::0x1234::MY001::0::INSTR", usb2 = "USB0::0x0957::0x5678::MY002::0::INSTR";
-                server.WaitFor(() => server.Devices(), d => HasAddress(d, usb1) && HasAddress(d, usb2), "both USB instruments appear");
-                Assert.Contains(InterfaceIds(server), id => id.StartsWith("GPIB"));
-
-                server.RemoveRegistryKey(Iols + @"\UsbDevicePnPInfo\dev2");
-                server.WaitFor(() => server.Devices(), d => HasAddress(d, usb1) && !HasAddress(d, usb2), "the removed USB instrument is deleted");
+                server.WaitFor(() => InterfaceIds(server), ids => ids.Contains("GPIB0"), "the adapter's GPIB interface is configured");
+                Assert.Contains(InterfaceIds(server), id => id == "GPIB0");    // and stays after discovery verified it
             }
         }
 
@@ -124,7 +169,6 @@ namespace Agents.Tests
             using (var server = new ServerRun())
             {
                 server.Environment["ACE_GPIB_NI488_BOARDS"] = "0,3,0,1";
-                server.Environment["ACE_GPIB_PCI_BOARDS"] = "0x15bc,0x1101,0,4242";
                 server.Environment["ACE_VXI_FIREWIRE_BOARDS"] = "0,0x1234,0x60";
                 server.Environment["MONO_IOMAP"] = "all";       // the VXI-11 server agent looks for <BaseDir>\drivers\...
                 string installDir = Path.Combine(server.Folder, "iols");
@@ -134,11 +178,24 @@ namespace Agents.Tests
                 server.SeedRegistry(Iols + @"\PARAMS");       // the drivers' parameter lists, which an installation holds
                 server.Start();
 
-                List<ArgMap> interfaces = server.Call("Ace-GetManuallyEditableDevices").GetArgList("ManuallyEditableDevices").Cast<ArgMap>().ToList();
-                foreach (string agent in new[] { "IoAgentGpibNi488", "IoAgentGpibPci", "IoAgentVxiFirewire", "IoAgentVxi11Server" })
-                {
-                    Assert.Contains(interfaces, e => e.GetString("AgentName") == agent);
-                }
+                List<string> editable = server.Call("Ace-GetManuallyEditableDevices").GetArgList("ManuallyEditableDevices").Cast<ArgMap>()
+                    .Select(e => e.GetString("AgentName") + ": " + e.GetString("DeviceIdentifier")).ToList();
+                Assert.Contains("IoAgentGpibNi488: 488.2 GPIB interface GPIB0", editable);
+                Assert.Contains("IoAgentVxiFirewire: VXI-Firewire interface VXI0", editable);
+                // The local VXI-11 (LAN/GPIB) server's interfaces: its inst0 and gpib0 as LAN gateways.
+                Assert.Contains("inst0", server.Call("Ace-GetUsedInterfaceids").GetArgList("SiclInterfaceIds").Cast<string>());
+            }
+        }
+
+        [Fact]
+        public void AGpibPciCardFromItsStandInBecomesAnInterface()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Environment["ACE_GPIB_PCI_BOARDS"] = "0x15bc,0x1101,0,4242";
+                server.Start();
+
+                Assert.Contains(InterfaceIds(server), id => id.StartsWith("GPIB"));
             }
         }
 
@@ -161,11 +218,12 @@ namespace Agents.Tests
         [Fact]
         public void TheExampleCustomAgentLoadsAndItsDevicesComeAndGo()
         {
-            using (var server = new ServerRun())
+            // The plug-in is copied into CustomIoAgents beside the server; its devices are the lines of a file beside it.
+            string devices = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CustomIoAgents", "ExampleCustomIoAgent.devices");
+            File.WriteAllLines(devices, new[] { "EXAMPLE0::1::INSTR,Example Co,EX-100" });
+            try
             {
-                string devices = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CustomIoAgents", "ExampleCustomIoAgent.devices");
-                File.WriteAllLines(devices, new[] { "EXAMPLE0::1::INSTR,Example Co,EX-100" });
-                try
+                using (var server = new ServerRun())
                 {
                     server.Start();
                     ArgMap device = server.WaitFor(() => server.Device("EXAMPLE0::1::INSTR"), d => d != null, "the custom agent's device appears");
@@ -177,10 +235,10 @@ namespace Agents.Tests
                     server.WaitFor(() => server.Devices(), d => HasAddress(d, "EXAMPLE0::2::INSTR") && !HasAddress(d, "EXAMPLE0::1::INSTR"),
                         "the added device appears and the removed one goes");
                 }
-                finally
-                {
-                    File.Delete(devices);
-                }
+            }
+            finally
+            {
+                File.Delete(devices);
             }
         }
 
@@ -217,12 +275,13 @@ namespace Agents.Tests
             return server.Call("Ace-GetUsedInterfaceids").GetArgList("VisaInterfaceIds").Cast<string>().Where(id => id.Length > 0).ToList();
         }
 
-        static ArgMap EditParameters(ServerRun server, string agent, string visaName)
+        /// <summary>The parameters the agent offers for adding an instrument on an interface (they show the interface's settings).</summary>
+        static ArgMap AddParameters(ServerRun server, string agent, string interfaceName)
         {
-            string name = server.Call("Ace-GetManuallyEditableDevices").GetArgList("ManuallyEditableDevices").Cast<ArgMap>()
+            string name = server.Call("Ace-GetManuallyAddableDevices").GetArgList("ManuallyAddableDevices").Cast<ArgMap>()
                 .Where(e => e.GetString("AgentName") == agent).Select(e => e.GetString("DeviceIdentifier"))
-                .First(n => n.EndsWith(" " + visaName, StringComparison.Ordinal));
-            return server.Call("Ace-GetManualEditParameters", new ArgMap { { "AgentName", agent }, { "DeviceIdentifier", name } }).GetArgMap("DeviceParameters");
+                .First(n => n.EndsWith(" " + interfaceName, StringComparison.Ordinal));
+            return server.Call("Ace-GetManualAddParameters", new ArgMap { { "AgentName", agent }, { "DeviceIdentifier", name } }).GetArgMap("DeviceParameters");
         }
 
         static Process StartInstrument(int scpiPort, params string[] options)
@@ -235,9 +294,10 @@ namespace Agents.Tests
             };
             Process process = Process.Start(start);
             string line;
-            while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("LXI") && !line.StartsWith("MDNS"))
+            int faces = 1 + options.Count(o => o.StartsWith("--"));
+            while (faces > 0 && (line = process.StandardOutput.ReadLine()) != null)
             {
-                // wait until every face listens (the options print in this order)
+                faces--;    // each face prints one line once it listens
             }
             return process;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Agilent.TMFramework.InternalUtils.WinForms;
@@ -40,7 +41,7 @@ namespace InteractiveIo.Tests
                         if (report != null && report.Visible)
                         {
                             timer.Stop();
-                            shown = report.ReportText;
+                            shown = report.Controls.OfType<TextBox>().Single().Text;
                             report.Close();
                             return;
                         }

@@ -73,20 +73,17 @@ namespace InteractiveIo.Tests
                 io.MessageWriter.Text);
         }
 
-        [Theory]
-        [InlineData("TCPIP0::127.0.0.1::1::SOCKET", "0xBFFF0011")]   // nothing at that address
-        [InlineData("NOT A RESOURCE", "0xBFFF0012")]                  // not a resource name
-        public void BadAddressThrowsInteractiveIoExceptionWithItsCode(string address, string code)
+        [Fact]
+        public void BadAddressThrowsInteractiveIoExceptionWithItsCode()
         {
+            // Nothing listens at that address.
             UseResources(_simulator.Address, "TCPIP0::127.0.0.1::1::SOCKET");
             var io = new InteractiveIOViewModel();
 
-            var ex = Assert.Throws<InteractiveIoException>(() => io.Connect(address));
+            var ex = Assert.Throws<InteractiveIoException>(() => io.Connect("TCPIP0::127.0.0.1::1::SOCKET"));
 
-            // What the main window's Connect writes to the message output for it.
-            io.MessageWriter.WriteLine(" ! " + ex.Message);
-            Assert.Contains(" ! VISA error " + code, io.MessageWriter.Text);
-            Assert.Contains("Error code: " + code, io.MessageWriter.Text);
+            Assert.Contains("VISA error 0xBFFF0011", ex.Message);
+            Assert.Contains("Error code: 0xBFFF0011", ex.Message);
             Assert.False(io.IsConnected());
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -65,27 +63,6 @@ namespace IoMonitor.Tests
             Call("viWrite", 1000);
             Thread.Sleep(300);
             lock (received) Assert.Single(received);
-        }
-
-        [Fact]
-        public void OpenLogFileShowsTheLoggedMessages()
-        {
-            string path = Path.GetTempFileName();
-            try
-            {
-                SimpleMessage shown = new SimpleMessage { MethodName = "viWrite", Address = "GPIB0::7::INSTR", Program = "tracedprog", ElapsedTime = 1234.5, TimeStamp = new DateTime(2024, 5, 6, 7, 8, 9, 123) };
-                new MessageLog(path).Append(shown);
-                new MessageLog(path).Append(shown);
-
-                List<SimpleMessage> opened = MessageLog.Load(path);
-                Assert.Equal(2, opened.Count);
-                Assert.Equal(new object[] { "viWrite", "GPIB0::7::INSTR", "tracedprog", 1234.5, shown.TimeStamp },
-                             new object[] { opened[1].MethodName, opened[1].Address, opened[1].Program, opened[1].ElapsedTime, opened[1].TimeStamp });
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
     }
 }

@@ -12,8 +12,8 @@ namespace Programs.Tests
 
         public DelayedAckTests()
         {
-            MonoRegistry.Seed(reg, Interfaces + "{dhcp}", MonoRegistry.Value("EnableDHCP", 1), MonoRegistry.Value("DhcpIPAddress", "10.0.0.5"));
-            MonoRegistry.Seed(reg, Interfaces + "{static}", MonoRegistry.Value("EnableDHCP", 0), MonoRegistry.Value("IPAddress", new[] { "10.0.0.9" }));
+            MonoRegistry.Seed(reg, Interfaces + "{dhcp}", MonoRegistry.Value("EnableDHCP", 1), MonoRegistry.Value("DhcpIPAddress", "127.0.0.5"));
+            MonoRegistry.Seed(reg, Interfaces + "{static}", MonoRegistry.Value("EnableDHCP", 0), MonoRegistry.Value("IPAddress", new[] { "127.0.0.9" }));
         }
 
         public void Dispose()
@@ -32,8 +32,8 @@ namespace Programs.Tests
         }
 
         [Theory]
-        [InlineData("10.0.0.5", "{dhcp}", "{static}")]
-        [InlineData("10.0.0.9", "{static}", "{dhcp}")]
+        [InlineData("127.0.0.5", "{dhcp}", "{static}")]
+        [InlineData("127.0.0.9", "{static}", "{dhcp}")]
         public void OnAndOffSetTcpAckFrequencyOfTheInterfaceWithThatAddress(string ip, string subKey, string otherSubKey)
         {
             Assert.Contains("Registry changed: reboot required.", Run(ip, "On"));
@@ -48,7 +48,7 @@ namespace Programs.Tests
         [Fact]
         public void WrongArgumentCountPrintsTheUsage()
         {
-            Assert.StartsWith("Usage:", Run("10.0.0.5"));
+            Assert.StartsWith("Usage:", Run("127.0.0.5"));
             Assert.Null(AckFrequency("{dhcp}"));
         }
     }

@@ -97,12 +97,12 @@ namespace RemoteIo.Tests
                     Assert.Equal("1234::5678::testDevice", Encoding.ASCII.GetString(find, 5, 22));
                     Assert.Equal(20, run.Remote.USBFindDevice(1, ref find));   // the one device was taken
 
-                    Assert.Equal(1, run.Remote.SiclOpen("lan[192.0.2.3]"));     // no name part: no crash
+                    Assert.Equal(1, run.Remote.SiclOpen("lan[127.0.0.3]"));     // no name part: no crash
 
                     string log = Directory.GetFiles(programData, "IoServerLog_" + run.Server.Id + ".log", SearchOption.AllDirectories).Single();
                     using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
-                        Assert.Contains("TestSiclOpen(lan[192.0.2.3])", reader.ReadToEnd());
+                        Assert.Contains("TestSiclOpen(lan[127.0.0.3])", reader.ReadToEnd());
                     }
                 }
             }

@@ -29,8 +29,9 @@ namespace UI.Tests
             _ui = ui;
         }
 
+        /// <summary>One test, so the renumbering and deletion of chassis 2 can never run before the tree is read.</summary>
         [Fact]
-        public void ChassisTreeAndDetailsComeFromTheModel()
+        public void ChassisTreeAndDetailsComeFromTheModelThenChassisIsRenumberedAndDeleted()
         {
             Assert.True(UiServer.WaitFor(() => _ui.Model.GetChassis(2) != null));
 
@@ -43,11 +44,7 @@ namespace UI.Tests
             Assert.Equal("C18", chassis.Model);
             Assert.Equal(3, chassis.Slots);
             Assert.True(chassis.Deletable);
-        }
 
-        [Fact]
-        public void ChassisIsRenumberedAndDeletedThroughTheModel()
-        {
             Assert.True(_ui.Model.Server_RenumberChassis(2, 6));
             Assert.False(_ui.Model.Server_RenumberChassis(6, 1));
             Assert.Contains("6", XElement.Load(_ui.ChassisNumbersFile).Elements().Select(c => c.Attribute("Chassis_Num").Value));

@@ -227,7 +227,7 @@ namespace UI.Tests
             Assert.True(UiServer.WaitFor(() => statusBar.Messages.Any(m => m.Message.Contains(visa))));
             Assert.Equal(statusBar.Messages.Count.ToString(), statusBar.NumMessages);
         }
-    
+
         [Fact]
         public void GpibInterfaceIsOfferedForEditingWithItsParameters()
         {
@@ -263,5 +263,5 @@ namespace UI.Tests
             Assert.Same(instruments, journal.GoBack());
             Assert.False(journal.CanGoBack());
         }
-}
+    }
 }

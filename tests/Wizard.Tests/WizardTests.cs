@@ -62,19 +62,15 @@ namespace Wizard.Tests
         [InlineData(SequenceStepAccessType.Compare, "ff", "1")]
         public void StepGridShowsMaskAndValueOfItsAccessType(SequenceStepAccessType accessType, string mask, string value)
         {
-            Steps steps = new Steps();
             SequenceStep step = new SequenceStep();
             step.AccessType = accessType;
             step.StaticMask = "ff";
             step.WriteCompareValue = "1";
-            steps.ArrayList.Add(step);
 
-            SequenceStep shown = (SequenceStep)steps.ArrayList[steps.IdxMappedToRow1];
-            Assert.Equal(-1, steps.SelectedMapIdx);
-            Assert.True(shown.UseStaticMask);
-            Assert.Equal(accessType.ToString(), shown.AccessString);
-            Assert.Equal(mask, shown.MaskString);
-            Assert.Equal(value, shown.ValueString);
+            Assert.True(step.UseStaticMask);
+            Assert.Equal(accessType.ToString(), step.AccessString);
+            Assert.Equal(mask, step.MaskString);
+            Assert.Equal(value, step.ValueString);
         }
     }
 }

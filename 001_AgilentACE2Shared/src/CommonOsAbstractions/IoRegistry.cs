@@ -152,7 +152,8 @@ namespace Connectivity.CommonOsAbstractions
         {
             if (_key != null)
             {
-                _key.Close();
+                // Mono drops every open handle of a key when one of them is closed: only flush there.
+                if (KeyNamesLoseCase) _key.Flush(); else _key.Close();
                 _key = null;
             }
         }

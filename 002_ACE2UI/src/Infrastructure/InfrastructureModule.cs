@@ -1,5 +1,3 @@
-using System;
-using System.Windows;
 using ACE2_UI.Infrastructure.Commands;
 using ACE2_UI.Interface_Definitions;
 using ACE2_UI.Model;
@@ -36,7 +34,6 @@ namespace ACE2_UI.Infrastructure
             var api = _container.Resolve<IAce2ApiServiceModule>();
             var model = _container.Resolve<UiModel>();
 
-            GlobalCommands.ShutdownCommand.RegisterCommand(new DelegateCommand<object>(o => Application.Current.Shutdown()));
             GlobalCommands.ShowWebPageCommand.RegisterCommand(new DelegateCommand<object>(
                 host => api.ShowWebPage((string)host), host => !string.IsNullOrEmpty(host as string)));
             GlobalCommands.LaunchSoftFrontPanelCommand.RegisterCommand(new DelegateCommand<object>(

@@ -14,11 +14,7 @@ namespace ACE2_UI.ModulesUiAgents
         public CustomDeviceProperties(EditableProperties properties, object customDevice)
         {
             _properties = properties ?? new EditableProperties();
-            CustomDevice = customDevice;
         }
-
-        /// <summary>The agent's own device object, when the caller has one.</summary>
-        public object CustomDevice { get; private set; }
 
         public string GetCustomProperty(string name)
         {

@@ -78,7 +78,7 @@ namespace ACE2_UI.ModulesUiAgents
         {
             Agilent488Command = new DelegateCommand(DoAgilent488Command, CanDoAgilent488Command);          
 
-            AvailableGpibPrimaryAddresses = new System.Collections.ObjectModel.ObservableCollection<int>(System.Linq.Enumerable.Range(0, 31));
+            AvailableGpibPrimaryAddresses = new System.Collections.ObjectModel.ObservableCollection<int>();
         }
 
         public override void LocalInit()

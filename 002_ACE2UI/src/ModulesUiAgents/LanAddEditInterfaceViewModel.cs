@@ -198,7 +198,7 @@ namespace ACE2_UI.ModulesUiAgents
         //
         public override bool CanDoDelete()
         {
-            if (!IsEdit() || this.DeviceName.EndsWith("TCPIP0"))
+            if (IsEdit() && this.DeviceName.EndsWith("TCPIP0"))
                 return false;
             else
                 return true;

@@ -1537,7 +1537,7 @@ namespace ACE2_UI.Modules.InstrumentInformationModule
 
         /// <summary>
         /// The global command receives whatever string is passed in; the command built in
-        /// ConfigureInstrumentCommands passes the instrument Id.
+        /// ConfigureInstrumentCommands passes the instrument's model.
         /// </summary>
         private void OnGoToInstrumentPageOnADotCom(string model)
         {

@@ -31,7 +31,6 @@ namespace ACE2_UI.Modules.VisaSettingsModule
       Agilent.Ccl.Wsl.UI.Managers.SkinManager.Instance.AddSkin(new Agilent.Ccl.Wsl.UI.Resources.Skins.TouchFriendlySampleSkinFragment());
       Agilent.Ccl.Wsl.UI.Managers.SkinManager.Instance.AddSkin(new Agilent.Ccl.Wsl.UI.Resources.Skins.TouchOptimizedSampleSkinFragment());
       InitializeComponent();
-      this.Loaded += (s, e) => _vm.ViewLoaded();
     }
   }
 }
