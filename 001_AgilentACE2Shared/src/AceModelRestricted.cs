@@ -429,7 +429,7 @@ namespace Agilent.ACE2.Shared
         {
             lock (_lock)
             {
-                string typeCode = VisaInfo.GetVisaInterfaceTypeString(parentType);
+                string typeCode = parentType.ToString();
                 var allOfType = from d in GetDevices()
                                 where (d.VisaName.StartsWith(typeCode, StringComparison.InvariantCultureIgnoreCase))
                                 select d;

@@ -43,7 +43,7 @@ namespace Agilent.ACE2.Shared
             IdnString = string.Empty;
         }
 
-        public void ReadAndParseIdnStringData(IVisaIo remoteClient, int vi, string visaAddress, bool useTermChar = false, int lockTmoOverride = 0, StringBuilder accesskey = null)
+        public void ReadAndParseIdnStringData(IIORemoteClient remoteClient, int vi, string visaAddress, bool useTermChar = false, int lockTmoOverride = 0, StringBuilder accesskey = null)
         {
             // The lock wait defaults to 500 milliseconds, and any nonzero override replaces it.
             int timeout = 500;
@@ -168,7 +168,7 @@ namespace Agilent.ACE2.Shared
             }
         }
 
-        private void PutDeviceInLocalMode(IVisaIo remoteClient, int vi)
+        private void PutDeviceInLocalMode(IIORemoteClient remoteClient, int vi)
         {
             // VI_ATTR_GPIB_REN_STATE
             short renState = -1;

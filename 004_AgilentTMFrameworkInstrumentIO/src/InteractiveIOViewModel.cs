@@ -1,10 +1,10 @@
 /*
  * The interactive I/O view model. Connect opens the address as a message-based VISA session
  * through the VISA resource manager; the commands write what the user typed (with the line ending
- * of the options appended), read the reply or both, or ask for the next system error. Everything
- * sent and received goes to MessageWriter; an I/O failure is written there as " ! message". The
- * options' timeout and line ending are applied to the session whenever it opens or the options
- * change.
+ * of the options appended), read the reply or both, ask for the next system error, clear the
+ * device or read its status byte. Everything sent and received goes to MessageWriter; an I/O
+ * failure is written there as " ! message". The options' timeout and line ending are applied to
+ * the session whenever it opens or the options change.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -36,6 +36,8 @@ namespace Agilent.TMFramework.InstrumentIO
 		private ICommand mReadCommand;
 		private ICommand mQueryCommand;
 		private ICommand mSystemErrorCommand;
+		private ICommand mDeviceClearCommand;
+		private ICommand mReadStatusByteCommand;
 		private ICommand mClearHistoryCommand;
 		private ICommand mOptionsCommand;
 
@@ -148,6 +150,30 @@ namespace Agilent.TMFramework.InstrumentIO
 					mSystemErrorCommand = new RelayCommand(() => RunIo(() => { Write(SystemErrorQuery); Read(); }), IsConnected);
 				}
 				return mSystemErrorCommand;
+			}
+		}
+
+		public ICommand DeviceClearCommand
+		{
+			get
+			{
+				if (mDeviceClearCommand == null)
+				{
+					mDeviceClearCommand = new RelayCommand(() => RunIo(DeviceClear), IsConnected);
+				}
+				return mDeviceClearCommand;
+			}
+		}
+
+		public ICommand ReadStatusByteCommand
+		{
+			get
+			{
+				if (mReadStatusByteCommand == null)
+				{
+					mReadStatusByteCommand = new RelayCommand(() => RunIo(ReadStatusByte), IsConnected);
+				}
+				return mReadStatusByteCommand;
 			}
 		}
 
@@ -271,6 +297,18 @@ namespace Agilent.TMFramework.InstrumentIO
 		{
 			string reply = mSession.RawIO.ReadString();
 			mMessageWriter.WriteData("<- ", reply);
+		}
+
+		private void DeviceClear()
+		{
+			mSession.Clear();
+			mMessageWriter.WriteLine("-> " + SR.GetString(SR.DeviceClear));
+		}
+
+		private void ReadStatusByte()
+		{
+			StatusByteFlags statusByte = mSession.ReadStatusByte();
+			mMessageWriter.WriteLine("<- " + SR.GetString(SR.ReadStatusByte) + ": " + (int)statusByte);
 		}
 
 		private void AddToHistory(string text)

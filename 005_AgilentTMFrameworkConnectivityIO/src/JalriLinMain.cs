@@ -82,7 +82,8 @@ namespace Agilent.TMFramework.Connectivity.IOServer
 
             // Wait in one-hour steps until the parent process has exited.
             int milliseconds = 60 * 60 * 1000;
-            do { }
+            // (Under Mono WaitForExit returns at once for a process that is not its child: the pause keeps it from spinning.)
+            do { System.Threading.Thread.Sleep(500); }
             while (!p.WaitForExit(milliseconds));
 
             p.Close();

@@ -40,18 +40,22 @@ namespace Agilent.TMFramework.Connectivity.IOServer
         public static ushort PmapGetPort(ref Sockaddr_in address, uint program, uint version, uint protocol)
         {
             int port = IPAddress.NetworkToHostOrder((short)address.sin_port) & 0xFFFF;
-            if (port == 0 && !int.TryParse(Environment.GetEnvironmentVariable(GetServerList.PortMapperPortSetting), out port))
+            if (port == 0)
             {
-                port = 111;
+                port = GetServerList.PortMapperPort();
             }
 
             bool stream = sConnectProtocol == (int)SocketType.Stream;
             uint xid = (uint)System.Threading.Interlocked.Increment(ref sXid);
-            uint[] words = { stream ? 0x80000038u : 0, xid, 0, 2, 100000, 2, 3, 0, 0, 0, 0, program, version, protocol, 0 };
-            byte[] call = new byte[words.Length * 4];
-            for (int i = 0; i < words.Length; i++)
+            byte[] call = GetServerList.MakeGetPortCall(xid, program, version, protocol);
+            if (stream)
             {
-                PutWord(call, i * 4, words[i]);
+                // A stream carries the call as one record, after its record mark (last fragment, length).
+                byte[] record = new byte[call.Length + 4];
+                record[0] = 0x80;
+                record[3] = (byte)call.Length;
+                call.CopyTo(record, 4);
+                call = record;
             }
 
             try
@@ -66,8 +70,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                         return 0;
                     }
 
-                    // The record mark (first word) goes over a stream only.
-                    socket.SendTo(call, stream ? 0 : 4, call.Length - (stream ? 0 : 4), SocketFlags.None, endPoint);
+                    socket.SendTo(call, endPoint);
                     byte[] reply = new byte[400];
                     int length = 0, start = stream ? 4 : 0;
                     do
@@ -81,32 +84,15 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                     }
                     while (stream && length < start + 28);
 
-                    // xid, REPLY, MSG_ACCEPTED, verifier (flavor, length, body), SUCCESS, port
-                    if (length < start + 28 || GetWord(reply, start) != xid || GetWord(reply, start + 4) != 1 || GetWord(reply, start + 8) != 0)
-                    {
-                        return 0;
-                    }
-                    int offset = start + 20 + (int)((GetWord(reply, start + 16) + 3) & ~3u);
-                    return offset + 8 <= length && GetWord(reply, offset) == 0 ? (ushort)GetWord(reply, offset + 4) : (ushort)0;
+                    uint replyXid;
+                    uint replyPort = GetServerList.GetPortFromReply(reply, start, length, out replyXid);
+                    return replyXid == xid ? (ushort)replyPort : (ushort)0;
                 }
             }
             catch (SocketException)
             {
                 return 0;
             }
-        }
-
-        private static void PutWord(byte[] buffer, int offset, uint value)
-        {
-            buffer[offset] = (byte)(value >> 24);
-            buffer[offset + 1] = (byte)(value >> 16);
-            buffer[offset + 2] = (byte)(value >> 8);
-            buffer[offset + 3] = (byte)value;
-        }
-
-        private static uint GetWord(byte[] buffer, int offset)
-        {
-            return ((uint)buffer[offset] << 24) | ((uint)buffer[offset + 1] << 16) | ((uint)buffer[offset + 2] << 8) | buffer[offset + 3];
         }
     }
 }

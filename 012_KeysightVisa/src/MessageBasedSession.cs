@@ -50,6 +50,15 @@ namespace Keysight.Visa
             set { CheckDisposed(); NativeWrapper.SetAttributeBoolean(InternalHandle, (int)NativeVisaAttribute.TerminationCharacterEnabled, value); }
         }
 
+        /// <summary>
+        /// Reads the status byte of the device.
+        /// </summary>
+        public StatusByteFlags ReadStatusByte()
+        {
+            CheckDisposed();
+            return (StatusByteFlags)NativeWrapper.ReadSTB(InternalHandle);
+        }
+
         /// <inheritdoc/>
         protected override void Dispose(bool disposing)
         {

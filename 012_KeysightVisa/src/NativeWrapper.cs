@@ -43,6 +43,8 @@ namespace Keysight.Visa
         [DllImport(VisaLibrary)] private static extern int viReadAsync(uint vi, IntPtr buffer, uint count, out uint jobId);
         [DllImport(VisaLibrary)] private static extern int viWriteAsync(uint vi, IntPtr buffer, uint count, out uint jobId);
         [DllImport(VisaLibrary)] private static extern int viTerminate(uint vi, ushort degree, uint jobId);
+        [DllImport(VisaLibrary)] private static extern int viClear(uint vi);
+        [DllImport(VisaLibrary)] private static extern int viReadSTB(uint vi, out ushort status);
         [DllImport(VisaLibrary)] private static extern int viInstallHandler(uint vi, uint eventType, ViHndlr handler, IntPtr userHandle);
         [DllImport(VisaLibrary)] private static extern int viUninstallHandler(uint vi, uint eventType, ViHndlr handler, IntPtr userHandle);
         [DllImport(VisaLibrary)] private static extern int viEnableEvent(uint vi, uint eventType, ushort mechanism, uint context);
@@ -249,6 +251,9 @@ namespace Keysight.Visa
         {
             CheckNativeVisaStatus(vi, viTerminate(vi, unchecked((ushort)degree), unchecked((uint)jobId)));
         }
+
+        internal static void Clear(uint vi) { CheckNativeVisaStatus(vi, viClear(vi)); }
+        internal static short ReadSTB(uint vi) { ushort status; CheckNativeVisaStatus(vi, viReadSTB(vi, out status)); return unchecked((short)status); }
 
         #endregion
 

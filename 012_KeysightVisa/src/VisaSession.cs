@@ -92,6 +92,15 @@ namespace Keysight.Visa
         }
 
         /// <summary>
+        /// Clears the device: pending input and output of the session are discarded.
+        /// </summary>
+        public void Clear()
+        {
+            CheckDisposed();
+            NativeWrapper.Clear(InternalHandle);
+        }
+
+        /// <summary>
         /// Closes the session, its event handlers and its resource manager handle.
         /// </summary>
         public void Dispose()

@@ -61,9 +61,9 @@ namespace ExampleCustomIoAgent
         /// <summary>Polls the device file once a second and tells the server which devices came and went.</summary>
         public void StartBackgroundProcessing(CancellationToken token, Action<ICustomDevice> addOrUpdateDevice, Action<ICustomDevice> deleteDevice)
         {
+            var known = _config.GetAvailableDevices().ToDictionary(d => d.DeviceId);
             new Thread(() =>
             {
-                var known = _config.GetAvailableDevices().ToDictionary(d => d.DeviceId);
                 while (!token.WaitHandle.WaitOne(1000))
                 {
                     var now = _config.GetAvailableDevices().ToDictionary(d => d.DeviceId);
@@ -132,9 +132,22 @@ namespace ExampleCustomIoAgent
             Write(GetAvailableDevices().Where(d => d.DeviceId != device.DeviceId).Concat(new[] { device }));
         }
 
+        /// <summary>Writes the file whole under another name, then puts it in place: a reader never sees half a file.</summary>
         private static void Write(IEnumerable<ICustomDevice> devices)
         {
-            File.WriteAllLines(DeviceFile, devices.Select(d => string.Join(",", d.DeviceId, d.Manufacturer, d.ModelNumber)));
+            lock (typeof(ExampleConfig))
+            {
+                string written = DeviceFile + ".new";
+                File.WriteAllLines(written, devices.Select(d => string.Join(",", d.DeviceId, d.Manufacturer, d.ModelNumber)));
+                if (File.Exists(DeviceFile))
+                {
+                    File.Replace(written, DeviceFile, null);
+                }
+                else
+                {
+                    File.Move(written, DeviceFile);
+                }
+            }
         }
     }
 

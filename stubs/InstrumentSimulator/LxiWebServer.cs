@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace InstrumentSimulator
 {
-    internal sealed class LxiWebServer : IDisposable
+    internal sealed class LxiWebServer
     {
         private readonly TcpListener _listener;
         private readonly string _address;
@@ -27,11 +27,6 @@ namespace InstrumentSimulator
         {
             _listener.Start();
             new Thread(AcceptClients) { IsBackground = true, Name = "LxiWebServer" }.Start();
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
         }
 
         /// <summary>The LXI identification document: the *IDN? identity and the VISA resources the instrument serves.</summary>
@@ -71,7 +66,7 @@ namespace InstrumentSimulator
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
+                catch (SocketException)
                 {
                     return;
                 }
@@ -99,7 +94,7 @@ namespace InstrumentSimulator
                         type = "text/xml";
                         body = Identification(_address, _scpiPort);
                     }
-                    else if (path == "/" || path.Equals("/index.html", StringComparison.OrdinalIgnoreCase))
+                    else if (path == "/")
                     {
                         body = "<html><head><title>" + SecurityElement.Escape(ScpiServer.Identity) + "</title></head><body>Simulated LAN instrument</body></html>";
                     }

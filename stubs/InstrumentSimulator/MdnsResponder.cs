@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace InstrumentSimulator
 {
-    internal sealed class MdnsResponder : IDisposable
+    internal sealed class MdnsResponder
     {
         internal const string InstanceName = "Instrument Simulator";
         internal const string HostName = "instrument-simulator.local";
@@ -48,22 +48,6 @@ namespace InstrumentSimulator
             new Thread(Serve) { IsBackground = true, Name = "MdnsResponder" }.Start();
         }
 
-        /// <summary>Says goodbye (TTL 0) for every service, then stops answering.</summary>
-        public void Dispose()
-        {
-            try
-            {
-                foreach (string service in _services.Keys)
-                {
-                    Send(Answer(service, 0));
-                }
-            }
-            catch (SocketException)
-            {
-            }
-            _socket.Close();
-        }
-
         private void Serve()
         {
             byte[] buffer = new byte[9000];
@@ -80,10 +64,6 @@ namespace InstrumentSimulator
                 }
                 catch (SocketException)
                 {
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
                 }
             }
         }

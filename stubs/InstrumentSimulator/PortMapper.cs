@@ -1,12 +1,11 @@
 // Stand-in for a LAN instrument's ONC RPC port mapper (UDP): answers GETPORT for the VXI-11 core program, so VXI-11 server searches find the instrument.
-using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
 namespace InstrumentSimulator
 {
-    internal sealed class PortMapper : IDisposable
+    internal sealed class PortMapper
     {
         private const uint PortMapperProgram = 100000, GetPort = 3, Vxi11CoreProgram = 0x0607AF;
 
@@ -30,11 +29,6 @@ namespace InstrumentSimulator
         internal void Start()
         {
             new Thread(Serve) { IsBackground = true, Name = "PortMapper" }.Start();
-        }
-
-        public void Dispose()
-        {
-            _udp.Close();
         }
 
         /// <summary>
@@ -81,10 +75,6 @@ namespace InstrumentSimulator
                 }
                 catch (SocketException)
                 {
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
                 }
             }
         }

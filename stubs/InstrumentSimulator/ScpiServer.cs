@@ -1,4 +1,4 @@
-// Stand-in for a SCPI instrument on the LAN: answers *IDN? and echoes every other query, one line per message.
+// Stand-in for a SCPI instrument on the LAN: answers *IDN? and *STB? and echoes every other query, one line per message.
 using System;
 using System.IO;
 using System.Net;
@@ -12,6 +12,12 @@ namespace InstrumentSimulator
     {
         /// <summary>The reply to *IDN?: manufacturer, model, serial number, firmware.</summary>
         internal const string Identity = "VISA-STANDIN,INSTRUMENT-SIMULATOR,0,1.0";
+
+        /// <summary>
+        /// The reply to *STB?, the status byte (IEEE 488.2): 0, since each reply leaves at once (no message waits
+        /// in the output queue, MAV) and no standard event is enabled (ESB).
+        /// </summary>
+        internal const string StatusByte = "0";
 
         private readonly TcpListener _listener;
 
@@ -43,6 +49,8 @@ namespace InstrumentSimulator
         {
             if (message.Equals("*IDN?", StringComparison.OrdinalIgnoreCase))
                 return Identity;
+            if (message.Equals("*STB?", StringComparison.OrdinalIgnoreCase))
+                return StatusByte;
             return message.EndsWith("?", StringComparison.Ordinal) ? message : null;
         }
 

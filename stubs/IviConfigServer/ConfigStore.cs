@@ -9,7 +9,6 @@ namespace Ivi.ConfigServer.Interop
     /// <summary>A software module (driver) registered in the configuration store.</summary>
     public interface IIviSoftwareModule2
     {
-        string Name { get; }
         string Description { get; }
         string ProgID { get; }
         string ModulePath32 { get; }
@@ -79,7 +78,6 @@ namespace Ivi.ConfigServer.Interop
                 _element = element;
             }
 
-            public string Name { get { return Child("Name"); } }
             public string Description { get { return Child("Description"); } }
             public string ProgID { get { return Child("ProgID"); } }
             public string ModulePath32 { get { return Child("ModulePath32"); } }

@@ -70,7 +70,7 @@ namespace Ivi.Visa.ConflictManager
         private readonly List<Tuple<HardwareInterface, VisaImplementation, HandlerType>> _handlers = new List<Tuple<HardwareInterface, VisaImplementation, HandlerType>>();
 
         /// <summary>The table's file; the installed implementations are listed in it too.</summary>
-        public static string TableFile { get; set; } = Path.Combine(
+        public static string TableFile { get; } = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IVI Foundation", "VISA", "ConflictTable.xml");
 
         public ConflictManager()

@@ -102,6 +102,12 @@ namespace Ivi.Visa
         Sysreadify = 3,
     }
 
+    /// <summary>The bits of an instrument's status byte (IEEE 488.2); callers read the whole value.</summary>
+    [Flags]
+    public enum StatusByteFlags : short
+    {
+    }
+
     public enum ReadStatus
     {
         Unknown,

@@ -23,6 +23,7 @@ namespace Ivi.Visa
     public interface IVisaSession : IDisposable
     {
         int TimeoutMilliseconds { get; set; }
+        void Clear();
     }
 
     public interface IMessageBasedSession : IVisaSession
@@ -30,6 +31,7 @@ namespace Ivi.Visa
         IMessageBasedRawIO RawIO { get; }
         byte TerminationCharacter { get; set; }
         bool TerminationCharacterEnabled { get; set; }
+        StatusByteFlags ReadStatusByte();
     }
 
     public interface IVisaAsyncResult : IDisposable

@@ -48,16 +48,13 @@ namespace Agilent.Tlo.Kf.Comm
         private Action<string> error;
         private int answered;
 
-        internal ServiceParameters(string service, string method, ArgMap args, Action<ArgMap> reply, Action<string> error)
+        internal ServiceParameters(string method, ArgMap args, Action<ArgMap> reply, Action<string> error)
         {
-            Service = service;
             Method = method;
             Args = args;
             this.reply = reply;
             this.error = error;
         }
-
-        public string Service { get; }
 
         public string Method { get; }
 
@@ -324,7 +321,7 @@ namespace Agilent.Tlo.Kf.Comm
                 error("Service '" + service + "' has no method '" + method + "'");
                 return;
             }
-            var parameters = new ServiceParameters(service, method, (ArgMap)Wire.FromToken(args ?? JValue.CreateNull()), reply, error);
+            var parameters = new ServiceParameters(method, (ArgMap)Wire.FromToken(args ?? JValue.CreateNull()), reply, error);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try { action(parameters); }

@@ -755,6 +755,21 @@ EXPORT ViStatus viClear(ViSession vi)
     return st;
 }
 
+/* The status byte is asked of the instrument over the message link, as "*STB?" (IEEE 488.2); its reply is a number. */
+EXPORT ViStatus viReadSTB(ViSession vi, ViUInt16 *status)
+{
+    char reply[32], *end;
+    ViUInt32 n = 0;
+    ViStatus st = do_write(vi, (const unsigned char *)"*STB?\n", 6, NULL);
+    if (st == VI_SUCCESS) st = do_read(vi, (ViBuf)reply, sizeof reply - 1, &n, NULL);
+    if (st < VI_SUCCESS) return st;
+    reply[n] = 0;
+    unsigned long v = strtoul(reply, &end, 10);
+    if (end == reply) return VI_ERROR_IO;
+    *status = (ViUInt16)v;
+    return VI_SUCCESS;
+}
+
 EXPORT ViStatus viGpibControlREN(ViSession vi, ViUInt16 mode)
 {
     LOCK;

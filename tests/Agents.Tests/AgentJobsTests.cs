@@ -230,8 +230,9 @@ namespace Agents.Tests
                     Assert.Equal("EX-100", device.GetString("Model"));
                     Assert.Equal("ExampleCustomIoAgent", device.GetString("AgentName"));
 
-                    // Its own background process reports the file's changes.
-                    File.WriteAllLines(devices, new[] { "EXAMPLE0::2::INSTR,Example Co,EX-200" });
+                    // Its own background process reports the file's changes (the file is replaced whole, as the plug-in writes it).
+                    File.WriteAllLines(devices + ".new", new[] { "EXAMPLE0::2::INSTR,Example Co,EX-200" });
+                    File.Replace(devices + ".new", devices, null);
                     server.WaitFor(() => server.Devices(), d => HasAddress(d, "EXAMPLE0::2::INSTR") && !HasAddress(d, "EXAMPLE0::1::INSTR"),
                         "the added device appears and the removed one goes");
                 }
@@ -282,38 +283,6 @@ namespace Agents.Tests
                 .Where(e => e.GetString("AgentName") == agent).Select(e => e.GetString("DeviceIdentifier"))
                 .First(n => n.EndsWith(" " + interfaceName, StringComparison.Ordinal));
             return server.Call("Ace-GetManualAddParameters", new ArgMap { { "AgentName", agent }, { "DeviceIdentifier", name } }).GetArgMap("DeviceParameters");
-        }
-
-        static Process StartInstrument(int scpiPort, params string[] options)
-        {
-            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2}",
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstrumentSimulator.exe"), scpiPort, string.Join(" ", options)))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            Process process = Process.Start(start);
-            string line;
-            int faces = 1 + options.Count(o => o.StartsWith("--"));
-            while (faces > 0 && (line = process.StandardOutput.ReadLine()) != null)
-            {
-                faces--;    // each face prints one line once it listens
-            }
-            return process;
-        }
-
-        static void Stop(Process process)
-        {
-            try
-            {
-                process.Kill();
-                process.WaitForExit(5000);
-            }
-            catch (InvalidOperationException)
-            {
-                // it had ended
-            }
-            process.Dispose();
         }
     }
 }

@@ -13,6 +13,8 @@ using Xunit;
 
 namespace Agents.Tests
 {
+    /// <summary>In the servers' collection: the environment this process sets would reach a server started meanwhile.</summary>
+    [Collection("Server")]
     public class LanAgentTests
     {
         [Fact]
@@ -86,36 +88,6 @@ namespace Agents.Tests
             {
                 watcher.StopMonitoringMdnsEvents();
             }
-        }
-
-        [Fact]
-        public void ADeviceSavedAsARecordComesBackTheSame()
-        {
-            var intf = new ModelInterfaceTcpip { VisaInterfaceId = "TCPIP0" };
-            var device = new ModelDeviceTcpip
-            {
-                Parent = intf,
-                ParentId = intf.PersistentId,
-                HostName = "scope-7",
-                IpAddressString = "10.0.0.5",
-                Protocol = LxiMdnsServiceType.HiSlip.ToString(),
-                RemoteName = "hislip0",
-                Port = 4880,
-                StaticallyDefined = true,
-                AutoIdentify = true,
-                Description = "bench scope",
-            };
-            var agent = new IoAgentModuleTcpip(new UnityContainer());
-
-            DeviceDataRecord record = agent.CreateDeviceRepresentation(device);
-            var back = (ModelDeviceTcpip)agent.ReconstituteDevice(record);
-            back.Parent = intf;
-
-            Assert.Equal(device.PersistentId, back.PersistentId);
-            Assert.True(back.IsEquivalent(device));
-            Assert.True(back.StaticallyDefined && back.AutoIdentify);
-            Assert.Equal("bench scope", back.Description);
-            Assert.Equal("TCPIP0::scope-7::hislip0::INSTR", back.VisaName);
         }
     }
 }

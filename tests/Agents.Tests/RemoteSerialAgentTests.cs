@@ -19,7 +19,7 @@ namespace Agents.Tests
             parameters["Hostname"] = "server7";
             parameters["RemoteSiclIntf"] = "COM2";
             var intf = (ModelInterfaceAsrlRemote)agent.ConstructElement("Remote serial instrument", parameters, model);
-            ModelDevice[] devices = new HwConfigAsrlRemote(null, null, null, null).GetAvailableDevices(intf);
+            ModelDevice[] devices = new HwConfigAsrlRemote(null, null).GetAvailableDevices(intf);
             var reloaded = agent.ReconstituteDevice(agent.CreateDeviceRepresentation(devices[0]));
 
             Assert.Equal("ASRL1", intf.VisaName);

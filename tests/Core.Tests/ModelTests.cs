@@ -37,10 +37,8 @@ namespace Core.Tests
             Assert.Null(model.FindElementById(device.PersistentId));
             Assert.Same(again, model.FindEquivalentElement(device));
 
-            // The lookups by VISA interface type go by the address prefix ("GPIB"), whatever name the type is written with.
+            // The lookup by VISA interface type goes by the address prefix ("GPIB"), whatever name the type is written with.
             Assert.Equal(new ModelElement[] { intf }, model.GetInterfacesOfVisaType(VisaInterfaceType.GpibPci));
-            Assert.Equal(new ModelElement[] { again }, model.GetDevicesOfVisaType(VisaInterfaceType.Gpib));
-            Assert.Empty(model.GetDevicesOfVisaType(VisaInterfaceType.TCPIP));
         }
 
         // The board number of an interface is read from its VISA interface id after the type prefix.

@@ -74,6 +74,20 @@ namespace InteractiveIo.Tests
         }
 
         [Fact]
+        public void DeviceClearThenReadStatusByte()
+        {
+            UseResources(_simulator.Address);
+            var io = new InteractiveIOViewModel();
+
+            io.Connect(_simulator.Address);
+            io.DeviceClearCommand.Execute(null);
+            io.ReadStatusByteCommand.Execute(null);
+            io.Disconnect();
+
+            Assert.Equal("-> Device Clear" + Environment.NewLine + "<- Read STB: 0" + Environment.NewLine, io.MessageWriter.Text);
+        }
+
+        [Fact]
         public void BadAddressThrowsInteractiveIoExceptionWithItsCode()
         {
             // Nothing listens at that address.

@@ -66,7 +66,8 @@ namespace RemoteIo.Tests
                 Assert.False(run.Server.WaitForExit(500));
                 parent.Kill();
                 parent.WaitForExit();
-                Assert.True(run.Server.WaitForExit(10000));
+                // Main returns at once; Mono's shutdown may then wait out a parked thread-pool worker (up to 60 s).
+                Assert.True(run.Server.WaitForExit(90000));
             }
         }
 

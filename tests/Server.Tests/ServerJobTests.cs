@@ -6,7 +6,9 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Agilent.Tlo.Kf.Comm;
+using Agents.Tests;
 using Xunit;
+using static Agents.Tests.ServerRun;
 
 namespace Server.Tests
 {
@@ -16,32 +18,43 @@ namespace Server.Tests
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
-        internal readonly Simulator Instrument = new Simulator();
-        internal readonly ServerProcess Server;
+        internal readonly ServerRun Server = new ServerRun();
+        private readonly Process _instrument;
 
         public ServerFixture()
         {
-            Server = new ServerProcess(new Dictionary<string, string> { { "VISA_SIM_RESOURCES", "TCPIP0::127.0.0.1::inst0::INSTR=" + Instrument.Port } });
+            int port = FreeTcpPort();
+            _instrument = StartInstrument(port);
+            Server.Environment["VISA_SIM_RESOURCES"] = "TCPIP0::127.0.0.1::inst0::INSTR=" + port;
+            try
+            {
+                Server.Start();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
         {
             Server.Dispose();
-            Instrument.Dispose();
+            Stop(_instrument);
         }
     }
 
     [Collection("Server")]
     public class ServerJobTests : IClassFixture<ServerFixture>
     {
-        private readonly ServerProcess _server;
+        private readonly ServerRun _server;
 
         public ServerJobTests(ServerFixture fixture)
         {
             _server = fixture.Server;
         }
 
-        internal static ArgMap LanInstrumentParameters(ServerProcess server, string host, string remoteName)
+        internal static ArgMap LanInstrumentParameters(ServerRun server, string host, string remoteName)
         {
             ArgMap parameters = server.Call("Ace-GetManualAddParameters", new ArgMap { { "AgentName", "IoAgentTcpip" }, { "DeviceIdentifier", "LAN instrument" } }).GetArgMap("DeviceParameters");
             parameters["TcpipHostName"] = host;
@@ -50,7 +63,7 @@ namespace Server.Tests
         }
 
         /// <summary>Adds the element as the user interface does and waits for the acknowledgment of its merge into the model.</summary>
-        internal static string AddManually(ServerProcess server, string deviceIdentifier, ArgMap parameters)
+        internal static string AddManually(ServerRun server, string deviceIdentifier, ArgMap parameters)
         {
             string ackId = Guid.NewGuid().ToString();
             string response = null;
@@ -91,27 +104,14 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void SnapshotListsAManuallyAddedInstrument()
-        {
-            string id = AddManually(_server, "LAN instrument", LanInstrumentParameters(_server, "127.0.0.1", "inst1"));
-
-            ArgMap device = Device(_server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id);
-
-            Assert.NotNull(device);
-            Assert.Equal("TCPIP0::127.0.0.1::inst1::INSTR", device.GetString("VisaAddress"));
-            Assert.Equal("Snapshot", device.GetString("Action"));
-            Assert.True(device.GetBool("StaticallyDefined", false));
-        }
-
-        [Fact]
         public void VisaAliasIsAddedListedAndDeletedAndOneWithoutANameIsRefused()
         {
-            _server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "MyDmm" }, { "AliasVisaId", "TCPIP0::10.0.0.7::inst0::INSTR" }, { "AliasSiclId", "lan[10.0.0.7]:inst0" } });
-            Assert.Throws<BusException>(() => _server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "" }, { "AliasVisaId", "TCPIP0::10.0.0.8::inst0::INSTR" } }));
+            _server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "MyDmm" }, { "AliasVisaId", "TCPIP0::127.0.0.1::inst7::INSTR" }, { "AliasSiclId", "lan[127.0.0.1]:inst7" } });
+            Assert.Throws<BusException>(() => _server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "" }, { "AliasVisaId", "TCPIP0::127.0.0.1::inst8::INSTR" } }));
 
             ArgMap aliases = _server.Call("Ace-GetVisaAliases", new ArgMap());
-            Assert.Equal("TCPIP0::10.0.0.7::inst0::INSTR", aliases.GetArgMap("AliasVisaAliases").GetString("MyDmm"));
-            Assert.Equal("lan[10.0.0.7]:inst0", aliases.GetArgMap("AliasSiclAliases").GetString("MyDmm"));
+            Assert.Equal("TCPIP0::127.0.0.1::inst7::INSTR", aliases.GetArgMap("AliasVisaAliases").GetString("MyDmm"));
+            Assert.Equal("lan[127.0.0.1]:inst7", aliases.GetArgMap("AliasSiclAliases").GetString("MyDmm"));
             Assert.False(aliases.GetArgMap("AliasVisaAliases").ContainsKey(""));
 
             _server.Call("Ace-DeleteVisaAlias", new ArgMap { { "AliasName", "MyDmm" } });
@@ -127,7 +127,10 @@ namespace Server.Tests
             Assert.StartsWith("VISA-STANDIN,INSTRUMENT-SIMULATOR", verified.GetString("VerifyIdentity"));
 
             string id = AddManually(_server, "LAN instrument", parameters);
-            Assert.NotNull(Device(_server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id));
+            ArgMap device = Device(_server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id);
+            Assert.Equal("TCPIP0::127.0.0.1::inst0::INSTR", device.GetString("VisaAddress"));
+            Assert.Equal("Snapshot", device.GetString("Action"));
+            Assert.True(device.GetBool("StaticallyDefined", false));
 
             _server.Call("Ace-DeleteInstrument", new ArgMap { { "PersistentId", id } });
             Assert.True(WaitFor(() => Device(_server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id) == null));
@@ -162,6 +165,7 @@ namespace Server.Tests
         [Fact]
         public void ChassisIsRenumberedAndDeletedInItsXmlFiles()
         {
+            Directory.CreateDirectory(Path.Combine(_server.Folder, "PXI"));
             string numbers = Path.Combine(_server.Folder, "PXI", "ChassisNumberInfo.xml");
             string pxi1 = Path.Combine(_server.Folder, "PXI", "Pxi1Chassis.xml");
             new XElement("Chassis_Root",
@@ -205,31 +209,6 @@ namespace Server.Tests
                 Thread.Sleep(100);
             }
             return true;
-        }
-    }
-
-    /// <summary>The simulated LAN instrument (stubs/InstrumentSimulator) answering SCPI on a free port of 127.0.0.1.</summary>
-    internal sealed class Simulator : IDisposable
-    {
-        private readonly Process _process;
-
-        public Simulator()
-        {
-            _process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" 0", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstrumentSimulator.exe")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
-            string line = _process.StandardOutput.ReadLine();
-            Port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
-        }
-
-        public int Port { get; private set; }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
         }
     }
 }

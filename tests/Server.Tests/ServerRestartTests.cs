@@ -1,6 +1,8 @@
-using System.Collections.Generic;
+using System.Diagnostics;
+using Agents.Tests;
 using Agilent.Tlo.Kf.Comm;
 using Xunit;
+using static Agents.Tests.ServerRun;
 
 namespace Server.Tests
 {
@@ -10,26 +12,36 @@ namespace Server.Tests
         [Fact]
         public void AliasesAndDevicesAreKeptInTheStoreAcrossARestart()
         {
-            using (var instrument = new Simulator())
-            using (var server = new ServerProcess(new Dictionary<string, string> { { "VISA_SIM_RESOURCES", "TCPIP0::127.0.0.1::inst0::INSTR=" + instrument.Port } }))
+            int port = FreeTcpPort();
+            Process instrument = StartInstrument(port);
+            try
             {
-                server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "Scope" }, { "AliasVisaId", "TCPIP0::127.0.0.1::inst0::INSTR" } });
-                string id = ServerJobTests.AddManually(server, "LAN instrument", ServerJobTests.LanInstrumentParameters(server, "127.0.0.1", "inst0"));
+                using (var server = new ServerRun())
+                {
+                    server.Environment["VISA_SIM_RESOURCES"] = "TCPIP0::127.0.0.1::inst0::INSTR=" + port;
+                    server.Start();
+                    server.Call("Ace-AddOrUpdateVisaAlias", new ArgMap { { "AliasName", "Scope" }, { "AliasVisaId", "TCPIP0::127.0.0.1::inst0::INSTR" } });
+                    string id = ServerJobTests.AddManually(server, "LAN instrument", ServerJobTests.LanInstrumentParameters(server, "127.0.0.1", "inst0"));
 
-                server.Kill();
-                server.Start();
+                    server.Kill();
+                    server.Start();
 
-                Assert.Equal("TCPIP0::127.0.0.1::inst0::INSTR", server.Call("Ace-GetVisaAliases", new ArgMap()).GetArgMap("AliasVisaAliases").GetString("Scope"));
-                ArgMap device = ServerJobTests.Device(server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id);
-                Assert.NotNull(device);
-                Assert.Equal("TCPIP0::127.0.0.1::inst0::INSTR", device.GetString("VisaAddress"));
-                Assert.Equal(new ArgList { "Scope" }, device.GetArgList("VisaAliases"));
+                    Assert.Equal("TCPIP0::127.0.0.1::inst0::INSTR", server.Call("Ace-GetVisaAliases", new ArgMap()).GetArgMap("AliasVisaAliases").GetString("Scope"));
+                    ArgMap device = ServerJobTests.Device(server.Call("ACE-ConfigurationSnapshot", new ArgMap()), id);
+                    Assert.NotNull(device);
+                    Assert.Equal("TCPIP0::127.0.0.1::inst0::INSTR", device.GetString("VisaAddress"));
+                    Assert.Equal(new ArgList { "Scope" }, device.GetArgList("VisaAliases"));
 
-                // A kept alias deleted after the restart stays deleted.
-                server.Call("Ace-DeleteVisaAlias", new ArgMap { { "AliasName", "Scope" } });
-                server.Kill();
-                server.Start();
-                Assert.False(server.Call("Ace-GetVisaAliases", new ArgMap()).GetArgMap("AliasVisaAliases").ContainsKey("Scope"));
+                    // A kept alias deleted after the restart stays deleted.
+                    server.Call("Ace-DeleteVisaAlias", new ArgMap { { "AliasName", "Scope" } });
+                    server.Kill();
+                    server.Start();
+                    Assert.False(server.Call("Ace-GetVisaAliases", new ArgMap()).GetArgMap("AliasVisaAliases").ContainsKey("Scope"));
+                }
+            }
+            finally
+            {
+                Stop(instrument);
             }
         }
     }

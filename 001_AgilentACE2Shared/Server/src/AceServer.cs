@@ -44,7 +44,7 @@ namespace Agilent.ACE2.Shared.ACE_Service
     /// and the SQLite store, and the pipeline auto-configuration → model update, discovery → verify → model update. It is the
     /// IRequestService the agents ask for work and the IInternalServerServices the model-update stage commits through.
     /// </summary>
-    public class AceServer : IRequestService, IInternalServerServices, IIntegrationService, IDisposable
+    public class AceServer : IRequestService, IInternalServerServices, IDisposable
     {
         private const int ScanWaitMs = 60000;
         private const int NotificationBufferMs = 100;
@@ -179,7 +179,6 @@ namespace Agilent.ACE2.Shared.ACE_Service
             _container.RegisterInstance<IAceLog>(_log);
             _container.RegisterInstance<IRequestService>(this);
             _container.RegisterInstance<IInternalServerServices>(this);
-            _container.RegisterInstance<IIntegrationService>(this);
             _container.RegisterInstance<AceModelRestricted>(_model);
             _container.RegisterInstance<AceModel>(_model);
             _container.RegisterInstance<LUManager>(_luManager);
@@ -388,9 +387,9 @@ namespace Agilent.ACE2.Shared.ACE_Service
         #region scans
 
         /// <summary>
-        /// One full pass: the agents' pre-refresh, auto-configuration of every agent, discovery below every interface
-        /// (each result verified and merged into the model), then the non-traditional (custom) agents. A scan asked for
-        /// while another runs is refused (the acknowledgment is indeterminate).
+        /// One full pass: the agents' pre-refresh, auto-configuration of every agent, then discovery below every interface
+        /// (the custom agents' included; each result verified and merged into the model). A scan asked for while another
+        /// runs is refused (the acknowledgment is indeterminate).
         /// </summary>
         public void Scan(AcknowledgmentRequest ack)
         {
@@ -425,7 +424,6 @@ namespace Agilent.ACE2.Shared.ACE_Service
                     _discovery.ProcessingBlock.Post(new WorkItem(intf, WorkItemIntent.NormalItemProcessing, tracker));
                 }
                 WaitUntilDone(tracker);
-                RequestNonTraditionalDiscovery();
                 if (ack != null)
                 {
                     ack.OperationSucceeded();
@@ -669,15 +667,6 @@ namespace Agilent.ACE2.Shared.ACE_Service
             {
                 _container.Resolve<IPublishApiNotification>().PublishThis("AceAcknowledgment", ApiDataRepresentation.MakeAcknowledgmentResponse(ack));
             }
-        }
-
-        #endregion
-
-        #region IIntegrationService
-
-        public string GetIOAgentIntegrationPath()
-        {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CustomIoAgents");
         }
 
         #endregion

@@ -34,7 +34,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
             var aliases = new ArgMap();
             foreach (var alias in _aliases.GetVisaAliases())
             {
-                var item = _model.FindElementByVisaName(alias.VisaTarget);
+                var item = _model.FindElementById(alias.VisaTarget);
                 if (item != null)
                 {
                     aliases[alias.Name] = item.VisaName;

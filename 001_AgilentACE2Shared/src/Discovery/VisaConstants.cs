@@ -67,7 +67,6 @@ namespace Agilent.ACE2.Shared.Discovery
 
     public enum ViLockModes
     {
-        VI_EXCLUSIVE_LOCK = VisaBase.VI_EXCLUSIVE_LOCK,
         VI_SHARED_LOCK = VisaBase.VI_SHARED_LOCK,
     }
 
@@ -106,7 +105,7 @@ namespace Agilent.ACE2.Shared.Discovery
         IfindCmdClose = 33,
     }
 
-    /// <summary>igpibbusstatus requests (3 = a listener answers, 8 = controller address).</summary>
+    /// <summary>igpibbusstatus request: the state of the NDAC line (a listener holds it).</summary>
     public enum Ifbs
     {
         I_IFBS_STAT_NDAC = 9,

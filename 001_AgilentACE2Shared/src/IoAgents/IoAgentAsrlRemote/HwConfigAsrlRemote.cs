@@ -14,58 +14,13 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
     /// </summary>
     public class HwConfigAsrlRemote : IConfigDll
     {
-        public delegate ModelInterface[] GetAvailableInterfacesDelegate();
-
-        public delegate bool IsInterfacePresentDelegate(ModelInterface interfaceToCheck);
-
-        public delegate ModelDevice[] GetAvailableDevicesDelegate(ModelInterface modelInterface);
-
-        public delegate bool IsDevicePresentDelegate(ModelDevice device, ModelInterface parentInterface);
-
-        private IIoRegistry _registry;
-        private INonconfigDataManager _nonconfigDataManager;
         private IIORemoteClientFactory _ioRemoteClientFactory;
         private IAceLog _log;
 
-        private GetAvailableInterfacesDelegate _getAvailableInterfacesProc;
-        private IsInterfacePresentDelegate _isInterfacePresentProc;
-        private GetAvailableDevicesDelegate _getAvailableDevicesProc;
-        private IsDevicePresentDelegate _isDevicePresentProc;
-
-        public HwConfigAsrlRemote(
-            IIoRegistry registry,
-            INonconfigDataManager ncDataManager,
-            IIORemoteClientFactory factory,
-            IAceLog log)
+        public HwConfigAsrlRemote(IIORemoteClientFactory factory, IAceLog log)
         {
-            _registry = registry;
-            _nonconfigDataManager = ncDataManager;
             _ioRemoteClientFactory = factory;
             _log = log;
-        }
-
-        public GetAvailableInterfacesDelegate GetAvailableInterfacesProc
-        {
-            get { return _getAvailableInterfacesProc ?? (_getAvailableInterfacesProc = FindAvailableInterfaces); }
-            set { _getAvailableInterfacesProc = value; }
-        }
-
-        public IsInterfacePresentDelegate IsInterfacePresentProc
-        {
-            get { return _isInterfacePresentProc ?? (_isInterfacePresentProc = IsInterfacePresent); }
-            set { _isInterfacePresentProc = value; }
-        }
-
-        public GetAvailableDevicesDelegate GetAvailableDevicesProc
-        {
-            get { return _getAvailableDevicesProc ?? (_getAvailableDevicesProc = FindAvailableDevices); }
-            set { _getAvailableDevicesProc = value; }
-        }
-
-        public IsDevicePresentDelegate IsDevicePresentProc
-        {
-            get { return _isDevicePresentProc ?? (_isDevicePresentProc = IsDevicePresent); }
-            set { _isDevicePresentProc = value; }
         }
 
         public string AgentId
@@ -93,14 +48,10 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
         {
         }
 
+        /// <summary>Remote serial interfaces are never found by themselves; a user adds them.</summary>
         public ModelInterface[] GetAvailableInterfaces()
         {
-            return GetAvailableInterfacesProc.Invoke();
-        }
-
-        public ModelDevice[] GetAvailableDevices(ModelInterface modelInterface)
-        {
-            return GetAvailableDevicesProc.Invoke(modelInterface);
+            return new ModelInterface[0];
         }
 
         public void VerifyElement(ModelElement element)
@@ -110,7 +61,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
 
             if (element is ModelInterfaceAsrlRemote)
             {
-                if (IsInterfacePresentProc(element as ModelInterface))
+                if (IsInterfacePresent(element as ModelInterface))
                 {
                     element.Failed = false;
                 }
@@ -126,7 +77,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
                 {
                     element.FailedReason = "The VISA interface for this device was not found.";
                 }
-                else if (IsDevicePresentProc(element as ModelDevice, parentInterface))
+                else if (IsDevicePresent(element as ModelDevice, parentInterface))
                 {
                     element.Failed = false;
                 }
@@ -144,12 +95,6 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
         public bool UpdateHardwareParameters(ModelElement modelInterface, ModelElement updatedInterface)
         {
             return true;
-        }
-
-        /// <summary>Remote serial interfaces are never found by themselves; a user adds them.</summary>
-        private ModelInterface[] FindAvailableInterfaces()
-        {
-            return new ModelInterface[0];
         }
 
         /// <summary>The interface is present when its 'lan[host]:COMn' session opens.</summary>
@@ -177,10 +122,6 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
                     isPresent = remoteClient.SiclIgetintftype(session, ref interfaceType) == 0;
                     remoteClient.SiclClose(session);
                 }
-                else
-                {
-                    remoteClient.SiclIgeterrno();
-                }
             }
             catch (Exception e)
             {
@@ -202,7 +143,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
         }
 
         /// <summary>The interface's one instrument, when it is statically defined.</summary>
-        private ModelDevice[] FindAvailableDevices(ModelInterface modelInterface)
+        public ModelDevice[] GetAvailableDevices(ModelInterface modelInterface)
         {
             List<ModelDevice> devices = new List<ModelDevice>();
 

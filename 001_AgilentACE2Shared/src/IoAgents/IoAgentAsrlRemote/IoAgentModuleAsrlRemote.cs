@@ -893,7 +893,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
                             // set the I/O timeout.
                             ((IVisaIo)remoteClient).ViSetAttribute(theInstrumentHandle, VisaBase.VI_ATTR_TMO_VALUE, 2000);
 
-                            deviceData.ReadAndParseIdnStringData((IVisaIo)remoteClient, theInstrumentHandle, visaAddress, false, 0, null);
+                            deviceData.ReadAndParseIdnStringData(remoteClient, theInstrumentHandle, visaAddress, false, 0, null);
 
                             // close the instrument session.
                             remoteClient.ViClose(theInstrumentHandle);

@@ -884,35 +884,9 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentSdi
             var customBackgroundProcess = CustomIoAgent as ICustomIoAgentDiscoveryBackgroundProcess;
             if (customBackgroundProcess != null)
             {
-                customBackgroundProcess.StartBackgroundProcessing(token, d => RequestCustomDeviceChange(d, false), d => RequestCustomDeviceChange(d, true));
-            }
-        }
-
-        /// <summary>
-        /// A device the custom agent's own background process saw come or go: verified into the model, or deleted from it.
-        /// </summary>
-        private void RequestCustomDeviceChange(ICustomDevice customDevice, bool deleted)
-        {
-            var elements = _container.Resolve<AceModelRestricted>().GetElementsForAgent(AgentId);
-            var parent = elements.OfType<ModelInterfaceSdi>().FirstOrDefault();
-            var existing = elements.OfType<ModelDeviceSdi>().FirstOrDefault(d => d.CustomDevice != null && d.CustomDevice.DeviceId == customDevice.DeviceId);
-            if (_request == null || parent == null || (deleted && existing == null))
-            {
-                return;
-            }
-            var device = existing != null ? (ModelDeviceSdi)existing.MakeCopy() : new ModelDeviceSdi();
-            device.Customize(customDevice, AgentId);
-            device.Parent = parent;
-            device.ParentId = parent.PersistentId;
-            device.StaticallyDefined = true;
-            device.Deleted = deleted;
-            if (deleted)
-            {
-                _request.RequestDataUpdate(new WorkItem(device, WorkItemIntent.NormalItemProcessing));
-            }
-            else
-            {
-                _request.RequestVerify(device);
+                // A device the custom agent saw come or go: discover the agent's devices again.
+                Action<ICustomDevice> rediscover = d => _request.RequestDiscovery(new WorkItem(null, WorkItemIntent.NormalItemProcessing, this));
+                customBackgroundProcess.StartBackgroundProcessing(token, rediscover, rediscover);
             }
         }
 

@@ -7,14 +7,12 @@ namespace Agilent.TMFramework.Connectivity.IOServer
 {
     /// <summary>
     /// Finds the LAN servers near this machine: a port-mapper GETPORT call (ONC RPC over UDP) for
-    /// the VXI-11 core program or the SICL-LAN program, broadcast to the configured targets; every
-    /// host whose port mapper knows the program is a server.
-    /// Settings (environment): ACE_LAN_BROADCAST, the broadcast addresses to ask, comma separated
-    /// (default 127.255.255.255: this machine only); ACE_PORTMAP_PORT, the port-mapper port (111).
+    /// the VXI-11 core program or the SICL-LAN program, broadcast on the loopback network (this
+    /// machine only); every host whose port mapper knows the program is a server.
+    /// Setting (environment): ACE_PORTMAP_PORT, the port-mapper port (111).
     /// </summary>
     public static class GetServerList
     {
-        public const string BroadcastSetting = "ACE_LAN_BROADCAST";
         public const string PortMapperPortSetting = "ACE_PORTMAP_PORT";
 
         private const uint PortMapperProgram = 100000;
@@ -45,16 +43,13 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                     }
                     uint xid = (uint)System.Threading.Interlocked.Increment(ref s_xid);
                     asked[xid] = one;
-                    byte[] call = MakeGetPortCall(xid, one == IPAddressEX.LanProtocolEnum.SiclLan ? SiclLanProgram : Vxi11CoreProgram);
-                    foreach (IPAddress target in BroadcastTargets())
+                    byte[] call = MakeGetPortCall(xid, one == IPAddressEX.LanProtocolEnum.SiclLan ? SiclLanProgram : Vxi11CoreProgram, ServerVersion, IpProtocolTcp);
+                    try
                     {
-                        try
-                        {
-                            udp.Send(call, call.Length, new IPEndPoint(target, port));
-                        }
-                        catch (SocketException)
-                        {
-                        }
+                        udp.Send(call, call.Length, new IPEndPoint(IPAddress.Parse("127.255.255.255"), port));
+                    }
+                    catch (SocketException)
+                    {
                     }
                 }
 
@@ -79,7 +74,7 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                     }
                     uint replyXid;
                     IPAddressEX.LanProtocolEnum replyProtocol;
-                    if (!IsServerReply(reply, out replyXid) || !asked.TryGetValue(replyXid, out replyProtocol))
+                    if (GetPortFromReply(reply, 0, reply.Length, out replyXid) == 0 || !asked.TryGetValue(replyXid, out replyProtocol))
                     {
                         continue;
                     }
@@ -97,33 +92,18 @@ namespace Agilent.TMFramework.Connectivity.IOServer
             return servers.ToArray();
         }
 
-        private static int PortMapperPort()
+        /// <summary>The port mappers' port: the setting ACE_PORTMAP_PORT, else 111.</summary>
+        public static int PortMapperPort()
         {
             int port;
             return int.TryParse(Environment.GetEnvironmentVariable(PortMapperPortSetting), out port) ? port : 111;
         }
 
-        private static List<IPAddress> BroadcastTargets()
+        /// <summary>A port-mapper GETPORT call (RPC version 2, null credential and verifier) for the port of program/version over protocol.</summary>
+        public static byte[] MakeGetPortCall(uint xid, uint program, uint version, uint protocol)
         {
-            List<IPAddress> targets = new List<IPAddress>();
-            string setting = Environment.GetEnvironmentVariable(BroadcastSetting);
-            foreach (string entry in (string.IsNullOrEmpty(setting) ? "127.255.255.255" : setting).Split(','))
-            {
-                IPAddress address;
-                if (IPAddress.TryParse(entry.Trim(), out address))
-                {
-                    targets.Add(address);
-                }
-            }
-            return targets;
-        }
-
-        private static byte[] MakeGetPortCall(uint xid, uint program)
-        {
-            // xid, CALL, RPC version 2, port mapper program/version/GETPORT, null credential and
-            // verifier, then the mapping asked for: program, version, protocol, port 0.
             uint[] words = { xid, 0, 2, PortMapperProgram, PortMapperVersion, PortMapperGetPort, 0, 0, 0, 0,
-                             program, ServerVersion, IpProtocolTcp, 0 };
+                             program, version, protocol, 0 };
             byte[] call = new byte[words.Length * 4];
             for (int i = 0; i < words.Length; i++)
             {
@@ -132,25 +112,24 @@ namespace Agilent.TMFramework.Connectivity.IOServer
             return call;
         }
 
-        /// <summary>True for an accepted, successful GETPORT reply that names a nonzero port.</summary>
-        private static bool IsServerReply(byte[] reply, out uint xid)
+        /// <summary>
+        /// The port that an accepted, successful GETPORT reply (its first length bytes, from offset start) names;
+        /// 0 for any other reply. xid is the reply's.
+        /// </summary>
+        public static uint GetPortFromReply(byte[] reply, int start, int length, out uint xid)
         {
             xid = 0;
-            if (reply.Length < 24)
+            if (length < start + 24)
             {
-                return false;
+                return 0;
             }
-            xid = GetWord(reply, 0);
-            if (GetWord(reply, 4) != 1 || GetWord(reply, 8) != 0)   // REPLY, MSG_ACCEPTED
+            xid = GetWord(reply, start);
+            if (GetWord(reply, start + 4) != 1 || GetWord(reply, start + 8) != 0)   // REPLY, MSG_ACCEPTED
             {
-                return false;
+                return 0;
             }
-            int offset = 20 + (int)((GetWord(reply, 16) + 3) & ~3u);    // past the verifier (flavor, length, body)
-            if (reply.Length < offset + 8)
-            {
-                return false;
-            }
-            return GetWord(reply, offset) == 0 && GetWord(reply, offset + 4) != 0;   // SUCCESS, port
+            int offset = start + 20 + (int)((GetWord(reply, start + 16) + 3) & ~3u);    // past the verifier (flavor, length, body)
+            return offset + 8 <= length && GetWord(reply, offset) == 0 ? GetWord(reply, offset + 4) : 0;   // SUCCESS, port
         }
 
         private static void PutWord(byte[] buffer, int offset, uint value)

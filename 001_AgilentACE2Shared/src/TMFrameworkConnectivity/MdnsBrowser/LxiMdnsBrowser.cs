@@ -9,14 +9,12 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
 {
     /// <summary>
     /// Browses multicast DNS (RFC 6762/6763) for the LXI service types and tells its subscribers
-    /// when an instrument's service appears or goes away. It runs while anyone subscribes.
-    /// Settings (environment): ACE_MDNS_INTERFACE, the IPv4 address of the one interface to browse
-    /// on when the caller names none (default 127.0.0.1: this machine only); ACE_MDNS_PORT, the
-    /// mDNS port (default 5353).
+    /// when an instrument's service appears or goes away. It runs while anyone subscribes, on the
+    /// loopback interface only (this machine's instruments). Setting (environment): ACE_MDNS_PORT,
+    /// the mDNS port (default 5353).
     /// </summary>
     public static class LxiMdnsBrowser
     {
-        public const string InterfaceSetting = "ACE_MDNS_INTERFACE";
         public const string PortSetting = "ACE_MDNS_PORT";
 
         private const int TypeA = 1, TypePtr = 12, TypeTxt = 16, TypeSrv = 33, TypeAny = 255;
@@ -35,7 +33,6 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         private static EventHandler<LxiMdnsServiceChangedEventArgs> s_changed;
         private static LxiMdnsServiceType s_types = LxiMdnsServiceType.LxiDevice;
         private static int s_adapterIndex;
-        private static IPAddress s_interface;
         private static Socket s_socket;
         private static Thread s_thread;
 
@@ -93,8 +90,8 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
         }
 
         /// <summary>
-        /// Chooses the adapter and the service types to watch. adapterAddress holds the adapter's
-        /// IPv4 address bytes, or is empty for the configured interface.
+        /// Chooses the adapter index reported with the changes and the service types to watch; the
+        /// adapter's address is not used (browsing stays on the loopback interface).
         /// </summary>
         public static void ConfigureServiceMonitoring(int adapterIndex, byte[] adapterAddress, LxiMdnsServiceType serviceTypes)
         {
@@ -102,19 +99,12 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
             {
                 s_adapterIndex = adapterIndex;
                 s_types = serviceTypes;
-                s_interface = (adapterAddress != null && adapterAddress.Length == 4) ? new IPAddress(adapterAddress) : ConfiguredInterface();
                 if (s_thread != null)
                 {
                     Stop();
                     Start();
                 }
             }
-        }
-
-        private static IPAddress ConfiguredInterface()
-        {
-            IPAddress address;
-            return IPAddress.TryParse(Environment.GetEnvironmentVariable(InterfaceSetting) ?? string.Empty, out address) ? address : IPAddress.Loopback;
         }
 
         private static int ConfiguredPort()
@@ -130,16 +120,15 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
             {
                 return;
             }
-            IPAddress iface = s_interface ?? ConfiguredInterface();
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.Bind(new IPEndPoint(IPAddress.Any, ConfiguredPort()));
-            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(s_group, iface));
-            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, iface.GetAddressBytes());
+            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(s_group, IPAddress.Loopback));
+            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());
             socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
             socket.ReceiveTimeout = 250;
             s_socket = socket;
-            s_thread = new Thread(() => Browse(socket, iface)) { IsBackground = true, Name = "LxiMdnsBrowser" };
+            s_thread = new Thread(() => Browse(socket)) { IsBackground = true, Name = "LxiMdnsBrowser" };
             s_thread.Start();
         }
 
@@ -162,7 +151,7 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
             }
         }
 
-        private static void Browse(Socket socket, IPAddress iface)
+        private static void Browse(Socket socket)
         {
             int interval = 1000;
             DateTime nextQuery = DateTime.UtcNow;
@@ -187,9 +176,9 @@ namespace Agilent.TMFramework.Connectivity.MdnsBrowser
                     catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock)
                     {
                     }
-                    if (IPAddress.IsLoopback(iface) && !IPAddress.IsLoopback(((IPEndPoint)from).Address))
+                    if (!IPAddress.IsLoopback(((IPEndPoint)from).Address))
                     {
-                        length = 0;     // browsing this machine only: answers from elsewhere do not count
+                        length = 0;     // this machine only: answers from elsewhere do not count
                     }
                     List<LxiMdnsServiceChangedEventArgs> changes = new List<LxiMdnsServiceChangedEventArgs>();
                     List<string> unresolved = new List<string>();

@@ -1,12 +1,10 @@
+// Host stand-in for control of the I/O libraries' Windows service (custom commands to it): no such service runs here.
 using System;
 using System.Diagnostics;
 
 namespace Connectivity.CommonOsAbstractions
 {
-    /// <summary>
-    /// Plain stand-in for control of the I/O libraries' Windows service: no such service runs here, so custom
-    /// commands are only traced.
-    /// </summary>
+    /// <summary>Custom commands to the I/O libraries' service are only traced.</summary>
     public class IoServiceController : IDisposable
     {
         /// <summary>The custom commands the service accepts.</summary>
