@@ -6,3 +6,4 @@ namespace ACE2_UI.UiAgentCommonClasses { }
 namespace ACE2_UI.Modules.UUTSettingsModule { }
 namespace ACE2_UI.Modules.DiscoverChassisModule { }
 namespace ACE2_Common.Utils { }
+namespace AgtKfLib.CustomAgent { }

@@ -127,8 +127,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                 sim.TimeStamp = m.TimeStamp;
                 mMessageQueue.Remove(s);
 
-                if (ActionMessageReceived != null)
-                    ActionMessageReceived(source, sim);
+                ActionMessageReceived(source, sim);
 
                 CatchMessage = false;
 

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Microsoft.Practices.Unity;
 using ACE2_UI.Model;
 using ACE2_UI.Utilities;
+using CA = AgtKfLib.CustomAgent;
 
 namespace ACE2_UI.Modules.ChassisInformationModule
 {
