@@ -4,12 +4,31 @@ namespace Microsoft.Practices.Prism.Commands
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Windows.Input;
+
+    /// <summary>Calls CanExecuteChanged handlers on the thread that built the command (the UI thread) through its
+    /// synchronization context when raised from another thread; without one, or on that thread, at once.</summary>
+    internal class CanExecuteChangedRaiser
+    {
+        private readonly Thread uiThread = Thread.CurrentThread;
+        private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
+
+        public void Raise(EventHandler handler, object sender)
+        {
+            if (handler == null) return;
+            if (uiContext != null && Thread.CurrentThread != uiThread)
+                uiContext.Post(_ => handler(sender, EventArgs.Empty), null);
+            else
+                handler(sender, EventArgs.Empty);
+        }
+    }
 
     public class DelegateCommand : ICommand
     {
         private readonly Action executeMethod;
         private readonly Func<bool> canExecuteMethod;
+        private readonly CanExecuteChangedRaiser raiser = new CanExecuteChangedRaiser();
 
         public DelegateCommand(Action executeMethod) : this(executeMethod, () => true) { }
 
@@ -26,8 +45,7 @@ namespace Microsoft.Practices.Prism.Commands
 
         public void RaiseCanExecuteChanged()
         {
-            EventHandler handler = CanExecuteChanged;
-            if (handler != null) handler(this, EventArgs.Empty);
+            raiser.Raise(CanExecuteChanged, this);
         }
 
         bool ICommand.CanExecute(object parameter) { return canExecuteMethod(); }
@@ -39,6 +57,7 @@ namespace Microsoft.Practices.Prism.Commands
     public class CompositeCommand : ICommand
     {
         private readonly List<ICommand> commands = new List<ICommand>();
+        private readonly CanExecuteChangedRaiser raiser = new CanExecuteChangedRaiser();
 
         public event EventHandler CanExecuteChanged;
 
@@ -65,8 +84,7 @@ namespace Microsoft.Practices.Prism.Commands
 
         private void OnChildCanExecuteChanged(object sender, EventArgs e)
         {
-            EventHandler handler = CanExecuteChanged;
-            if (handler != null) handler(this, EventArgs.Empty);
+            raiser.Raise(CanExecuteChanged, this);
         }
     }
 }

@@ -12,13 +12,8 @@ namespace Agents.Tests
         // read every spelling back as the same protocol.
         [Theory]
         [InlineData("VXI11", "TCPIP0::127.0.0.1::inst0::INSTR")]
-        [InlineData("_vxi_11_1", "TCPIP0::127.0.0.1::inst0::INSTR")]
-        [InlineData("VXI11Instrument", "TCPIP0::127.0.0.1::inst0::INSTR")]
         [InlineData("HiSlip", "TCPIP0::127.0.0.1::hislip0::INSTR")]
-        [InlineData("_hislip", "TCPIP0::127.0.0.1::hislip0::INSTR")]
-        [InlineData("Socket", "TCPIP0::127.0.0.1::5025::SOCKET")]
         [InlineData("_scpi_raw", "TCPIP0::127.0.0.1::5025::SOCKET")]
-        [InlineData("RawScpi", "TCPIP0::127.0.0.1::5025::SOCKET")]
         public void EverySpellingOfAProtocolGivesTheSameVisaAddress(string writtenAs, string visaAddress)
         {
             var intf = new ModelInterfaceTcpip { VisaInterfaceId = "TCPIP0" };

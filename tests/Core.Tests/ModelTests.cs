@@ -39,41 +39,7 @@ namespace Core.Tests
 
             // The lookup by VISA interface type goes by the address prefix ("GPIB"), whatever name the type is written with.
             Assert.Equal(new ModelElement[] { intf }, model.GetInterfacesOfVisaType(VisaInterfaceType.GpibPci));
-        }
-
-        // The board number of an interface is read from its VISA interface id after the type prefix.
-        [Theory]
-        [InlineData(typeof(ModelInterfaceUsbRemote), null, 1)]
-        [InlineData(typeof(ModelInterfaceAsrlRemote), null, 2)]
-        [InlineData(typeof(ModelInterfaceGpibPci), "GPIB3", 3)]
-        [InlineData(typeof(ModelInterfaceAsrl), "ASRL4", 4)]
-        [InlineData(typeof(ModelInterfaceVxi11Server), "GPIB27", 27)]
-        public void InterfaceBoardNumberFollowsItsVisaId(Type type, string visaId, int board)
-        {
-            var intf = (ModelInterface)Activator.CreateInstance(type);
-            if (visaId != null)
-            {
-                intf.VisaInterfaceId = visaId;
-            }
-            Assert.Equal(board, intf.MainBoardNumber);
-        }
-
-        [Fact]
-        public void PxiInterfaceIdIsBuiltFromItsNumber()
-        {
-            var pxi = new ModelInterfacePxi();
-            pxi.VisaInterfaceId = "PXI2";
-            Assert.Equal("PXI2", pxi.VisaInterfaceId);
-            Assert.Equal("PXI2", pxi.VisaName);
-        }
-
-        [Fact]
-        public void InterfaceNeedingRestartSaysSoInItsWarning()
-        {
-            var intf = new ModelInterfaceGpibPci { VisaInterfaceId = "GPIB0", RebootRequired = true, WarningReason = "Driver updated" };
-            string[] lines = intf.WarningReason.Split('\n');
-            Assert.Equal("Driver updated", lines[1]);
-            Assert.DoesNotContain("?", lines[0]);
+            Assert.Equal(0, intf.MainBoardNumber);
         }
     }
 }

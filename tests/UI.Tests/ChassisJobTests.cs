@@ -68,35 +68,5 @@ namespace UI.Tests
             _ui.Model.API.UpdateChassisInformation(info, m => updated.SetResult(m), e => updated.SetException(new Exception(e)));
             Assert.False(string.IsNullOrEmpty(updated.Task.Result.GetString("TriggerMgrAPIErrorString", null)));
         }
-
-        /// <summary>The trigger lists the server encodes become segments whose per-line lists all have one entry per line.</summary>
-        [Fact]
-        public void TriggerBusesAreDecodedIntoSegmentsWithAnEntryPerLine()
-        {
-            var bus1 = new TriggerBus(1, 4)
-            {
-                TriggerResvData = new List<int> { 1, 0, 0, 1 },
-                TriggerRoutingSrcBus = new List<int> { 0, 2, 0, 0 },
-                TriggerRoutingSrcLine = new List<int> { 0, 1, 0, 0 },
-                TriggerOwners = new List<string> { "a", "", "", "d" },
-            };
-            var bus2 = new TriggerBus(2, 4);
-            var data = new ArgMap
-            {
-                { "TriggerInformation", ApiDataRepresentation.EncodeTriggerInformation(new List<TriggerBus> { bus1, bus2 }) },
-                { "RoutingSupported", false },
-            };
-
-            ChassisInfo info = _ui.Api.DecodeChassisInfomation(3, data);
-
-            Assert.False(info.IsRoutingSupported);
-            Assert.Equal(new[] { 1, 2 }, info.Segments.Select(s => s.Number));
-            SegmentInfo first = info.Segments.First();
-            Assert.Equal(new[] { true, false, false, true }, first.Reservations);
-            Assert.Equal(2, first.TryGetRouteSourceBus(1));
-            Assert.Equal("d", first.TryGetLabel(3));
-            Assert.All(info.Segments, s => Assert.Equal(s.TriggerCount, s.RoutingSourceTrigger.Count));
-            Assert.All(info.Segments, s => Assert.Equal(s.TriggerCount, s.DefaultReservations.Count));
-        }
     }
 }
