@@ -26,6 +26,7 @@ namespace Server.Tests
             int port = FreeTcpPort();
             _instrument = StartInstrument(port);
             Server.Environment["VISA_SIM_RESOURCES"] = "TCPIP0::127.0.0.1::inst0::INSTR=" + port;
+            Server.Settings["ChassisRenumberPath"] = Server.Settings["ChassisDeletePath"] = "PXI";
             try
             {
                 Server.Start();

@@ -48,11 +48,11 @@ namespace Agilent.ACE2.Shared.ACE_Service
 
         public string InstrumentInformationUrl { get { return Url("InstrumentInformationUrl"); } }
 
-        public string PxiConfigBranch { get { return FilePath("PxiConfigBranch", "PXI"); } }
+        public string PxiConfigBranch { get { return FilePath("PxiConfigBranch", PxiFolder); } }
 
-        public string ChassisDeletePath { get { return FilePath("ChassisDeletePath", "PXI"); } }
+        public string ChassisDeletePath { get { return FilePath("ChassisDeletePath", PxiFolder); } }
 
-        public string ChassisRenumberPath { get { return FilePath("ChassisRenumberPath", "PXI"); } }
+        public string ChassisRenumberPath { get { return FilePath("ChassisRenumberPath", PxiFolder); } }
 
         public string ChassisRenumberFile { get { return Text("ChassisRenumberFile", "ChassisNumberInfo.xml"); } }
 
@@ -77,6 +77,12 @@ namespace Agilent.ACE2.Shared.ACE_Service
         public bool AutoDiscoverDevicesTcpip { get { return Flag("AutoDiscoverDevicesTcpip", true); } }
 
         public bool AutoPollForDevicesTcpip { get { return Flag("AutoPollForDevicesTcpip", true); } }
+
+        // The common application-data PXI folder, where the chassis and trigger code of part 001 reads its files.
+        private static string PxiFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight", "Keysight IO Libraries", "PXI"); }
+        }
 
         private string Text(string key, string defaultValue)
         {
