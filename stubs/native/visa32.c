@@ -783,12 +783,20 @@ EXPORT ViStatus viGpibControlREN(ViSession vi, ViUInt16 mode)
 EXPORT ViStatus viLock(ViSession vi, ViAccessMode lockType, ViUInt32 timeout, ViConstKeyId requestedKey, ViChar accessKey[])
 {
     ViStatus st = VI_SUCCESS;
-    (void)timeout;
+    long long deadline = now_ms() + timeout;
     LOCK;
     obj_t *o = get(vi, K_SESN);
+    /* waits up to the timeout for another session's lock to go */
+    while (o && (lockType == VI_EXCLUSIVE_LOCK || lockType == VI_SHARED_LOCK) && locked_by_other(o, (int)lockType)
+           && (timeout == VI_TMO_INFINITE || now_ms() < deadline)) {
+        UNLOCK;
+        usleep(10000);
+        LOCK;
+        o = get(vi, K_SESN);
+    }
     if (!o) st = VI_ERROR_INV_OBJECT;
     else if (lockType != VI_EXCLUSIVE_LOCK && lockType != VI_SHARED_LOCK) st = VI_ERROR_INV_LOCK_TYPE;
-    else if (locked_by_other(o, (int)lockType)) st = VI_ERROR_RSRC_LOCKED;
+    else if (locked_by_other(o, (int)lockType)) st = VI_ERROR_TMO;
     else {
         o->lock = (int)lockType;
         if (lockType == VI_SHARED_LOCK && accessKey) {
