@@ -1,6 +1,9 @@
 /* Stand-in for the few Windows kernel32.dll calls part 001 makes (DLL loading for the PXI trigger manager,
-   the 32-bit system folder): dlopen/dlsym underneath; this machine has no 32-bit (WOW64) system folder. */
+   the 32-bit system folder): dlopen/dlsym underneath; the 32-bit (WOW64) system folder is the one the setting
+   SYSWOW64_DIR names. */
 #include <dlfcn.h>
+#include <stdlib.h>
+#include <string.h>
 
 #define ERROR_MOD_NOT_FOUND 126
 #define ERROR_PROC_NOT_FOUND 127
@@ -32,11 +35,15 @@ int GetLastError(void)
     return last_error;
 }
 
-/* No 32-bit system folder exists here: fails as it does on a system without one. */
+/* The 32-bit system folder of SYSWOW64_DIR: its length, or the size it needs when the buffer is too small; without the
+   setting it fails as it does on a system without one. */
 unsigned int GetSystemWow64Directory(char *buffer, unsigned int size)
 {
-    (void)buffer;
-    (void)size;
-    last_error = ERROR_CALL_NOT_IMPLEMENTED;
-    return 0;
+    const char *folder = getenv("SYSWOW64_DIR");
+    unsigned int length = folder ? (unsigned int)strlen(folder) : 0;
+    last_error = folder ? 0 : ERROR_CALL_NOT_IMPLEMENTED;
+    if (folder == NULL) return 0;
+    if (buffer == 0 || size <= length) return length + 1;
+    memcpy(buffer, folder, length + 1);
+    return length;
 }
