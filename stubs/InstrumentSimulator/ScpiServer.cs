@@ -1,5 +1,6 @@
 // Stand-in for a SCPI instrument on the LAN: answers *IDN? and *STB? and echoes every other query, one line per message.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -14,10 +15,14 @@ namespace InstrumentSimulator
         internal const string Identity = "VISA-STANDIN,INSTRUMENT-SIMULATOR,0,1.0";
 
         /// <summary>
-        /// The reply to *STB?, the status byte (IEEE 488.2): 0, since each reply leaves at once (no message waits
-        /// in the output queue, MAV) and no standard event is enabled (ESB).
+        /// The status byte *STB? answers (IEEE 488.2): the message-available bit (MAV) while a reply waits in the output
+        /// queue, that is while earlier queries of the same message are answered (the reply leaves at the message's end);
+        /// no standard event is enabled (ESB).
         /// </summary>
-        internal const string StatusByte = "0";
+        internal static int StatusByte(bool replyWaiting)
+        {
+            return replyWaiting ? 0x10 : 0;
+        }
 
         private readonly TcpListener _listener;
 
@@ -43,15 +48,49 @@ namespace InstrumentSimulator
         }
 
         /// <summary>
-        /// The reply to one program message, or null for a command (a message that is not a query).
+        /// The reply to one program message, or null when it holds no query. Its units (separated by ';') are answered in
+        /// turn and the replies joined by ';': *IDN? with the identity, *STB? with the status byte, any other query (its
+        /// header ends in '?', with or without parameters) with the unit itself.
         /// </summary>
         internal static string Respond(string message)
         {
-            if (message.Equals("*IDN?", StringComparison.OrdinalIgnoreCase))
-                return Identity;
-            if (message.Equals("*STB?", StringComparison.OrdinalIgnoreCase))
-                return StatusByte;
-            return message.EndsWith("?", StringComparison.Ordinal) ? message : null;
+            var replies = new List<string>();
+            foreach (string unit in Units(message))
+            {
+                string header = unit.Split(' ', '\t')[0];
+                if (header.Equals("*IDN?", StringComparison.OrdinalIgnoreCase))
+                    replies.Add(Identity);
+                else if (header.Equals("*STB?", StringComparison.OrdinalIgnoreCase))
+                    replies.Add(StatusByte(replies.Count > 0).ToString());
+                else if (header.EndsWith("?", StringComparison.Ordinal))
+                    replies.Add(unit);
+            }
+            return replies.Count > 0 ? string.Join(";", replies) : null;
+        }
+
+        /// <summary>The message's units: split at each ';' outside quoted strings, trimmed, empty ones left out.</summary>
+        private static IEnumerable<string> Units(string message)
+        {
+            char quote = '\0';
+            int start = 0;
+            for (int i = 0; i <= message.Length; i++)
+            {
+                char c = i < message.Length ? message[i] : ';';
+                if (quote != '\0')
+                {
+                    if (c == quote)
+                        quote = '\0';
+                }
+                else if (c == '"' || c == '\'')
+                    quote = c;
+                else if (c == ';')
+                {
+                    string unit = message.Substring(start, Math.Min(i, message.Length) - start).Trim();
+                    if (unit.Length > 0)
+                        yield return unit;
+                    start = i + 1;
+                }
+            }
         }
 
         private void AcceptClients()
