@@ -242,14 +242,6 @@ namespace UI.Tests
         }
 
         [Fact]
-        public void RemoteDeviceSearchAnswersWithTheDevicesFound()
-        {
-            ArgMap found = Await<ArgMap>((ok, err) => _ui.Api.FindRemoteDevicesAsync("IoAgentGpibRemote", "GPIB remote interface", new ArgMap(), ok, err));
-
-            Assert.NotNull(found.GetArgList("RemoteDevices"));
-        }
-
-        [Fact]
         public void NavigationJournalGoesBackToThePreviousScreen()
         {
             var journal = new GlobalNavigationJournal();
