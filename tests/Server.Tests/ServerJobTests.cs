@@ -154,10 +154,10 @@ namespace Server.Tests
             ArgMap options = _server.Call("Ace-GetVisaOptions", new ArgMap());
             Assert.False(options.GetBool("DefaultLockWait", true));
 
-            _server.Call("Ace-UpdateVisaOptions", new ArgMap { { "Logging", "Debug" }, { "DefaultLockWait", true }, { "UseLegacyPxiInstrFormat", false } });
+            _server.Call("Ace-UpdateVisaOptions", new ArgMap { { "Logging", "DEBUGGER" }, { "DefaultLockWait", true }, { "UseLegacyPxiInstrFormat", false } });
 
             options = _server.Call("Ace-GetVisaOptions", new ArgMap());
-            Assert.Equal("Debug", options.GetString("Logging"));
+            Assert.Equal("DEBUGGER", options.GetString("Logging"));
             Assert.True(options.GetBool("DefaultLockWait", false));
             Assert.False(options.GetBool("UseLegacyPxiInstrFormat", true));
         }

@@ -44,5 +44,22 @@ namespace Server.Tests
                 Stop(instrument);
             }
         }
+
+        [Fact]
+        public void FavoriteSettingsAreKeptAcrossARestart()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Start();
+                server.Call("Ace-ChangeInstrumentFavoriteSetting", new ArgMap { { "UniqueInstrumentIdentity", "ACME-M7-SN1" }, { "InstrumentFavoriteSetting", "Enabled" } });
+                server.Call("Ace-ChangeInstrumentFavoriteSetting", new ArgMap { { "UniqueInstrumentIdentity", "ACME-M7-SN2" }, { "InstrumentFavoriteSetting", "Disabled" } });
+
+                server.Kill();
+                server.Start();
+
+                Assert.Equal("USER", server.Call("Ace-GetInstrumentFavoriteSetting", new ArgMap { { "UniqueInstrumentIdentity", "ACME-M7-SN1" } }).GetString("InstrumentFavoriteSetting"));
+                Assert.Equal("SYSTEM", server.Call("Ace-GetInstrumentFavoriteSetting", new ArgMap { { "UniqueInstrumentIdentity", "ACME-M7-SN2" } }).GetString("InstrumentFavoriteSetting"));
+            }
+        }
     }
 }

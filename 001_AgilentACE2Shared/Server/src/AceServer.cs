@@ -187,21 +187,14 @@ namespace Agilent.ACE2.Shared.ACE_Service
 
             // Every caller disposes the store it resolves, and disposing closes the connection: one per Resolve.
             _container.RegisterType<IPersistedDataAccess, SQLitePersistedDataAccess>(new TransientLifetimeManager());
-            _container.RegisterType<INonconfigDataManager, NonconfigDataManagerSqlite>(new ContainerControlledLifetimeManager());
-            ((IModule)_container.Resolve<INonconfigDataManager>()).Initialize();
+            // The registry store keeps the favourites too; the configuration stays in SQLite.
+            _container.RegisterType<INonconfigDataManager, NonconfigDataManagerRegistry>(new ContainerControlledLifetimeManager());
+            _container.RegisterType<IConfigDataManager, ConfigDataManagerSqlite>(new ContainerControlledLifetimeManager());
 
             _container.RegisterType<IPublishApiNotification, PublishKingfisherNotification>(new ContainerControlledLifetimeManager());
             _container.RegisterType<IFavoriteSettings, FavoriteSettings>(new ContainerControlledLifetimeManager());
             _container.RegisterType<IWatcher, RegistryWatcher>(new TransientLifetimeManager());
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-            {
-                // The remote client starts a 32-bit helper process that cannot run here; VISA and SICL calls are made in this process.
-                _container.RegisterType<IIORemoteClientFactory, IOLocalClientFactory>(new TransientLifetimeManager());
-            }
-            else
-            {
-                _container.RegisterType<IIORemoteClientFactory, IORemoteClientFactory>(new TransientLifetimeManager());
-            }
+            _container.RegisterType<IIORemoteClientFactory, IORemoteClientFactory>(new TransientLifetimeManager());
             _container.RegisterType<IFindRemoteInterfaces, FindRemoteInterfaces>(new ContainerControlledLifetimeManager());
             _container.RegisterType<IVisaConflictMgrData, VisaConflictMgrData>(new TransientLifetimeManager());
             _container.RegisterType<IVxiFirewireBusiness, VxiFirewireBusiness>(new TransientLifetimeManager());
@@ -218,6 +211,11 @@ namespace Agilent.ACE2.Shared.ACE_Service
             _container.RegisterType<IIolsVersionUpdateController, IolsVersionUpdateController>();
 
             // The web look-ups read their address from the stored settings; here it comes from the server's settings file.
+            // The registry store reads nothing from a root without keys; an installation has its drivers' parameter lists.
+            using (var root = new IoRegistry())
+            {
+                root.CreateSubKey("Params").Dispose();
+            }
             var nonconfigDataManager = _container.Resolve<INonconfigDataManager>();
             var nonconfigData = nonconfigDataManager.GetNonconfigData();
             nonconfigData.AddIolsInfo("DriverUpdateWebUrl", _settings.DriverUpdateWebUrl);
