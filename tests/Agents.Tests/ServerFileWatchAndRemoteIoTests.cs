@@ -43,5 +43,55 @@ namespace Agents.Tests
                 Stop(instrument);
             }
         }
+
+        [Fact]
+        public void APxiModuleAddedToTheIniFileAppearsWithoutARescan()
+        {
+            using (var server = new ServerRun())
+            {
+                string ini = Path.Combine(server.Environment["windir"], "agPXICfg.ini");
+                string[] chassis =
+                {
+                    "[Version]", "ChassisCount=1",
+                    "[Chassis1]", "chassisNumber=1", "chassisType=1", "modelString=M9019A", "vendorString=Keysight Technologies",
+                    "serialNumber=CH001", "slotList=1,2,3",
+                };
+                File.WriteAllLines(ini, chassis);
+                server.Start();
+                Assert.DoesNotContain(server.Devices(), d => d.GetString("Model", "") == "M9021A");
+
+                File.WriteAllLines(ini, chassis.Concat(new[]
+                {
+                    "[PxiDevice0]", "busNumber=5", "devNumber=0", "funcNumber=0", "intfNumber=0", "chassisNumber=1", "slotNumber=2",
+                    "manufName=Keysight Technologies", "modelName=M9021A",
+                }));
+                server.WaitFor(() => server.Devices(), d => d.Any(m => m.GetString("VisaAddress", "") == "PXI5::0::0::INSTR"), "the added module appears");
+            }
+        }
+
+        [Fact]
+        public void DeletingTheLanServerDriverRemovesItsInterfacesWithoutARescan()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Environment["MONO_IOMAP"] = "all";       // the agent looks for <BaseDir>\drivers\...
+                string installDir = Path.Combine(server.Folder, "iols");
+                string driver = Path.Combine(installDir, "drivers", "AgilentLan488Server32.dll");
+                Directory.CreateDirectory(Path.GetDirectoryName(driver));
+                File.WriteAllText(driver, string.Empty);
+                server.SeedRegistry(Iols, Value("BaseDir", installDir));
+                server.SeedRegistry(Iols + @"\PARAMS");
+                server.Start();
+                Assert.Contains("gpib0", SiclInterfaceIds(server));
+
+                File.Delete(driver);
+                server.WaitFor(() => SiclInterfaceIds(server), ids => !ids.Contains("gpib0") && !ids.Contains("inst0"), "the server's interfaces are removed");
+            }
+        }
+
+        static string[] SiclInterfaceIds(ServerRun server)
+        {
+            return server.Call("Ace-GetUsedInterfaceids").GetArgList("SiclInterfaceIds").Cast<string>().ToArray();
+        }
     }
 }

@@ -40,8 +40,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
         {
             try
             {
-                var windowsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
-                _AgPxiCfgWatcher.Path = windowsPath + "\\";
+                // The folder HwConfigPxi reads agPXICfg.ini from.
+                _AgPxiCfgWatcher.Path = System.Environment.GetEnvironmentVariable("windir");
                 _AgPxiCfgWatcher.Filter = "agPXICfg.ini";
                 _AgPxiCfgWatcher.Changed += new FileSystemEventHandler(OnAgPxiCfgFilleChanged);
                 _AgPxiCfgWatcher.Created += new FileSystemEventHandler(OnAgPxiCfgFilleChanged);

@@ -65,7 +65,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxi11Server
             {
                 // Calculate drivers folder
                 string iolsInstallDir = IoRegistry.IolsInstallDir;
-                string driversFolder = string.Format("{0}\\drivers\\", iolsInstallDir);
+                string driversFolder = Path.Combine(iolsInstallDir, "drivers");
 
                 _AgVxi11ServerTulipDriverWatcher.Path = driversFolder;
                 SetWatcherFilter();
