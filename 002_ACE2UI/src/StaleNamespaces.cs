@@ -7,3 +7,6 @@ namespace ACE2_UI.Modules.UUTSettingsModule { }
 namespace ACE2_UI.Modules.DiscoverChassisModule { }
 namespace ACE2_Common.Utils { }
 namespace AgtKfLib.CustomAgent { }
+// ACE2_UI.Resources hides ACE2_UI.Properties.Resources from the names of ACE2_UI, so files that read
+// Resources.X alias it inside their namespace.
+namespace ACE2_UI.Resources { }

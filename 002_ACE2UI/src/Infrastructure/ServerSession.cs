@@ -8,6 +8,8 @@ using Microsoft.Practices.Prism.Events;
 
 namespace ACE2_UI.Infrastructure
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     /// <summary>
     /// What the UI asks the discovery server for when it starts: it waits until the server serves, then takes the
     /// configuration snapshot into the model, the VISA aliases, the driver updates and the outstanding mitigation

@@ -33,6 +33,8 @@ using System.Windows.Controls;
 
 namespace ACE2_UI.Services
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     public class Ace2ApiServiceModule : IAce2ApiServiceModule, IDisposable
     {
         #region " CTOR "

@@ -15,6 +15,8 @@ using ACE2_UI.Utilities;
 
 namespace ACE2_UI.UI
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     public class SerialNumberConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -12,6 +12,8 @@ using System.Windows;
 
 namespace ACE2_UI.UI
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     /// <summary>
     /// A debugging aide that throws an exception if the user clicks the right mouse button, then the left button
     /// 4 times, then the right button again.

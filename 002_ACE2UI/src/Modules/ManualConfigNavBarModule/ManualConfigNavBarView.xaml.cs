@@ -6,6 +6,7 @@ using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Unity;
 
 using ACE2_UI.Services;
+using ACE2_UI.Resources;
 
 namespace ACE2_UI.Modules.ManualConfigNavBarModule
 {

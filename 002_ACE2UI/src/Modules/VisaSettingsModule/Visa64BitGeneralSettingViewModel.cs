@@ -1,10 +1,11 @@
 using ACE2_UI.UI;
 using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Unity;
-using Resources = ACE2_UI.Properties.Resources;
 
 namespace ACE2_UI.Modules.VisaSettingsModule
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     /// <summary>
     /// The general conflict-manager setting: which installed vendors are enabled and which enabled one is preferred,
     /// edited on the shared setting source and saved with it.

@@ -14,6 +14,8 @@ using Microsoft.Practices.Unity;
 
 namespace ACE2_UI.Modules.VisaSettingsModule
 {
+    using Resources = ACE2_UI.Properties.Resources;
+
     public sealed class Visa64BitInterfaceSettingViewModel : SettingViewModel
     {
         private static readonly string Default = SR.GetString("LabelDefault");
