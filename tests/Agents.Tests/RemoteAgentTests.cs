@@ -61,7 +61,8 @@ namespace Agents.Tests
                     server.WaitFor(() => status.Count, n => n > 0, "the second search reports its progress");
                     server.Call("Ace-CancelRemoteFind", find);
                     Assert.True(again.Wait(30000), "the cancelled search ends");
-                    Assert.Contains(status, s => s.GetString("RemoteStatusMessage", "") == "Find Cancelled");
+                    server.WaitFor(() => status.Any(s => s.GetString("RemoteStatusMessage", "") == "Find Cancelled"), c => c,
+                        "the cancelled search reports it");
                 }
                 finally
                 {
