@@ -210,9 +210,12 @@ namespace Agilent.ACE2.Shared
         }
         public List<ModelElement> FindAllMatchingElements(ModelElement element)
         {
-            List<ModelElement> result = _allElementList.Where(e => (e.Equals(element))).ToList<ModelElement>();
+            lock (_lock)
+            {
+                List<ModelElement> result = _allElementList.Where(e => (e.Equals(element))).ToList<ModelElement>();
 
-            return result;
+                return result;
+            }
         }
         public ModelElement FindEquivalentElement(ModelElement element)
         {
