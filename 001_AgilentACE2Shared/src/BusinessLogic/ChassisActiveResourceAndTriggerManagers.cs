@@ -100,6 +100,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
         /// </summary>
         public int  SetActiveResourceManager(string newManager)
         {
+            int result = -1;
             if (File.Exists(ConfigFilePath))
             {
                 for (int retryCount = 0; retryCount < 10; retryCount++)
@@ -129,6 +130,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                                 sw.WriteLine("Method = \"" + method + "\"");
                                 sw.WriteLine("");
                                 sw.Flush();
+                                result = 0;
                             }
                         }
                     }
@@ -150,7 +152,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                 if (_log != null)
                     _log.Error("Failed to switch active PXI Resource Manager. configuration.ini file is not found.", "ChassisActiveResourceAndTriggerManagers.SetActiveResourceManager()");
             }
-            return 0;
+            return result;
         }
 
         /// <summary>
@@ -196,6 +198,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
         /// </summary>
         public int SetActiveTriggerManager(string newManager)
         {
+            int result = -1;
             if (File.Exists(ConfigFilePath))
             {
                 for (int retryCount = 0; retryCount < 10; retryCount++)
@@ -225,6 +228,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                                 sw.WriteLine("Method = \"User\"");
                                 sw.WriteLine("");
                                 sw.Flush();
+                                result = 0;
                             }
                         }
                     }
@@ -246,7 +250,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                 if (_log != null)
                     _log.Error("Failed to switch generic PXI Trigger Manager. configuration.ini file is not found.", "ChassisActiveResourceAndTriggerManagers.SetActiveTriggerManager()");
             }
-            return 0;
+            return result;
         }
 
         /// <summary>
