@@ -114,7 +114,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                                     var info = chassis.Elements();
                                     if(info != null)
                                     {
-                                        var pxi = info.First();
+                                        var pxi = info.FirstOrDefault();
                                         if(pxi != null)
                                         {
                                             var childs = pxi.Elements(); // bridge and busses
