@@ -105,7 +105,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                         }
                         catch (Exception e)
                         {
-                            string message = $"Error trapped during Discovery of element {wd.Element.VisaName}. Error:\n{e.ToString()}";
+                            string message = $"Error trapped during Discovery of element {wd.Element?.VisaName}. Error:\n{e.ToString()}";
 
                             if (_log != null)
                             {
