@@ -25,7 +25,7 @@ namespace Agilent.ACE2.Shared.BusinessLogic
             if (publishAgent != null)
             {
                 ArgMap favoritesUpdatedNotificationArgMap = new ArgMap();
-                favoritesUpdatedNotificationArgMap.Add("FavoriteID", beforeUpdate.InstrumentKey);
+                favoritesUpdatedNotificationArgMap.Add("FavoriteID", afterUpdate.InstrumentKey);
                 favoritesUpdatedNotificationArgMap.Add("FavoriteValue", favoriteValue.ToString());
                 publishAgent.PublishThis("Ace-FavoritesUpdated", favoritesUpdatedNotificationArgMap);
             }
