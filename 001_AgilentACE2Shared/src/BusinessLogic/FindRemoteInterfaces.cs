@@ -152,7 +152,7 @@ public class FindRemoteInterfaces : IFindRemoteInterfaces
 
                 if (m_vxi11Array == null)
                 {
-                    hostArray = m_siclLanArray;
+                    hostArray = m_siclLanArray ?? new IPAddressEX[0];
                 }
             }
             Array.Sort(hostArray);
@@ -206,7 +206,10 @@ public class FindRemoteInterfaces : IFindRemoteInterfaces
             progressCallback(info);
 
         }
-        Monitor.Exit(m_inProgress);
+        finally
+        {
+            Monitor.Exit(m_inProgress);
+        }
 
         return m_interfaces;
 
