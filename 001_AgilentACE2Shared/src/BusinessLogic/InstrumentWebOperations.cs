@@ -46,7 +46,8 @@ namespace Agilent.ACE2.Shared.BusinessLogic
 
             string instrumentUrlPath = string.Empty;
             string fullLanAddress = string.Empty;
-            if (!hostNameOrIpAddress.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase))
+            if (!hostNameOrIpAddress.StartsWith("http:", StringComparison.InvariantCultureIgnoreCase) &&
+                !hostNameOrIpAddress.StartsWith("https:", StringComparison.InvariantCultureIgnoreCase))
             {
                 fullLanAddress = MakeWrappedIpAddress(hostNameOrIpAddress);
                 instrumentUrlPath = string.Format("http://{0}", fullLanAddress);
