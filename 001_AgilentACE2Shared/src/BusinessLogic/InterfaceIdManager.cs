@@ -116,7 +116,10 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                 {
                     itemNbrInt = -1;
                 }
-                commonName = id.Substring(0, digitLoc);
+                else
+                {
+                    commonName = id.Substring(0, digitLoc);
+                }
             }
             return new Tuple<string, int>(commonName, itemNbrInt);
         }
