@@ -54,7 +54,9 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                         }
                     }
                     catch(Exception)
-                    {}
+                    {
+                        result = VisaStatus.Secondary;
+                    }
                 }
 
                 return result;
