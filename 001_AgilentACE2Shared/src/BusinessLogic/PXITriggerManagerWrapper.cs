@@ -312,13 +312,13 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                                             }
                                             else
                                             {
-                                                if (curTrigReserve[i] > 0)
+                                                if (i < curTrigReserve.Count && curTrigReserve[i] > 0)
                                                 {
                                                     tb.Errors[i] = Utility.ErrorCodeToString(TriggerManagerWrapperErrorCode.ErrorConflictStaticData);
                                                 }
 
-                                                resvAll += (curTrigReserve[i].ToString() + ",");
-                                                rtSrcAll += (curTrigRouteSrc[i].ToString() + ",");
+                                                resvAll += ((i < curTrigReserve.Count ? curTrigReserve[i] : 0).ToString() + ",");
+                                                rtSrcAll += ((i < curTrigRouteSrc.Count ? curTrigRouteSrc[i] : 0).ToString() + ",");
                                             }
                                         }
                                         resvAll = resvAll.TrimEnd(',');
@@ -600,10 +600,11 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                         EventViewerWriteEntry("SaveStaticTriggerConfigurationToTriggerManager()--- Restoring trigger configuration for chassis: " +
                             ci.ChassisNum.ToString(), EventLogEntryType.Information);
 
-                        ret = SaveChassisTriggerDataToTriggerManager(ci.ChassisNum, ci.Vendor, ci.Model, ci.TrigBusList, out bool myStatRoutingSupported);
+                        TriggerManagerWrapperErrorCode myRet = SaveChassisTriggerDataToTriggerManager(ci.ChassisNum, ci.Vendor, ci.Model, ci.TrigBusList, out bool myStatRoutingSupported);
 
-                        if (ret != TriggerManagerWrapperErrorCode.Success)
+                        if (myRet != TriggerManagerWrapperErrorCode.Success)
                         {
+                            ret = myRet;
                             EventViewerWriteEntry("SaveStaticTriggerConfigurationToTriggerManager---Error saving trigger configuration to trigger manager for chassis: chassis number="
                                 + ci.ChassisNum.ToString() + ", vendor=" + ci.Vendor + ", model=" + ci.Model + ", SN=" + ci.SN, EventLogEntryType.Warning);
                         }
