@@ -282,14 +282,12 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                     && this.TriggerRoutingSrcBus.Count == this.NumOfLines
                     && this.TriggerResvData.Count == this.m_numOfLines
                     && this.TriggerOwners.Count == this.m_numOfLines
-                    && this.Errors.Count == this.m_numOfLines
-                    && this.KCEChangeable.Count == this.m_numOfLines)
+                    && this.Errors.SequenceEqual(another_tb.Errors)
+                    && this.KCEChangeable.SequenceEqual(another_tb.KCEChangeable))
                 {
                     for (int i = 0; i < this.m_numOfLines; i++)
                     {
                         if (this.TriggerOwners[i] != another_tb.TriggerOwners[i]
-                            || this.Errors[i] != another_tb.Errors[i]
-                            || this.KCEChangeable[i] != another_tb.KCEChangeable[i]
                             || this.TriggerResvData[i] != another_tb.TriggerResvData[i]
                             || this.TriggerRoutingSrcBus[i] != another_tb.TriggerRoutingSrcBus[i]
                             || this.TriggerRoutingSrcLine[i] != another_tb.TriggerRoutingSrcLine[i])
