@@ -871,13 +871,18 @@ namespace Agilent.ACE2.Shared.BusinessLogic
         /// <returns>datetime of computer bootup</returns>
         public static DateTime GetLastSystemBootUpTime()
         {
-            ManagementClass mangnmt = new ManagementClass("Win32_OperatingSystem");
             DateTime lastBootUp = DateTime.MinValue;
 
-            ManagementObjectCollection mbsList = mangnmt.GetInstances();
-            foreach (ManagementObject mo in mbsList)
+            using (ManagementClass mangnmt = new ManagementClass("Win32_OperatingSystem"))
+            using (ManagementObjectCollection mbsList = mangnmt.GetInstances())
             {
-                lastBootUp = ParseCIM(mo["LastBootUpTime"].ToString());
+                foreach (ManagementObject mo in mbsList)
+                {
+                    using (mo)
+                    {
+                        lastBootUp = ParseCIM(mo["LastBootUpTime"].ToString());
+                    }
+                }
             }
 
             return lastBootUp;
