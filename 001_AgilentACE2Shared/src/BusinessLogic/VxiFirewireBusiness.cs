@@ -46,21 +46,27 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                         return;
                     }
 
-                    client.SiclItimeout(sesn, 2000);
-
-                    int[] valInOut = new int[2];
-                    valInOut[0] = 0xFFFF;
-                    valInOut[1] = unchecked((int)0xF0000400);
-                    for (int i = 0; i < 15; i++)
+                    try
                     {
-                        int result = ((ISiclIo)client).SiclIcmd(sesn, 0x70005, ref valInOut);
-                        if (result != 0 || cancellationToken.IsCancellationRequested)
+                        client.SiclItimeout(sesn, 2000);
+
+                        int[] valInOut = new int[2];
+                        valInOut[0] = 0xFFFF;
+                        valInOut[1] = unchecked((int)0xF0000400);
+                        for (int i = 0; i < 15; i++)
                         {
-                            break;
+                            int result = ((ISiclIo)client).SiclIcmd(sesn, 0x70005, ref valInOut);
+                            if (result != 0 || cancellationToken.IsCancellationRequested)
+                            {
+                                break;
+                            }
+                            Thread.Sleep(150);
                         }
-                        Thread.Sleep(150);
                     }
-                    client.SiclClose(sesn);
+                    finally
+                    {
+                        client.SiclClose(sesn);
+                    }
                 }
                 catch
                 {
