@@ -153,8 +153,13 @@ namespace Agilent.ACE2.Shared.BusinessLogic
                         Enabled.Reset();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Enabled.Reset();
+                    if (waitTime > TimeSpan.FromDays(1))
+                        waitTime = TimeSpan.FromDays(1);
+                    if (AceLog != null)
+                        AceLog.Message(string.Format("{0} TimedDiscovery caught Exception:\n{1}", routine, ex));
                 }
             }
             while (WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, Enabled }, waitTime) != 0 /* not cancelled */);
