@@ -44,11 +44,11 @@ namespace Agilent.ACE2.Shared
             }
             if (value.StartsWith("0x", StringComparison.CurrentCultureIgnoreCase))
             {
-                int.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out returnInt);
+                if (!int.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out returnInt)) returnInt = defaultValue;
             }
             else
             {
-                int.TryParse(value, out returnInt);
+                if (!int.TryParse(value, out returnInt)) returnInt = defaultValue;
             }
             return returnInt;
         }
@@ -72,11 +72,11 @@ namespace Agilent.ACE2.Shared
             }
             if (value.StartsWith("0x", StringComparison.CurrentCultureIgnoreCase))
             {
-                uint.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out returnInt);
+                if (!uint.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out returnInt)) returnInt = defaultValue;
             }
             else
             {
-                uint.TryParse(value, out returnInt);
+                if (!uint.TryParse(value, out returnInt)) returnInt = defaultValue;
             }
             return returnInt;
         }
