@@ -556,9 +556,9 @@ namespace Agilent.ACE2.Shared.DataStore
         {
             if (aliasRecords.Length != 0)
             {
-                var visaAliasKey = ioRoot.CreateSubKey(VisaAliasRegistryKey);
+                using (var visaAliasKey = ioRoot.CreateSubKey(VisaAliasRegistryKey))
                 // The siclAliasKey is only used by the legacy ioAgentAsrl
-                var siclAliasKey = ioRoot.CreateSubKey(SiclAliasRegistryKey);
+                using (var siclAliasKey = ioRoot.CreateSubKey(SiclAliasRegistryKey))
 
                 foreach (var aliasRecord in aliasRecords)
                 {
@@ -692,8 +692,7 @@ namespace Agilent.ACE2.Shared.DataStore
             // Read all VISA aliases
             using (var aliasReg = root.OpenSubkey(VisaAliasRegistryKey))
             {
-                if (aliasReg == null) return;
-                var aliasNames = aliasReg.GetValueNames();
+                var aliasNames = (aliasReg != null) ? aliasReg.GetValueNames() : new string[0];
                 foreach (var aliasName in aliasNames)
                 {
                     if (aliasName != string.Empty)
@@ -804,6 +803,7 @@ namespace Agilent.ACE2.Shared.DataStore
                                 foundIt = true;
                                 retRegKey = basekey;
                                 keyName = subkey;
+                                intfc.Dispose();
                                 break;
                             }
                         }
@@ -811,10 +811,12 @@ namespace Agilent.ACE2.Shared.DataStore
                         {
                             foundIt = PersistentIdFound(persistentId, intfc, out retRegKey, out keyName);
                         }
+                        if (!foundIt && intfc != null) intfc.Dispose();
                         if (foundIt) break;
                     }
                 }
             }
+            if (!ReferenceEquals(retRegKey, basekey)) basekey.Dispose();
             return retRegKey;
         }
 
@@ -828,7 +830,7 @@ namespace Agilent.ACE2.Shared.DataStore
             var subkeys = parentKey.GetSubKeyNames();
             foreach (var subkey in subkeys)
             {
-                var deviceKey = parentKey.OpenSubkey(subkey);
+                using (var deviceKey = parentKey.OpenSubkey(subkey))
                 if (deviceKey != null)
                 {
                     var currentId = deviceKey.GetValue("PersistentId", string.Empty);
