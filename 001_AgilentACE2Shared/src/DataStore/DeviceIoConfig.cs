@@ -426,6 +426,7 @@ namespace Agilent.ACE2.Shared.DataStore
                             }
                             else if (Int32.TryParse(remoteName, out port))      // should be a v.1.4 era deviceIO or hislip port number
                             {
+                                ld.RemoteName = _vxi11RemoteNameKeyword + "0";
                                 ld.Protocol = LxiMdnsServiceType._vxi_11_1.ToString();
                                 ld.Port = port;  
                             }
