@@ -136,7 +136,6 @@ namespace Agilent.ACE2.Shared.DataStore {
             if ( File.Exists( _instrumentInfoPath ) ) {
                 TimeSpan timeDiff = DateTime.Now.Subtract( File.GetLastWriteTime( _instrumentInfoPath ) );
                 if (timeDiff.Days > 6) {
-                    File.SetLastWriteTime(_instrumentInfoPath, DateTime.Now);
                     timeToUpdate = true;
                 }
             }
@@ -256,6 +255,9 @@ namespace Agilent.ACE2.Shared.DataStore {
                                     }
                                 }
                             }
+                        } else if ( File.Exists( path ) ) {
+                            // No newer data is available; mark the local file as checked
+                            File.SetLastWriteTime( path, DateTime.Now );
                         }
                     }
                 }
@@ -300,7 +302,7 @@ namespace Agilent.ACE2.Shared.DataStore {
                             sqliteFile.Delete();
                         }
 
-                        SQLiteConnection db = new SQLiteConnection( string.Format("Data Source={0}", sqliteFilePath) );
+                        using ( SQLiteConnection db = new SQLiteConnection( string.Format("Data Source={0}", sqliteFilePath) ) ) {
                         db.Open();
 
                         // Separate all the raw data records for easy processing
@@ -376,12 +378,17 @@ namespace Agilent.ACE2.Shared.DataStore {
                         ExecuteNonQuery("COMMIT", db);
 
                         db.Close();
+                        }
                     }
                 }
             } catch ( Exception exception ) {
                 string message = string.Format( "Exception trapped. Error is: \r\n  {0}", exception.Message );
                 if ( null != _log ) {
                     _log.Error( message, LogUtils.MethodName( this, 1 ) );
+                }
+                // Remove the incomplete database so that it is not used
+                if ( File.Exists( sqliteFilePath ) ) {
+                    File.Delete( sqliteFilePath );
                 }
             }
         }
@@ -473,7 +480,7 @@ namespace Agilent.ACE2.Shared.DataStore {
                 }
 
                 string cmdString = string.Format( "SELECT * FROM {0} WHERE Model = @model", _InstInfoTableName );
-                SQLiteCommand cmd = _instrumentInfoDb.CreateCommand();
+                using ( SQLiteCommand cmd = _instrumentInfoDb.CreateCommand() ) {
                 cmd.CommandText = cmdString;
                 cmd.Parameters.AddWithValue( "@model", dbModel.ToLower() );
                 SQLiteDataReader reader = cmd.ExecuteReader();
@@ -519,6 +526,10 @@ namespace Agilent.ACE2.Shared.DataStore {
                     if ( null != _log ) {
                         _log.Message( string.Format( "Model '{0}' not found.", model ), LogUtils.MethodName( this, 1 ) );
                     }
+                }
+                if ( null != reader ) {
+                    reader.Close();
+                }
                 }
             }
 
@@ -618,11 +629,13 @@ namespace Agilent.ACE2.Shared.DataStore {
                 }
 
                 string cmdString = string.Format("SELECT Model FROM {0}", _InstInfoTableName);
-                SQLiteCommand cmd = _instrumentInfoDb.CreateCommand();
+                using ( SQLiteCommand cmd = _instrumentInfoDb.CreateCommand() ) {
                 cmd.CommandText = cmdString;
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using ( SQLiteDataReader reader = cmd.ExecuteReader() ) {
                 while ( reader.Read() ) {
                     associates.Add( reader["Model"].ToString() );
+                }
+                }
                 }
             }
 
@@ -719,6 +732,7 @@ namespace Agilent.ACE2.Shared.DataStore {
                     if ( null != _log ) {
                         _log.Error( message, LogUtils.MethodName( this, 1 ) );
                     }
+                    throw;
                 }
             }
         }
