@@ -70,11 +70,41 @@ namespace Agilent.ACE2.Shared.DataStore
                         this.SaveVisaInfo(entry, elements.GetVisaInfo(entry), root);
                     }
 
+                    // remove all deleted Visa info
+                    using (var subKeyVisa = root.OpenSubkey("VisaInfo"))
+                    {
+                        if (subKeyVisa != null)
+                        {
+                            foreach (var entry in subKeyVisa.GetValueNames())
+                            {
+                                if (!visaKeys.Contains(entry, StringComparer.OrdinalIgnoreCase))
+                                {
+                                    subKeyVisa.DeleteValue(entry);
+                                }
+                            }
+                        }
+                    }
+
                     // add all tulip params info
                     var paramKeys = elements.AllTulipParamKeys();
                     foreach (var entry in paramKeys)
                     {
                         this.SaveTulipParamInfo(entry, elements.GetTulipParam(entry), root);
+                    }
+
+                    // remove all deleted tulip params info
+                    using (var subKeyParams = root.OpenSubkey("Params"))
+                    {
+                        if (subKeyParams != null)
+                        {
+                            foreach (var entry in subKeyParams.GetValueNames())
+                            {
+                                if (!paramKeys.Contains(entry, StringComparer.OrdinalIgnoreCase))
+                                {
+                                    subKeyParams.DeleteValue(entry);
+                                }
+                            }
+                        }
                     }
 
                     // InstrumentFavorites – Instrument Panel Favorites
@@ -259,7 +289,7 @@ namespace Agilent.ACE2.Shared.DataStore
             var keys = new string[]{};
             using (var root = new IoRegistry())
             {
-                keys = root.GetSubKeyNames();
+                keys = root.GetSubKeyNames().Concat(root.GetValueNames()).ToArray();
             }
 
             return keys;
