@@ -400,6 +400,7 @@ namespace Agilent.ACE2.Shared.DataStore
             catch (Exception)
             {
                 ExecuteNonQuery("ROLLBACK");
+                throw;
             }
         } // SaveOrUpdateDataAccessElement
 
@@ -463,6 +464,7 @@ namespace Agilent.ACE2.Shared.DataStore
             catch (Exception)
             {
                 ExecuteNonQuery("ROLLBACK");
+                throw;
             }
         } // SaveOrUpdateNameValueElement
 
