@@ -339,15 +339,33 @@ namespace Agilent.ACE2.Shared.Discovery
 
             //Create async delegate to call SiclOpen()
             SiclOpenDelegate siclAsync = SiclOpen;
-            IAsyncResult setList = siclAsync.BeginInvoke(siclAddress, null, null);
+            object sync = new object();
+            bool abandoned = false;
+            IAsyncResult setList = siclAsync.BeginInvoke(siclAddress, delegate(IAsyncResult ar)
+            {
+                lock (sync)
+                {
+                    if (!abandoned) return;
+                }
+                int lateId = siclAsync.EndInvoke(ar);
+                ar.AsyncWaitHandle.Close();
+                if (lateId != 0) Sicl.iclose(lateId);
+            }, null);
 
             //Wait for given timeout or until async method returns
             setList.AsyncWaitHandle.WaitOne(timeout, false);
 
             //hasCompleted flag determines whether call to SiclOpen() succeeded or timed out
-            hasCompleted = setList.IsCompleted;
+            lock (sync)
+            {
+                hasCompleted = setList.IsCompleted;
+                abandoned = !hasCompleted;
+            }
             if (hasCompleted)
+            {
                 returnValue = siclAsync.EndInvoke(setList);
+                setList.AsyncWaitHandle.Close();
+            }
 
             return returnValue;
         }
