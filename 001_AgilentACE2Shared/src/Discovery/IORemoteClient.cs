@@ -358,6 +358,7 @@ namespace Agilent.ACE2.Shared.Discovery
                     }
                 }
                 catch { };
+                _server.Dispose();
             }
             // Set to null even when Kill failed, so the Process object is released and later code
             // treats the server as gone.
@@ -425,17 +426,33 @@ namespace Agilent.ACE2.Shared.Discovery
             // inside the timed call.
             SiclOpenDelegate siclOpenDelegate = new SiclOpenDelegate(this.SiclOpen);
             // BeginInvoke runs the open on a thread-pool thread while this thread waits.
-            IAsyncResult asyncResult = siclOpenDelegate.BeginInvoke(siclAddress, null, null);
+            object sync = new object();
+            bool abandoned = false;
+            IAsyncResult asyncResult = siclOpenDelegate.BeginInvoke(siclAddress, delegate(IAsyncResult ar)
+            {
+                lock (sync)
+                {
+                    if (!abandoned) return;
+                }
+                int lateId = siclOpenDelegate.EndInvoke(ar);
+                ar.AsyncWaitHandle.Close();
+                this.SiclClose(lateId);
+            }, null);
             // The wait's return value is not used; IsCompleted is checked instead. On timeout the
             // background call keeps running, and its result and any later change to
             // _siclOpenExceptionError arrive after this method has returned.
             asyncResult.AsyncWaitHandle.WaitOne(timeout, false);
-            hasCompleted = asyncResult.IsCompleted;
+            lock (sync)
+            {
+                hasCompleted = asyncResult.IsCompleted;
+                abandoned = !hasCompleted;
+            }
             if (hasCompleted)
             {
                 // EndInvoke is only called once the call has completed, so it returns the id at
                 // once without blocking.
                 siclId = siclOpenDelegate.EndInvoke(asyncResult);
+                asyncResult.AsyncWaitHandle.Close();
             }
             return siclId;
         }
