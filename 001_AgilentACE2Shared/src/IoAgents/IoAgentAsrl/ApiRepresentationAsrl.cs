@@ -19,6 +19,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrl
                 return;
 
             string[] setup = wconfig.Trim().Split(',');
+            if (setup.Length < 4)
+                return;
             ret["BaudRate"] = setup[0];
             if (setup[1] == "n")
             {
