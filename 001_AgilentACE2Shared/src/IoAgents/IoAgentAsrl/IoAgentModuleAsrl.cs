@@ -741,6 +741,10 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrl
             }
 
             string[] data = oldBaud.Trim().Split(',');
+            if (data.Length < 4)
+            {
+                return null;
+            }
             ModelInterfaceAsrl intfc = new ModelInterfaceAsrl();
             intfc.VisaName = string.Format("ASRL{0:d}", asrlPortNumber);
             intfc.VisaInterfaceId = intfc.VisaName;
@@ -1088,12 +1092,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrl
 
                 if (remoteClient != null)
                 {
+                    try
+                    {
                     remoteClient.SetUseAgilentVisa(true);
 
                     int wsts = VisaStatusCode.VI_ERROR_IO;
 
                     int NiDefaultRM;
                     wsts = remoteClient.ViOpenDefaultRM(out NiDefaultRM);
+                    try
+                    {
                     if (wsts >= VisaStatusCode.VI_SUCCESS)
                     {
                         int NiVi;
@@ -1103,17 +1111,23 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrl
                             int timeoutMilliseconds = 5000;
                             ((IVisaIo)remoteClient).ViSetAttribute(NiVi, VisaAttributes.VI_ATTR_TMO_VALUE, timeoutMilliseconds);
 
-                            // try once
-                            deviceData.ReadAndParseIdnStringData(remoteClient, NiVi, visaAddress, false, 0, null);
-                            if (_log != null) _log.Message($"{visaAddress} IdnString:{deviceData.IdnString}", method);
-
-                            // if failed, try exactly one more time
-                            if (!string.IsNullOrEmpty(deviceData.FailedReason))
+                            try
                             {
+                                // try once
                                 deviceData.ReadAndParseIdnStringData(remoteClient, NiVi, visaAddress, false, 0, null);
                                 if (_log != null) _log.Message($"{visaAddress} IdnString:{deviceData.IdnString}", method);
+
+                                // if failed, try exactly one more time
+                                if (!string.IsNullOrEmpty(deviceData.FailedReason))
+                                {
+                                    deviceData.ReadAndParseIdnStringData(remoteClient, NiVi, visaAddress, false, 0, null);
+                                    if (_log != null) _log.Message($"{visaAddress} IdnString:{deviceData.IdnString}", method);
+                                }
                             }
-                            remoteClient.ViClose(NiVi);
+                            finally
+                            {
+                                remoteClient.ViClose(NiVi);
+                            }
 
                             // if we got the manufacturer, but not the firmware, mark the firmware revision as unknown.
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) &&
@@ -1135,8 +1149,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrl
                         if (_log != null) _log.Message($"ViOpenDefaultRM({visaAddress}) ERROR", method);
                         deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(wsts);
                     }
+                    }
+                    finally
+                    {
                     remoteClient.ViClose(NiDefaultRM);
+                    }
+                    }
+                    finally
+                    {
                     remoteClientFactory.UngetRemoteClient(remoteClient);
+                    }
                 }
                 else
                 {
