@@ -80,7 +80,6 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibNi488
                             }
                         }
                     }
-                    runAutoDetect = false;
                     if (runAutoDetect)
                     {
                         //check for changes in the interfaces in the agent vs the kernel
