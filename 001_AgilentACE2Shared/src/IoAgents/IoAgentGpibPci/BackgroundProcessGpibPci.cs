@@ -182,8 +182,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
                     if (modelInterfacesOnSelfConfigFile.Count > 0)
                     {
                         ModelInterfaceGpibPci interfaceInAssistant = intf as ModelInterfaceGpibPci;
-                        ModelInterfaceGpibPci interfaceOnSelfConfigFile = modelInterfacesOnSelfConfigFile[0] as ModelInterfaceGpibPci;
-                        if (interfaceInAssistant.VisaInterfaceId == interfaceOnSelfConfigFile.VisaInterfaceId)
+                        ModelInterfaceGpibPci interfaceOnSelfConfigFile = modelInterfacesOnSelfConfigFile.OfType<ModelInterfaceGpibPci>().FirstOrDefault(c => c.VisaInterfaceId == interfaceInAssistant.VisaInterfaceId);
+                        if (interfaceOnSelfConfigFile != null)
                         {
                             // Found a match based on visa interface Ids
                             // Check if the values need to be changed
