@@ -194,7 +194,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
                 }
             }
 
-            InitializeUnmanagedDll();
+            returnValue = (InitializeUnmanagedDll() != 0);
             return returnValue;
         }
 
