@@ -884,12 +884,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
             {
 				var ioClientFactory = _container.Resolve<IIORemoteClientFactory>();
 				IIORemoteClient ioClient = ioClientFactory.GetRemoteAgilentVisaClient();
+				try
+				{
 				if(ioClient != null)
 				{
 					ioClient.SetUseAgilentVisa(true);
 					int status = -1073807298; // default to failure
 					int viDefaultRm;
 					status = ioClient.ViOpenDefaultRM(out viDefaultRm);
+					try
+					{
 					if (status >= VisaBase.VI_SUCCESS)
 					{
 						int viSession;
@@ -900,8 +904,14 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
 							// read IDN
                             // AF_VIRTUAL_GPIB or any agent used with it will never have autofilldispatches
                             // on IDN retries so send false for autoFillDispatchesOnFailure
-							deviceData.ReadAndParseIdnStringData(ioClient, viSession, visaAddress,false);
-							ioClient.ViClose(viSession);
+							try
+							{
+								deviceData.ReadAndParseIdnStringData(ioClient, viSession, visaAddress,false);
+							}
+							finally
+							{
+								ioClient.ViClose(viSession);
+							}
 
 							if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
 							{
@@ -919,9 +929,17 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
 					{
 						deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
 					}
+					}
+					finally
+					{
 					ioClient.ViClose(viDefaultRm);
+					}
 				}
+				}
+				finally
+				{
 				ioClientFactory.UngetRemoteClient(ioClient);
+				}
             }
 			catch (Exception ex)
 			{
