@@ -145,6 +145,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                     AddParamsEntry(dataManager);
                     _nonconfigDataManager.SaveNonconfigData(dataManager);
                     _tulipParmsInitialized = true;
+                    result = true;
                 }
             }
             return result;
@@ -318,6 +319,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                     {
                         _log.Message(ex.ToString(), "IoAgentGpibRemote::InterfaceIsPresent");
                     }
+                    _ioRemoteClientFactory.UngetRemoteClient(client);
                     return false;
                 }
                 
@@ -332,6 +334,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                 }
             }
 
+            _ioRemoteClientFactory.UngetRemoteClient(client);
             return result;
         }
 
@@ -350,6 +353,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
 
             if (intf == null)
             {
+                _ioRemoteClientFactory.UngetRemoteClient(client);
                 return devices.ToArray();
             }
 
@@ -440,6 +444,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                     int secaddr = -1;
                     if (!client.GPIBSearchInitialize(siclId, out siadr))
                     {
+                        client.SiclClose(siclId);
+                        _ioRemoteClientFactory.UngetRemoteClient(client);
                         return devices.ToArray();
                     }
 
@@ -517,6 +523,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                 client.SiclClose(siclId);
             }
 
+            _ioRemoteClientFactory.UngetRemoteClient(client);
             return devices.ToArray();
         }
 
