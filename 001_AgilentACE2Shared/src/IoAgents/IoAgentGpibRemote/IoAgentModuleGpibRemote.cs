@@ -190,20 +190,26 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
             if (hw != null)
             {
                 hw.InitializeDll();
-                ModelElement[] gpibElements = model.GetInterfaces();
-                if (intfc != null)
+                try
                 {
-                    InterfaceDoDiscovery(hw, intfc, model, list);
-                }
-                else
-                {
-                    // go through all configured interfaces of our type
-                    foreach (ModelElement i in gpibElements)
+                    ModelElement[] gpibElements = model.GetInterfaces();
+                    if (intfc != null)
                     {
-                        InterfaceDoDiscovery(hw, i, model, list);
+                        InterfaceDoDiscovery(hw, intfc, model, list);
+                    }
+                    else
+                    {
+                        // go through all configured interfaces of our type
+                        foreach (ModelElement i in gpibElements)
+                        {
+                            InterfaceDoDiscovery(hw, i, model, list);
+                        }
                     }
                 }
-                hw.UninitializeDll();
+                finally
+                {
+                    hw.UninitializeDll();
+                }
             }
 
             return list;
@@ -649,8 +655,14 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
             if (hw != null)
             {
                 hw.InitializeDll();
-                hw.VerifyElement(rtn);
-                hw.UninitializeDll();
+                try
+                {
+                    hw.VerifyElement(rtn);
+                }
+                finally
+                {
+                    hw.UninitializeDll();
+                }
             }
 
             if (rtn.Failed)
@@ -819,8 +831,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                         status = client.ViOpen(viResourceMgr, visaAddress, 0, 0, out viIoHandle);
                         if (status >= VisaBase.VI_SUCCESS)
                         {
-                            ((IVisaIo)client).ViSetAttribute(viIoHandle, VisaBase.VI_ATTR_TMO_VALUE, 2000); // relative to existing model requirements
-                            deviceData.ReadAndParseIdnStringData(client, viIoHandle, visaAddress, false, 0, null);
+                            try
+                            {
+                                ((IVisaIo)client).ViSetAttribute(viIoHandle, VisaBase.VI_ATTR_TMO_VALUE, 2000); // relative to existing model requirements
+                                deviceData.ReadAndParseIdnStringData(client, viIoHandle, visaAddress, false, 0, null);
+                            }
+                            catch (Exception e)
+                            {
+                                deviceData.FailedReason = string.Format("{0} threw an exception: {1}",
+                                    LogUtils.MethodName(this, 1), e);
+                            }
                             client.ViClose(viIoHandle);
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) &&
                                     string.IsNullOrEmpty(deviceData.FirmwareRevision))
