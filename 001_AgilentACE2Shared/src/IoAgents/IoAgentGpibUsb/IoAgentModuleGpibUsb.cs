@@ -1209,7 +1209,17 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibUsb
                             visa.ViSetAttribute(sessionId, VisaBase.VI_ATTR_TMO_VALUE, 2000);
                             // Sends the ID query and fills Manufacturer, ModelNumber, SerialNumber
                             // and FirmwareRevision from the reply.
-                            deviceData.ReadAndParseIdnStringData(visa, sessionId, visaAddress, false, 0, null);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(visa, sessionId, visaAddress, false, 0, null);
+                            }
+                            catch
+                            {
+                                visa.ViClose(sessionId);
+                                visa.ViClose(rsrcMgrId);
+                                ioFactory.UngetRemoteClient(visa);
+                                throw;
+                            }
                             visa.ViClose(sessionId);
 
                             // what if we didn't have a legit communication with the device at the other end?
@@ -1394,6 +1404,14 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibUsb
                     }
                 }
                 newElement = this.ReconstituteDevice(device);
+                if (newElement == null)
+                {
+                    if (_log != null)
+                    {
+                        _log.Error(string.Format("Cannot construct '{0}' from the supplied parameters", name), LogUtils.MethodName(this));
+                    }
+                    return null;
+                }
 
                 string operationName = string.Empty;
                 string parentVisaName = string.Empty;
