@@ -144,6 +144,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                     AddParamsEntry(data);
                     _nonconfigDataManager.SaveNonconfigData(data);
                     _tulipParmsInitialized = true;
+                    success = true;
                 }
             }
             return (success);
