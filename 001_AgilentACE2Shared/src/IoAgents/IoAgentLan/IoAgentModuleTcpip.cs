@@ -1012,10 +1012,10 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                 while (anotherPass)
                 {
                     anotherPass = false;
+                    generatedIntfcName = string.Format("{0}{1}", intfcStart, count);
+                    generatedSiclName = string.Format("{0}{1}", siclStart, count);
                     foreach (var i in interfaces)
                     {
-                        generatedIntfcName = string.Format("{0}{1}", intfcStart, count);
-                        generatedSiclName = string.Format("{0}{1}", siclStart, count);
                         if (i.VisaInterfaceId.Equals(generatedIntfcName) || i.SiclInterfaceId.Equals(generatedSiclName))
                         {
                             anotherPass = true;
@@ -1450,6 +1450,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             }
             if (!device.AutoIdentify)
             {
+                elementCopy.Failed = true;
+                elementCopy.FailedReason = "Unable to determine device identity. Try allowing *IDN query.";
                 return false; // don't do a dumb write on an instrument
             }
             var tcpipElement = elementCopy as ModelDeviceTcpip;
@@ -1515,42 +1517,60 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             {
                 var clientFactory = _container.Resolve<IIORemoteClientFactory>();
                 var rmClient = clientFactory.GetRemoteAgilentVisaClient();
-                if (rmClient != null)
+                try
                 {
-                    if (_log != null)
+                    if (rmClient != null)
                     {
-                        _log.Message(string.Format("{0}: *IDN? query to {1}.", LogUtils.MethodName(this), visaAddress));
-                    }
-                    rmClient.SetUseAgilentVisa(true);
-                    int status = -1073807298;
-                    int defaultRM;
-                    status = rmClient.ViOpenDefaultRM(out defaultRM);
-                    if (status >= VisaBase.VI_SUCCESS)
-                    {
-                        int devSession;
-                        status = rmClient.ViOpen(defaultRM, visaAddress, 0, 0, out devSession);
-                        if (status >= VisaBase.VI_SUCCESS)
+                        if (_log != null)
                         {
-                            ((IVisaIo)rmClient).ViSetAttribute(devSession, ViAttrTmoValue, 5000);
-                            deviceData.ReadAndParseIdnStringData(rmClient, devSession, visaAddress, useTermChar);
-                            rmClient.ViClose(devSession);
-                            if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
+                            _log.Message(string.Format("{0}: *IDN? query to {1}.", LogUtils.MethodName(this), visaAddress));
+                        }
+                        rmClient.SetUseAgilentVisa(true);
+                        int status = -1073807298;
+                        int defaultRM;
+                        status = rmClient.ViOpenDefaultRM(out defaultRM);
+                        try
+                        {
+                            if (status >= VisaBase.VI_SUCCESS)
                             {
-                                deviceData.FirmwareRevision = "<unknown>";
+                                int devSession;
+                                status = rmClient.ViOpen(defaultRM, visaAddress, 0, 0, out devSession);
+                                if (status >= VisaBase.VI_SUCCESS)
+                                {
+                                    try
+                                    {
+                                        ((IVisaIo)rmClient).ViSetAttribute(devSession, ViAttrTmoValue, 5000);
+                                        deviceData.ReadAndParseIdnStringData(rmClient, devSession, visaAddress, useTermChar);
+                                    }
+                                    finally
+                                    {
+                                        rmClient.ViClose(devSession);
+                                    }
+                                    if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
+                                    {
+                                        deviceData.FirmwareRevision = "<unknown>";
+                                    }
+                                }
+                                else
+                                {
+                                    deviceData.FailedReason = "viOpen failed with status " + VisaBase.StatusToString(status);
+                                }
+                            }
+                            else
+                            {
+                                deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
                             }
                         }
-                        else
+                        finally
                         {
-                            deviceData.FailedReason = "viOpen failed with status " + VisaBase.StatusToString(status);
+                            rmClient.ViClose(defaultRM);
                         }
                     }
-                    else
-                    {
-                        deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
-                    }
-                    rmClient.ViClose(defaultRM);
                 }
-                clientFactory.UngetRemoteClient(rmClient);
+                finally
+                {
+                    clientFactory.UngetRemoteClient(rmClient);
+                }
             }
             catch (Exception e)
             {
