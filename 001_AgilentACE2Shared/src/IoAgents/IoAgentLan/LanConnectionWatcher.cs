@@ -74,6 +74,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
         public void Dispose()
         {
             StopMonitor();
+            _phantomWatcherStopEvent.Set();
         }
 
         private void NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
