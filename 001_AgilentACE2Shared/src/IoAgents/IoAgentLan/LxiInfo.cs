@@ -354,9 +354,10 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                 // as an indication there is no LXI info.
                 return null;
             }
-            catch (WebException)
+            catch (WebException ex)
             {
                 HttpStatusCode code = HttpStatusCode.OK;
+                response = ex.Response as HttpWebResponse;
 
                 if (response != null)
                 {
@@ -742,9 +743,9 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                 case IpTypeV4:
                     return 1;
                 case IpTypeV6:
-                    return 3;
-                default:
                     return 2;
+                default:
+                    return 3;
             }
         }
 
