@@ -15,6 +15,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
         Timer m_timer;
         ManualResetEvent m_dueEvent;
         int m_millisecondsDelay;
+        static readonly Random s_randomDelay = new Random();
 
         public string Key { get; private set; }
 
@@ -28,8 +29,11 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             m_timer = null;
             IsDue = false;
             m_dueEvent = dueEvent;
-            var randomDelay = new Random();
-            m_millisecondsDelay = randomDelay.Next(2000, 3000);
+            var randomDelay = s_randomDelay;
+            lock (randomDelay)
+            {
+                m_millisecondsDelay = randomDelay.Next(2000, 3000);
+            }
         }
 
         public static string CalculateSourceKey(mDNSRecord record) 
