@@ -76,6 +76,9 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
         // A dictionary of non-VXI-11 pmap responders
         private Dictionary<string, ModelDeviceTcpip> _nonVxiPmapResponders = new Dictionary<string, ModelDeviceTcpip>(StringComparer.OrdinalIgnoreCase);
 
+        // Synchronizes access to the non-VXI-11 pmap responders between discovery threads
+        private readonly object _respondersLock = new object();
+
         // The object which does the discovery query.
         private System.Threading.Timer _watchTimer;
 
@@ -162,7 +165,12 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
         {
             if (defaultTcpipIntf != null)
             {
-                var responders = this.FindPmapResponders(defaultTcpipIntf, this._config, this._model);
+                ModelDeviceTcpip[] responders;
+                lock (this._respondersLock)
+                {
+                    responders = this.FindPmapResponders(defaultTcpipIntf, this._config, this._model);
+                }
+
                 this.RequestModelUpdates(responders, this._model, this._requestService, verifyNonResponders);
             }
         }
