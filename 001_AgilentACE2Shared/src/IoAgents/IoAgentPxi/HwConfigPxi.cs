@@ -151,6 +151,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                     AddParamsEntry(dataManager);
                     _nonconfigDataManager.SaveNonconfigData(dataManager);
                     _tulipParmsInitialized = true;
+                    returnCode = true;
                 }
             }
             return returnCode;
@@ -682,6 +683,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                             }
                         }
                     }
+                    modulePxiMutexHandle.Close();
                 }
             }
             catch (Exception ex)
@@ -772,10 +774,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
         {
             DateTime lastBootUpTime = DateTime.MinValue;
             var query = new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'");
-            var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementObject mo in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                lastBootUpTime = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                foreach (ManagementObject mo in results)
+                {
+                    using (mo)
+                    {
+                        lastBootUpTime = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                    }
+                }
             }
 
             return lastBootUpTime;
