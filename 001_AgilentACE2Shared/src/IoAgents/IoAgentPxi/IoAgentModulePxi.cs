@@ -519,6 +519,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                 chass.NumberOfSlots = raw.GetInt("SlotCount");
                 chass.ChassisNumber = raw.GetInt("ChassisNumber");
                 chass.SfpPath = raw.GetString("ChassisSfpPath");
+                chass.ChassisTechnology = raw.GetString("ChassisTechnology");
                 chass.ChassisType = raw.GetInt("ChassisType");
                 chass.ParentNum = raw.GetInt("ChassisParent");
                 chass.SlotList = raw.GetString("SlotList");
