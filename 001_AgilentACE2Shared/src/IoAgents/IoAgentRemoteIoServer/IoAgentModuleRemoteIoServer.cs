@@ -134,8 +134,10 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentRemoteIoServer
             bool remoteIoServerRunning = false;
             try
             {
-                EventWaitHandle ra370RunningEvent = EventWaitHandle.OpenExisting("Global\\__Agilent_IOLibs_LanServer_20040914_running");
-                remoteIoServerRunning = ra370RunningEvent.WaitOne(0);
+                using (EventWaitHandle ra370RunningEvent = EventWaitHandle.OpenExisting("Global\\__Agilent_IOLibs_LanServer_20040914_running"))
+                {
+                    remoteIoServerRunning = ra370RunningEvent.WaitOne(0);
+                }
             }
             catch (Exception ex)
             {
