@@ -367,6 +367,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentSdi
                 if (sdiConfig != null)
                 {
                     sdiConfig.InitializeDll();
+                    try
+                    {
                     var modelInterfaces = model.GetInterfaces().Where(i => i is ModelInterfaceSdi).Select(i => i as ModelInterfaceSdi).ToArray();
                     if (discoveryRootInterface == null)
                     {
@@ -382,7 +384,11 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentSdi
                     {
                         InterfaceDoDiscovery(sdiConfig, discoveryRootInterface, model, list);
                     }             
-                    sdiConfig.UninitializeDll();
+                    }
+                    finally
+                    {
+                        sdiConfig.UninitializeDll();
+                    }
                 }
             }
             catch (Exception ex)
@@ -707,7 +713,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentSdi
             {
                 return null;
             }
-            var deviceDataRecord = new DeviceDataRecord(device.ParentId);
+            var deviceDataRecord = new DeviceDataRecord(device.PersistentId);
             if (device is ModelDeviceSdi)
             {
                 IoAgentBase.AddCommonDevicePropertiesAsNVPairs(device, deviceDataRecord);
