@@ -106,7 +106,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
         /// <returns>Return the boolean value describing the success of the function.</returns>
         public bool InitializeDll()
         {
-            bool returnValue = false;
+            bool returnValue = true;
 
             if (!_tulipParmsInitialized)
             {
