@@ -669,6 +669,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
 
                 IIORemoteClient visaIo = factory.GetRemoteAgilentVisaClient();
 
+                try
+                {
                 if (visaIo != null)
                 {
                     visaIo.SetUseAgilentVisa(true);
@@ -679,6 +681,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
                     int session;
                     status = visaIo.ViOpenDefaultRM(out session);
 
+                    try
+                    {
                     if (status >= 0)
                     {
                         int visaSession;
@@ -687,6 +691,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
 
                         if (status >= 0)
                         {
+                            try
+                            {
                             visaIo.ViSetAttribute(visaSession, VisaBase.VI_ATTR_TMO_VALUE, 5000);
 
                             deviceData.ReadAndParseIdnStringData(visaIo, visaSession, visaAddress, false);
@@ -718,8 +724,11 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
                                     deviceData.WarningReason = "viGetAttribute(VI_ATTR_MODEL_NAME) failed with status " + VisaBase.StatusToString(status);
                                 }
                             }
-
-                            visaIo.ViClose(visaSession);
+                            }
+                            finally
+                            {
+                                visaIo.ViClose(visaSession);
+                            }
 
                             if (!string.IsNullOrEmpty(deviceData.Manufacturer) && string.IsNullOrEmpty(deviceData.FirmwareRevision))
                             {
@@ -735,10 +744,17 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsb
                     {
                         deviceData.FailedReason = "viOpenDefaultRM failed with status " + VisaBase.StatusToString(status);
                     }
-                    visaIo.ViClose(session);
+                    }
+                    finally
+                    {
+                        visaIo.ViClose(session);
+                    }
                 }
-
-                factory.UngetRemoteClient(visaIo);
+                }
+                finally
+                {
+                    factory.UngetRemoteClient(visaIo);
+                }
                 
             }
             catch (System.Exception ex)
