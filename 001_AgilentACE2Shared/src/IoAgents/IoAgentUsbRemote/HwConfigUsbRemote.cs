@@ -303,6 +303,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
             var modelInterface = interfaceToCheck as ModelInterfaceUsbRemote;
             if(modelInterface != null)
             {
+                int interfaceID = 0;
+                int interfaceIDForIsPresent = 0;
                 try
                 {
                     string lanNameWithOptions = modelInterface.LANName;
@@ -315,7 +317,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                     }
 
                     // If we have options in our lan name, this is the first call, and it may accomplish presence detection on its own.
-                    int interfaceID = 0;
+                    interfaceID = 0;
                     if (lanNameLimited.Length > 0)
                     {
                         interfaceID = ((ISiclIo)remoteClient).SiclOpen(lanNameLimited);
@@ -328,10 +330,11 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                         // SICL program command 0x60008 is "IsuspllockSICL" to check if the USB/GPIB is in an overdriven state for the host controller.
                         ((ISiclIo)remoteClient).SiclIcmd(interfaceID, 0x60008, ref cmd);
                         remoteClient.SiclClose(interfaceID);
+                        interfaceID = 0;
                     }
 
                     // This call performs presence detection on the full lan name.
-                    int interfaceIDForIsPresent = ((ISiclIo)remoteClient).SiclOpen(lanNameWithOptions);
+                    interfaceIDForIsPresent = ((ISiclIo)remoteClient).SiclOpen(lanNameWithOptions);
 
                     if (interfaceIDForIsPresent > 0)
                     {
@@ -342,6 +345,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                         int errorCodeTwo = remoteClient.SiclIgetsesstype(interfaceIDForIsPresent, ref sessionType);
 
                         remoteClient.SiclClose(interfaceIDForIsPresent);
+                        interfaceIDForIsPresent = 0;
 
                         if (errorCodeOne == 0 && errorCodeTwo == 0 && interfaceType == 12)
                         {
@@ -360,6 +364,23 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                         _log.Message(e.ToString(), "IoAgentUsbRemote::InterfaceIsPresent");
                     }
 
+                    try
+                    {
+                        if (interfaceID != 0)
+                        {
+                            remoteClient.SiclClose(interfaceID);
+                        }
+
+                        if (interfaceIDForIsPresent > 0)
+                        {
+                            remoteClient.SiclClose(interfaceIDForIsPresent);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
                     return false;
                 }
 
@@ -375,6 +396,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                 }
             }
 
+            _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
             return isPresent;
         }
 
@@ -396,6 +418,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
             var lanInterface = modelInterface as ModelInterfaceUsbRemote;
             if (lanInterface == null)
             {
+                _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
                 return modelDevices.ToArray();
             }
 
@@ -413,6 +436,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                     _log.Message(string.Format("{0}: iopen({1}) returned error {2}", LogUtils.MethodName((object)this), modelInterface.SiclInterfaceId, siclError));
                 }
 
+                _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
                 return modelDevices.ToArray();
             }
 
@@ -515,6 +539,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
 
             remoteClient.SiclClose(siclInterfaceId);
 
+            _ioRemoteClientFactory.UngetRemoteClient(remoteClient);
             return modelDevices.ToArray();
         }
      
