@@ -751,8 +751,15 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                         status = remoteClient.ViOpen(defaultRm, visaAddress, VisaBase.VI_NULL, VisaBase.VI_NULL, out visaDevice);
                         if (status >= VisaBase.VI_SUCCESS)
                         {
-                            ((IVisaIo)remoteClient).ViSetAttribute(visaDevice, VisaBase.VI_ATTR_TMO_VALUE, 2000);    // time out after 2000 ms
-                            deviceData.ReadAndParseIdnStringData(remoteClient, visaDevice, visaAddress, false, VisaBase.VI_NULL, null);
+                            try
+                            {
+                                ((IVisaIo)remoteClient).ViSetAttribute(visaDevice, VisaBase.VI_ATTR_TMO_VALUE, 2000);    // time out after 2000 ms
+                                deviceData.ReadAndParseIdnStringData(remoteClient, visaDevice, visaAddress, false, VisaBase.VI_NULL, null);
+                            }
+                            catch (Exception ex)
+                            {
+                                deviceData.FailedReason = string.Format("{0} threw an exception: {1}", LogUtils.MethodName(this), ex);
+                            }
                             remoteClient.ViClose(visaDevice);
 
                             // An actual device must have I/O.  If there is no contact, do not display an empty string.
