@@ -94,8 +94,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxi11Server
             {
                 if (_log != null)
                 {
-                    _log.Message(string.Format("=== {0} IoAgentVxi11Server failed to setup tulip driver watcher. Error message: " + e.Message,
-                        LogUtils.MethodName(this)));
+                    _log.Message(string.Format("=== {0} IoAgentVxi11Server failed to setup tulip driver watcher. Error message: {1}",
+                        LogUtils.MethodName(this), e.Message));
                 }
                 if (_AgVxi11ServerTulipDriverWatcher != null)
                 {
@@ -117,8 +117,13 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxi11Server
                         LogUtils.MethodName(this)));
                 }                
             }
-            catch
+            catch (Exception e)
             {
+                if (_log != null)
+                {
+                    _log.Message(string.Format("=== {0} VXI-11 server auto config failed. Error message: {1}",
+                        LogUtils.MethodName(this), e.Message));
+                }
             }
             finally
             {
