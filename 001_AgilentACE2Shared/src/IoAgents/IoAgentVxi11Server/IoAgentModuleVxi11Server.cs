@@ -418,7 +418,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxi11Server
 
         public InterfaceDataRecord CreateInterfaceRepresentation(ModelInterface intfc)
         {
-            var result = new InterfaceDataRecord(intfc.PersistentId);
+            var result = new InterfaceDataRecord(intfc != null ? intfc.PersistentId : null);
 
             if (intfc == null)
             {
