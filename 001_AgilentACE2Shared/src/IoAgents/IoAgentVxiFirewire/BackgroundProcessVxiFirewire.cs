@@ -34,7 +34,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxiFirewire
                                        IConfigDll configDll, IInterfaceAgent agent,
                                        Connectivity.CommonOsAbstractions.IAceLog log)
         {
-            _discoveryTime = 10000;
+            _discoveryTime = discoveryTime;
             _server = server;
             _watcher = watcher;
             _configDll = configDll;
