@@ -563,14 +563,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentVxiFirewire
             List<ModelInterface> autoModel = new List<ModelInterface>();
             ModelInterface[] unconfigIntfc = GetUnconfiguredInterfaces(model);
 
+            int index = 0;
             foreach (ModelInterface client in unconfigIntfc)
             {
                 //Configure the lu
-                int lu = 16;
+                int lu = 16 + index;
                 client.Dirty = true;
                 client.LogicalUnit = lu.ToString();
-                client.VisaInterfaceId = "VXI0";
-                client.SiclInterfaceId = "vxi0";
+                client.VisaInterfaceId = "VXI" + index.ToString();
+                client.SiclInterfaceId = "vxi" + index.ToString();
+                index++;
                 if (_log != null)
                     _log.Message(string.Format("{0} add unconfig intfc lu:{1} visa:{2} sicl:{3}", 
                                 method, client.LogicalUnit, client.VisaInterfaceId, client.SiclInterfaceId));
