@@ -123,6 +123,7 @@ namespace Agilent.ACE2.Shared.Kingfisher
                     payload.Add("InterfaceChanges", arglist);
                 }
 
+                if (_bufferTimer != null) _bufferTimer.Dispose();
                 _bufferTimer = null;
                 if ((count > 0) && (payload != null) && (payload.Count > 0))
                     _pub.PublishThis("AceApi_InstrumentChanges", payload);
@@ -216,6 +217,7 @@ namespace Agilent.ACE2.Shared.Kingfisher
                 }
 
 
+                if (_bufferTimer != null) _bufferTimer.Dispose();
                 _bufferTimer = null;
             }
         }
