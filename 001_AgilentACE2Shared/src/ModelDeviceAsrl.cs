@@ -68,7 +68,9 @@ namespace Agilent.ACE2.Shared
 			bool isEqui = false;
 			if (dev != null)
 			{
-				if ((this.Parent as ModelInterfaceAsrl).AsrlPortNumber == (dev.Parent as ModelInterfaceAsrl).AsrlPortNumber)
+				ModelInterfaceAsrl thisIntface = this.Parent as ModelInterfaceAsrl;
+				ModelInterfaceAsrl devIntface = dev.Parent as ModelInterfaceAsrl;
+				if (thisIntface != null && devIntface != null && thisIntface.AsrlPortNumber == devIntface.AsrlPortNumber)
 				{
 					isEqui = true;	
 				}
@@ -88,7 +90,7 @@ namespace Agilent.ACE2.Shared
 				   SiclAddress == dev.SiclAddress &&
 				   AutoIdentify == dev.AutoIdentify &&
 				   StaticallyDefined == dev.StaticallyDefined &&
-				   (Parent as ModelInterfaceAsrl).IsSameState(dev.Parent)
+				   Parent is ModelInterfaceAsrl && Parent.IsSameState(dev.Parent)
 				  );
 			}
 			if (basicEquivalency)
