@@ -34,6 +34,8 @@ namespace Agilent.ACE2.Shared
         private int _port;
 
         private ModelElement _visaNameParent;
+
+        private ModelElement _siclAddressParent;
         #endregion
 
         #region Constructors and Destructor
@@ -271,9 +273,10 @@ namespace Agilent.ACE2.Shared
         {
             get
             {
-                if (string.IsNullOrEmpty(this._siclAddress))
+                if (this._siclAddressParent != this.Parent || string.IsNullOrEmpty(this._siclAddress))
                 {
                     this._siclAddress = this.BuildSiclAddress();
+                    this._siclAddressParent = this.Parent;
                 }
 
                 return this._siclAddress;
