@@ -115,9 +115,9 @@ namespace Agilent.ACE2.Shared
                 object v;
                 object m;
                 object i;
-                v = Int32.Parse(VendorId);
-                m = Int32.Parse(ModelId);
-                i = Int32.Parse(UsbInterfaceNumber);
+                v = TryParse(VendorId);
+                m = TryParse(ModelId);
+                i = TryParse(UsbInterfaceNumber);
                 addr = string.Format("{0}[{1}::{2}::{3}::{4}]", intfc.SiclInterfaceId, v, m, SerialNumber, i);
             }
             return addr;
