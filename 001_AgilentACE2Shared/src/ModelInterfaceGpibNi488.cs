@@ -85,6 +85,10 @@ namespace Agilent.ACE2.Shared
             copyElement.NiBoardNumber = NiBoardNumber;
             copyElement.NiBusAddress = NiBusAddress;
             copyElement.NiSystemController = NiSystemController;
+            copyElement.NiStartWithRENTrue = NiStartWithRENTrue;
+            copyElement.NiIopenTimeout = NiIopenTimeout;
+            copyElement.NiIrqLoopDelay = NiIrqLoopDelay;
+            copyElement.NiIcloseDelay = NiIcloseDelay;
         }
     }
 }
