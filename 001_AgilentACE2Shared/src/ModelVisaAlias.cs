@@ -171,7 +171,7 @@ namespace Agilent.ACE2.Shared
                     updatedAliases.Add(eachAlias);
                 }
                 // case where both old and new exist
-                else if (eachAlias.SiclTarget == newTarget.SiclAddress)
+                else if (!string.IsNullOrEmpty(oldSiclAddress) && eachAlias.SiclTarget == oldSiclAddress)
                 {
                     eachAlias.SiclTarget = newTarget.SiclAddress;
                     updatedAliases.Add(eachAlias);
@@ -227,9 +227,10 @@ namespace Agilent.ACE2.Shared
         /// <returns></returns>
         public ModelVisaAlias GetVisaAliasByAliasName(string name)
         {
-            if (_aliases.ContainsKey(name))
+            ModelVisaAlias found;
+            if (_aliases.TryGetValue(name, out found))
             {
-                return _aliases[name];
+                return found;
             }
             return null;
         }
