@@ -244,17 +244,20 @@ namespace Agilent.ACE2.Shared
         static int ParseInt(string value, int defaultValue)
         {
             int returnInt = defaultValue;
+            int parsedInt;
             if (string.IsNullOrEmpty(value))
             {
                 return returnInt;
             }
             if (value.StartsWith("0x", StringComparison.CurrentCultureIgnoreCase))
             {
-                int.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out returnInt);
+                if (int.TryParse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out parsedInt))
+                    returnInt = parsedInt;
             }
             else
             {
-                int.TryParse(value, out returnInt);
+                if (int.TryParse(value, out parsedInt))
+                    returnInt = parsedInt;
             }
             return returnInt;
         }
