@@ -154,6 +154,7 @@ namespace Agilent.ACE2.Shared.OtherAgents.IVI_Drivers
                 string version = string.Empty;
                 try
                 {
+                    Drivers.Clear();
                     // IVI Configuration Store 2.0 Specification
                     IviConfigStore store = new IviConfigStoreClass();
                     if (!string.IsNullOrWhiteSpace(ConfigStorePath))
