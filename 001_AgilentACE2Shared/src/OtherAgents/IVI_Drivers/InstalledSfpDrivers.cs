@@ -128,7 +128,7 @@ namespace Agilent.ACE2.Shared.OtherAgents.IVI_Drivers
                                 continue;
                             foreach (string sfp in RegAccessor.GetSubKeyNames(sfpKey))
                             {
-                                RegistryKey irk = RegAccessor.OpenSubKey(sfpKey, sfp);
+                                using (RegistryKey irk = RegAccessor.OpenSubKey(sfpKey, sfp))
                                 if (irk != null)
                                 {
                                     SfpInfo info = new SfpInfo();
