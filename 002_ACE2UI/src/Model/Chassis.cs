@@ -67,6 +67,8 @@ namespace ACE2_UI.Model
                 PciBusSegmentList = chassis.PciBusSegmentList;
                 PciBusNumberList = chassis.PciBusNumberList;
                 _slotListRaw = chassis.SlotListRaw;
+                Settings = chassis.Settings;
+                ControllerAddressRaw = chassis.ControllerAddressRaw;
                 ControllerAddress = chassis.ControllerAddress;
                 ShelfManagerAddress = chassis.ShelfManagerAddress;
                 BackplaneAddress = chassis.BackplaneAddress;
