@@ -165,7 +165,7 @@ namespace ACE2_UI.Model
             this.ImageTimeStamp = 0;
             this.ImageWidth = 0;
             this.InstrumentInformationViewType = string.Empty;
-            this.RecordType = string.Empty;
+            this.RecordType = "Instrument";
             this.Sfp = string.Empty;
             this.Description = string.Empty;
             this.FavoriteSetting = FavoriteValue.Unfavorite;
