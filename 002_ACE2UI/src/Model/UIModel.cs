@@ -631,7 +631,7 @@ namespace ACE2_UI.Model
             {
                 Monitor.Enter(_lock);
 
-                return _chassis[chassisNumber];
+                return _chassis.ContainsKey(chassisNumber) ? _chassis[chassisNumber] : null;
             }
             finally
             {
