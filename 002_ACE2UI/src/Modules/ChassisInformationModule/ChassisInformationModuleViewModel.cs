@@ -106,8 +106,12 @@ namespace ACE2_UI.Modules.ChassisInformationModule
 				{
 					GlobalCommands.LaunchSoftFrontPanelCommand.Execute(sfpLaunch);
 				}
-				catch (ApplicationException)
+				catch (ApplicationException ae)
 				{
+					if (_container != null && _container.IsRegistered<ILoggerFacade>())
+						_container.Resolve<ILoggerFacade>().Log(string.Format(
+							"Error trapped from GlobalCommands.LaunchSoftFrontPanelCommand. Error is\n{0}"
+							, ae.Message), Category.Warn, Priority.Low);
 				}
 			}
 		}
@@ -123,6 +127,8 @@ namespace ACE2_UI.Modules.ChassisInformationModule
 		public ChassisInformationModuleViewModel(UiModel model, IUnityContainer container)
 			: base(model, container)
 		{
+			if (container != null && container.IsRegistered<ILoggerFacade>())
+				_log = container.Resolve<ILoggerFacade>();
 			IsActive = true;
 		}
 
@@ -133,7 +139,7 @@ namespace ACE2_UI.Modules.ChassisInformationModule
 			get   
 			{
 				if (mDeleteCommand == null)
-					mDeleteCommand = new Microsoft.Practices.Prism.Commands.DelegateCommand(() => this.Model.Server_DeleteChassis(this.ChassisNumber), () => TargetChassis.Deletable);
+					mDeleteCommand = new Microsoft.Practices.Prism.Commands.DelegateCommand(() => this.Model.Server_DeleteChassis(this.ChassisNumber), () => TargetChassis != null && TargetChassis.Deletable);
 				return mDeleteCommand;
 			}
 		}
@@ -453,7 +459,10 @@ namespace ACE2_UI.Modules.ChassisInformationModule
 		private string GetLegacyFormatAddress()
 		{
 			// find the type 5 GPIB1::7 formatted address.
-			Address legacyAddress = this.Model.GetAddressesForId(InstrumentInfo).FirstOrDefault(x => !x.VisaAddress.Contains("-") && !x.VisaAddress.Contains("CHASSIS"));
+			Address controllerAddress = this.Model.Addresses.FirstOrDefault(x => x.VisaAddress == this.TargetChassis.ControllerAddress);
+			if (controllerAddress == null)
+				return this.TargetChassis.ControllerAddress;
+			Address legacyAddress = this.Model.GetAddressesForId(controllerAddress.Id).FirstOrDefault(x => !x.VisaAddress.Contains("-") && !x.VisaAddress.Contains("CHASSIS"));
 
 			if (legacyAddress != null)
 				return legacyAddress.VisaAddress;
