@@ -422,6 +422,15 @@ namespace ACE2_UI.Modules.ChassisInformationModule
                 // Update data
                 if (DataParent != null)
                 {
+                    if (IsRouteRight)
+                    {
+                        SegmentInfo next = DataParent.Parent.GetNext(DataParent);
+                        if (next != null)
+                        {
+                            next.RoutingSourceBus[TriggerLine] = 0;
+                            next.RoutingSourceTrigger[TriggerLine] = 0;
+                        }
+                    }
                     DataParent.RoutingSourceBus[TriggerLine] = SourceBus;
                     DataParent.RoutingSourceTrigger[TriggerLine] = SourceTrigger;
                 }
