@@ -321,10 +321,14 @@ namespace ACE2_UI.Modules.ChassisInformationModule {
                 }, 
                 (error) => {
                     errors.Add(error);
+                    ErrorMessage = error;
                     // On failure the loading flag is reset and the command state refreshed, so
                     // Refresh can be used again.
                     IsLoading = false;
                     UpdateRefrashState();
+                    System.Windows.Application.Current.Dispatcher.BeginInvoke(
+                        new Action(() => HideNotification()),
+                        System.Windows.Threading.DispatcherPriority.Input);
                 });
         }
 
