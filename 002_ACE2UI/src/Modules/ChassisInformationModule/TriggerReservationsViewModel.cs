@@ -87,7 +87,7 @@ namespace ACE2_UI.Modules.ChassisInformationModule
       // Runs later on the UI thread, and a null record leaves the grid empty. It clears again so
       // that when loads overlap, only the last record to arrive stays shown.
       Action<TriggerInformationRecord> initialize = (record) => {
-        if (record == null)
+        if (record == null || chassisNumber != ChassisNumber)
           return;
 
         CleanBuses();
@@ -133,6 +133,8 @@ namespace ACE2_UI.Modules.ChassisInformationModule
         },
         error => {
           errors.Add(error);
+          System.Windows.Application.Current.Dispatcher.BeginInvoke(
+            new Action(() => { if (chassisNumber == ChassisNumber) NotificationText = error; }));
         });
     }
     
@@ -149,34 +151,42 @@ namespace ACE2_UI.Modules.ChassisInformationModule
     {
       this.SetDirty();
     }
+
+    private void ReportSaveError(string error)
+    {
+      System.Windows.Application.Current.Dispatcher.BeginInvoke(
+        new Action(() => { NotificationText = error; SetDirty(); }));
+    }
     
     private void SaveChanges()
     {
       var errors = new List<string>();
+      var chassisNumber = this.ChassisNumber;
+      var selections = Buses.Select(x => new { x.BusNumber, Selected = x.Values.Select(v => v.IsSelected).ToList() }).ToList();
       Model.API.GetTriggerInformationAsync(
-        this.ChassisNumber,
+        chassisNumber,
         map => {
           // Re-reads the service's current record instead of reusing the loaded one, so only the
           // reservation flags are overwritten.
-          var information = Model.API.DecodeTriggerInformationData(this.ChassisNumber, map);
-          foreach (var viewModel in Buses)
+          var information = Model.API.DecodeTriggerInformationData(chassisNumber, map);
+          foreach (var viewModel in selections)
           {
             // Buses are paired by BusNumber and lines by position. Each edited bus must still
             // exist in the fresh record, with at least as many Values as ReservedLines.
             var bus = information.TriggerBusses.FirstOrDefault(x => x.BusNumber == viewModel.BusNumber);
             for (int index = 0; index < bus.ReservedLines.Length; index++)
-              bus.SetReservedLine(index, viewModel.Values[index].IsSelected);
+              bus.SetReservedLine(index, viewModel.Selected[index]);
           }
 
           
           // The write is issued inside the read callback, so it always follows the read.
           this.Model.API.UpdateTriggerInformationAsync(
-            ChassisNumber,
+            chassisNumber,
             information,
             data => { },
-            error => {errors.Add(error); });
+            error => {errors.Add(error); ReportSaveError(error); });
         },
-        error => { errors.Add(error); });
+        error => { errors.Add(error); ReportSaveError(error); });
     }
 
     private void LoadTestData()
