@@ -88,10 +88,10 @@ namespace ACE2_UI.Modules.ChassisInformationModule
       route.CanEmptyRoute  = route.IsRouteRight && route.IsRightReservationDefault || route.IsRouteLeft && route.IsLeftReservationDefault;
       var enabled          = route.CanRouteLeft || route.CanRouteRight;
 
-      if (!route.CanRouteLeft && route.IsRouteLeft && reservationLeft.IsDefaultReserver)
+      if (!route.CanRouteLeft && route.IsRouteLeft && route.IsLeftReservationDefault)
         route.IsRouteLeft = false;
 
-      if (!route.CanRouteRight && route.IsRouteRight && reservationRight.IsDefaultReserver)
+      if (!route.CanRouteRight && route.IsRouteRight && route.IsRightReservationDefault)
         route.IsRouteRight = false;
       
       route.IsEnable = enabled;
@@ -104,7 +104,7 @@ namespace ACE2_UI.Modules.ChassisInformationModule
         if (rightRoute.IsRouteLeft)
         {
           route.CanRouteRight = false;
-          if (reservationLeft.IsDefaultReserver == false)
+          if (route.IsLeftReservationDefault == false)
             route.IsEnable = false;
         }
         else
@@ -119,7 +119,7 @@ namespace ACE2_UI.Modules.ChassisInformationModule
         if (leftRoute.IsRouteRight)
         {
           route.CanRouteLeft = false;
-          if (reservationRight.IsDefaultReserver == false)
+          if (route.IsRightReservationDefault == false)
             route.IsEnable = false;
         }
         else
