@@ -75,8 +75,8 @@ namespace ACE2_UI.Modules.ChassisModule
         /// <returns></returns>
         public override string GetNavigateMessage()
         {
-            FrameworkElement subregionView = _rm.Regions["ChassisDetailRegion"].ActiveViews.First() as FrameworkElement;
-            ChassisBaseViewModel subviewModel = subregionView.DataContext as ChassisBaseViewModel;
+            FrameworkElement subregionView = _rm.Regions["ChassisDetailRegion"].ActiveViews.FirstOrDefault() as FrameworkElement;
+            ChassisBaseViewModel subviewModel = (subregionView != null) ? subregionView.DataContext as ChassisBaseViewModel : null;
 
             if (subviewModel != null)
             {
@@ -123,8 +123,8 @@ namespace ACE2_UI.Modules.ChassisModule
         /// </summary>
         private bool AllowNavigateAway()
         {
-            FrameworkElement subregionView = _rm.Regions["ChassisDetailRegion"].ActiveViews.First() as FrameworkElement;
-            ChassisBaseViewModel subviewModel = subregionView.DataContext as ChassisBaseViewModel;
+            FrameworkElement subregionView = _rm.Regions["ChassisDetailRegion"].ActiveViews.FirstOrDefault() as FrameworkElement;
+            ChassisBaseViewModel subviewModel = (subregionView != null) ? subregionView.DataContext as ChassisBaseViewModel : null;
 
             if (subviewModel == null)
             {
@@ -309,8 +309,8 @@ namespace ACE2_UI.Modules.ChassisModule
         /// </summary>
         public override void ConfirmNavigationRequest(NavigationContext navigationContext, Action<bool> continuationCallback)
         {
-            FrameworkElement shellView = _rm.Regions["ChassisDetailRegion"].ActiveViews.First() as FrameworkElement;
-            object viewModel = shellView.DataContext;
+            FrameworkElement shellView = _rm.Regions["ChassisDetailRegion"].ActiveViews.FirstOrDefault() as FrameworkElement;
+            object viewModel = (shellView != null) ? shellView.DataContext : null;
             IConfirmNavigationRequest confirm = null;
 
             if (shellView is IConfirmNavigationRequest)
