@@ -26,10 +26,11 @@ namespace ACE2_UI.Modules.VisaSettingsModule
         ArgMap mSettings;
 
         bool mEnableAgilent488;
+        volatile bool mLoaded;
 
         /// <summary>
-        /// Starts with an empty ArgMap so SaveChanges has a map to write into even before any load
-        /// succeeds.
+        /// Starts with an empty ArgMap so mSettings is never null before any load succeeds;
+        /// SaveChanges sends nothing until a load has succeeded.
         /// </summary>
         public Agilent488OptionsViewModel(IUnityContainer container, IRegionManager regionManager) {
             mContainer = container;
@@ -76,6 +77,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
             // dirty.
             mApi.GetKeysight488OptionsAsync(map => {
                 mSettings = map;
+                mLoaded = true;
 
                 ((Action)(() => {
                     ReadValues(map);
@@ -83,6 +85,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
                 })).BeginInvoke();
             },
             error => {
+                mLoaded = false;
             });
         }
        
@@ -95,6 +98,16 @@ namespace ACE2_UI.Modules.VisaSettingsModule
         }
         
         private void SaveChanges() {
+            if (!mLoaded) {
+                IEventAggregator eventAggregator = mContainer.Resolve<IEventAggregator>();
+                if (eventAggregator != null) {
+                    string msg = SR.GetString("MessageUnableToChangeKeysight488State");
+                    eventAggregator.GetEvent<StatusBarMessageEvent>().Publish(new NotificationMessage(msg, NotificationMessageType.Serious));
+                }
+                InitializeValues();
+                return;
+            }
+
             mSettings.SetBoolValue("Agilent488Enabled", EnableAgilent488);
 
             mApi.UpdateKeysight488OptionsAsync(mSettings, map => {
