@@ -166,11 +166,17 @@ namespace ACE2_UI.Modules.VisaSettingsModule
         }
        
         private void SaveChanges() {
-            // Each list must have a selected option; otherwise FirstOrDefault returns null and
-            // reading Value throws.
-            mSettings.SetStringValue("Logging", mVisaOptions.FirstOrDefault(x => x.IsSelected).Value);
-            mSettings.SetBoolValue("DefaultLockWait", mLockwaitOptions.FirstOrDefault(x => x.IsSelected).Value);
-            mSettings.SetBoolValue("UseLegacyPxiInstrFormat", mPxiFormOptions.FirstOrDefault(x => x.IsSelected).Value);
+            // Each list must have a selected option; otherwise nothing is saved.
+            SelectableViewModel<string> selectedLog = mVisaOptions.FirstOrDefault(x => x.IsSelected);
+            SelectableViewModel<bool> selectedLock = mLockwaitOptions.FirstOrDefault(x => x.IsSelected);
+            SelectableViewModel<bool> selectedPxi = mPxiFormOptions.FirstOrDefault(x => x.IsSelected);
+            if (selectedLog == null || selectedLock == null || selectedPxi == null) {
+                AcceptState = AcceptStates.Failed;
+                return;
+            }
+            mSettings.SetStringValue("Logging", selectedLog.Value);
+            mSettings.SetBoolValue("DefaultLockWait", selectedLock.Value);
+            mSettings.SetBoolValue("UseLegacyPxiInstrFormat", selectedPxi.Value);
 
             // The page is set clean only when the service confirms the update.
             mApi.UpdateVisaOptionsAsync(mSettings, map => {
