@@ -18,6 +18,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
     using System.ComponentModel;
     using System.Linq;
     using System.Windows;
+    using System.Windows.Threading;
 
     using Agilent.Tlo.Kf.Comm;
     using ACE2_UI.Interface_Definitions;
@@ -292,15 +293,15 @@ namespace ACE2_UI.Modules.VisaSettingsModule
                         }
 
                         string preferredVisaName = map.GetString("PreferredVisaC");
-                        // The preferred name is matched against the freshly built vendors. Only
-                        // the field is written, not the PreferredVisa property, so no events fire
-                        // yet; UpdateEnabledVisas below reads this value as its last selection.
+                        // The preferred name is matched against the freshly built vendors. The
+                        // PreferredVisa property is written so the Preferred flag moves to the new
+                        // vendor; UpdateEnabledVisas below reads this value as its last selection.
                         // When no vendor matches, the field keeps its previous object, and that
                         // object's name is used instead.
                         var selectPreferredVisaVM = this.mInstalledVisas.FirstOrDefault(x => x.Name == preferredVisaName);
                         if (selectPreferredVisaVM != null)
                         {
-                            this.mPreferredVisa = selectPreferredVisaVM;
+                            this.PreferredVisa = selectPreferredVisaVM;
                         }
 
                         this.mInstalledVisaNets.Clear();
@@ -319,7 +320,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
                         var selectPreferredVisaNetVM = this.mInstalledVisaNets.FirstOrDefault(x => x.Name == preferredVisaNetName);
                         if (selectPreferredVisaNetVM != null)
                         {
-                            this.mPreferredVisaNet = selectPreferredVisaNetVM;
+                            this.PreferredVisaNet = selectPreferredVisaNetVM;
                         }
 
                         // Both enabled lists are rebuilt only after both installed lists and both
@@ -391,6 +392,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
                     {
                         // Any failure in the rebuild is logged when a logger resolves and is
                         // reported as a Serious status-bar message; the exception is not rethrown.
+                        this.IsLoading = false;
                         string message = string.Format("In ConfigureVisa64BitSettingsViewModel.ParseData, an exception was caught and suppressed: {0}", ex.Message);
                         // eat the exception.
                         ILoggerFacade logger = this.mContainer.Resolve<ILoggerFacade>();
@@ -406,9 +408,9 @@ namespace ACE2_UI.Modules.VisaSettingsModule
                     }
                 };
 
-            // BeginInvoke runs the action asynchronously on a thread-pool thread, so ParseData
+            // BeginInvoke queues the action asynchronously on the UI dispatcher, so ParseData
             // returns before the rebuild is done.
-            action.BeginInvoke();
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
         }
 
         /// <summary>
