@@ -767,7 +767,7 @@ namespace ACE2_UI.Modules.VisaSettingsModule
       }
       else
       {
-        message = String.Format(Properties.Resources.FormatDeleteAliasForVisa, this.SelectedAlias);
+        message = String.Format("Alias {0} could not be deleted.", this.SelectedAlias);
       }
 
       this.NotificationText = message;
