@@ -266,13 +266,19 @@ using System.Runtime.CompilerServices;
                               UriKind.Relative);
             // If the region manager is null, the method returns above, and nothing is navigated or
             // recorded.
-            _rm.RequestNavigate("ViewsBarRegion", uri);
+            _rm.RequestNavigate("ViewsBarRegion", uri, result =>
+            {
+                if (result.Result != true)
+                {
+                    return;
+                }
 
-			// The same region and URI are stored in the global journal, so that journal can replay
-			// this tab switch.
+			// Once the switch completes, the same region and URI are stored in the global journal,
+			// so that journal can replay this tab switch.
 			Infrastructure.NavigationRecord record = new NavigationRecord("ViewsBarRegion", uri);
 			var navigationJournal = _container.Resolve<IGlobalNavigationJournal>();
 			navigationJournal.RecordNavigation(record);
+            });
         }
 
         /// <summary>
@@ -292,25 +298,24 @@ using System.Runtime.CompilerServices;
                 if (confirmNavigateVm != null)
                 {
                     // The page's answer is forwarded to Prism's callback from inside its own
-                    // callback, and is also kept so the code below can act on it.
+                    // callback, which also acts on it.
                     confirmNavigateVm.ConfirmNavigationRequest(navigationContext,
                         canNavigate=>
                             {
                                 allowNavigateAway = canNavigate;
+
+                                // A refusal leaves the page in place, so the last recorded button is checked
+                                // again to undo the highlight of the button just clicked.
+                                if (allowNavigateAway == false)
+                                {
+                                    if (_currentButton != null)
+                                    {
+                                        _currentButton.IsChecked = true;
+                                    }
+                                }
+
                                 continuationCallback(allowNavigateAway);
                             });
-
-                    // A refusal leaves the page in place, so the last recorded button is checked
-                    // again to undo the highlight of the button just clicked.
-                    if (allowNavigateAway == false)
-                    {
-                        if (_currentButton != null)
-                        {
-                            _currentButton.IsChecked = true;
-                        }
-
-                        return;
-                    }
 
                     return;
                 }
