@@ -263,6 +263,7 @@ namespace ACE2_UI.ModulesUiAgents
                     (msg) =>
                     {
                         _errors.Add(msg);
+                        this.NotificationText = msg;
                     }
                 );
 
@@ -279,6 +280,7 @@ namespace ACE2_UI.ModulesUiAgents
                     (msg) =>
                     {
                         _errors.Add(msg);
+                        this.NotificationText = msg;
                     }
                 );
             }
