@@ -392,6 +392,7 @@ namespace ACE2_UI.ModulesUiAgents.UiAgentBase
             }
             else
             {
+                _submitVisaAddress = null;
                 if (AcceptState == AcceptStates.Failed && AcceptMessage.Length > 0)
                     NotificationText = AcceptMessage;
                 SetClean();
@@ -752,9 +753,9 @@ namespace ACE2_UI.ModulesUiAgents.UiAgentBase
                 {
                     string errMsg = string.Format(SR.GetString("ErrorGetDeviceDataFormat"), AgentName, DeviceName, ex.Message);
                     _log.Log(errMsg, Category.Exception, Priority.Medium);
-                    TestMessage = string.Format(ACE2_UI.Properties.Resources.LabelTestStatus_Failed, ex.Message);
-                    TestIdentity = string.Empty;
                 }
+                TestMessage = string.Format(ACE2_UI.Properties.Resources.LabelTestStatus_Failed, ex.Message);
+                TestIdentity = string.Empty;
             }
         }
 
