@@ -105,6 +105,10 @@ namespace ACE2_UI.Services
                         (string ret) => { errorCallback(ret); },
                         timeout);
             }
+            else
+            {
+                errorCallback("No comm manager instance available");
+            }
         }
 
         public object GetServerSnapshot(int timeoutMSec)
@@ -222,6 +226,7 @@ namespace ACE2_UI.Services
                     }
                     , (string msg) =>
                     {
+                        _eventAggregator.GetEvent<ServiceAceAcknowledgmentEvent>().Unsubscribe(token);
                         complete = true;
                     }
                     , ApiTimeout);
@@ -851,7 +856,7 @@ namespace ACE2_UI.Services
 
             this.CallApi("Ace-AddOrUpdateDeviceManually", parms
                         , (ArgMap arg) => { ret = arg; complete = true; }
-                        , (string msg) => { ret = msg; complete = true; }
+                        , (string msg) => { _eventAggregator.GetEvent<ServiceAceAcknowledgmentEvent>().Unsubscribe(token); ret = msg; complete = true; }
                         , ApiTimeout);
 
             while (!complete) { Thread.Sleep(20); }
@@ -1383,6 +1388,14 @@ namespace ACE2_UI.Services
             if (_serving)
             {
                 this.RemoveSubscription("AceApi_InstrumentChanges", new SubscriberFunc(this.ServerApiSubscriber_AceInstrumentChanges));
+                this.RemoveSubscription("DriverUpdates", new SubscriberFunc(this.ServerApiSubscriber_AceDriverUpdates));
+                this.RemoveSubscription("AceAcknowledgment", new SubscriberFunc(this.ServerApiSubscription_AceAcknowledgment));
+                this.RemoveSubscription("AceRemoteDeviceSearchStatus", new SubscriberFunc(this.ServerApiSubscription_RemoteDeviceStatus));
+                this.RemoveSubscription("AceRemoteIoServerStatus", new SubscriberFunc(this.ServerApiSubscriber_RemoteIoServerStatus));
+                this.RemoveSubscription("AcePxiDiscoveryPerformed", new SubscriberFunc(this.PxiDiscoveryBegunCallback));
+                this.RemoveSubscription("AgentAnnouncements", new SubscriberFunc(this.ServerMessageAnnouncements));
+                this.RemoveSubscription("Ace-AliasUpdated", new SubscriberFunc(this.ServerAliasesUpdated));
+                this.RemoveSubscription("Ace-FavoritesUpdated", new SubscriberFunc(this.ServerFavoritesUpdated));
                 _serving = false;
             }
         }
