@@ -30,7 +30,7 @@ namespace ACE2_UI.UI
             bistraSkin.RegisterSkinRelationship(typeof(AceCustomSkin), SkinMergeOrder.After | SkinMergeOrder.Before, SkinCompatibility.High, SkinMiscRelationships.High);
             
             // If we are using the Chrome skin then Ace is after it
-            bistraSkin.RegisterSkinRelationship(typeof(ChromeSkinFragment), SkinMergeOrder.After | SkinMergeOrder.Before, SkinCompatibility.High, SkinMiscRelationships.High);
+            RegisterSkinRelationship(typeof(ChromeSkinFragment), SkinMergeOrder.After, SkinCompatibility.High, SkinMiscRelationships.High);
         }
         #endregion
     }
