@@ -52,6 +52,11 @@ namespace ACE2_UI.UI
                 return;
             }
 
+            if (obj.Command == null)
+            {
+                return;
+            }
+
             // Marking the key handled stops the space from also reaching ancestor handlers.
             e.Handled = true;
             // Runs the hyperlink's Command with a null parameter, ignoring any CommandParameter,
