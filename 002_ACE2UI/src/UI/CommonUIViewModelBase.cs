@@ -118,7 +118,7 @@ namespace ACE2_UI.UI
             {
                 notificationText = GetFailedAcceptMessage();
             }
-            if (string.IsNullOrEmpty(notificationText))
+            if (string.IsNullOrEmpty(notificationText) && AcceptState != AcceptStates.Failed)
             {
                 notificationText = GetSuccessAcceptMessage();
             }
