@@ -55,8 +55,11 @@ namespace ACE2_UI.UI
 
             // Example: the user types "007"; ConvertBack stores "007" and returns 7, and when the
             // binding then calls Convert with 7 the result is "007" rather than "7". The stored
-            // text is returned whatever int is passed in.
-            string retVal = (mLastConvertBackString ?? value.ToString());
+            // text is returned only when it still parses to the int passed in.
+            int storedNum;
+            string retVal = (mLastConvertBackString != null && Int32.TryParse(mLastConvertBackString, out storedNum) && storedNum == (int)value)
+                ? mLastConvertBackString
+                : value.ToString();
 
             // Cleared after one use, so later source updates show the int's normal formatting.
             mLastConvertBackString = null;
