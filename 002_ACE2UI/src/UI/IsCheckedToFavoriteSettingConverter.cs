@@ -94,7 +94,7 @@ namespace ACE2_UI.UI
                 return DependencyProperty.UnsetValue;
             }
 
-            if (!(value is Nullable<bool>))
+            if (value != null && !(value is Nullable<bool>))
             {
                 return DependencyProperty.UnsetValue;
             }
