@@ -21,10 +21,10 @@ namespace ACE2_UI.UI
 
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // All stops at the first false and gives true for an empty array; the cast throws on a
-            // null or non-bool entry, for example DependencyProperty.UnsetValue while a binding is
-            // still unresolved.
-            return values.All(x => (bool)x);
+            // All stops at the first false and gives true for an empty array; a null or non-bool
+            // entry, for example DependencyProperty.UnsetValue while a binding is
+            // still unresolved, counts as false.
+            return values.All(x => x is bool && (bool)x);
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
