@@ -75,12 +75,12 @@ namespace ACE2_UI.UI
 
         /// <summary>
         /// The callback runs for every change of ShowNotification, a change to false included, and
-        /// shows the notice without looking at the new value.
+        /// shows the notice only when the new value is true.
         /// </summary>
         private static void OnShowNotificationChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var behavior = d as ShowNotificationBehavior;
-            if (behavior != null)
+            if (behavior != null && (bool)e.NewValue)
             {
                 behavior.DisplayNotification();
             }
@@ -126,7 +126,7 @@ namespace ACE2_UI.UI
         {
             // Retries the lookup when attach time found no INavigable context, which covers a
             // DataContext assigned after the behavior was attached.
-            if (mContext == null)
+            if (mContext == null && AssociatedObject != null)
             {
                 mContext = AssociatedObject.DataContext as ACE2_UI.Infrastructure.INavigable;
             }
