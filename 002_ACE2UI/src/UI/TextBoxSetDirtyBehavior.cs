@@ -143,17 +143,17 @@ namespace ACE2_UI.UI
                 return;
             }
 
-            // An empty box skips all of the following, so clearing the text leaves any earlier
-            // pending name and dirty state on the view model as they were.
+            // An empty box is legal: it is clean when no visa address is set either, and otherwise
+            // drops any earlier pending name, so clearing the text never leaves a stale name.
             ManageAliasesViewModel theViewModel = varTextBox.DataContext as ManageAliasesViewModel;
 
-            // Check that we don't have an empty string
-            if (!string.IsNullOrEmpty(varTextBox.Text))
+            // Check that we have text to examine
+            if (varTextBox.Text != null)
             {                
                 // Legal means every character passes ValidateAliasSyntax and the length is at most
                 // MAX_ALIAS_NAME_LENGTH; the preview filter checks length before a keystroke is
                 // added, so text can still go over the limit and land in the illegal branch.
-                bool varNewValueIsLegal = ValidateAliasSyntax(varTextBox.Text)
+                bool varNewValueIsLegal = string.IsNullOrEmpty(varTextBox.Text) || ValidateAliasSyntax(varTextBox.Text)
                                            &&
                                            (varTextBox.Text.Length <= ManageAliasesViewModel.MAX_ALIAS_NAME_LENGTH);
 
