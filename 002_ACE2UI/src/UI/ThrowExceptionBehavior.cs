@@ -53,7 +53,7 @@ namespace ACE2_UI.UI
             }
             else
             {
-                // A right click at any other count leaves the state as it is; for example, after
+                // A right click at a lower count leaves the state as it is; for example, after
                 // two left clicks, two more left clicks and then a right click still throw.
                 if (mClickCount == TotalCount)
                 {
@@ -62,6 +62,11 @@ namespace ACE2_UI.UI
                     mStartMonitor = false;
                     mClickCount = 0;
                     throw new Exception(Resources.Exception_TestException);
+                }
+                else if (mClickCount > TotalCount)
+                {
+                    // Too many left clicks; this right click starts the count again.
+                    mClickCount = 0;
                 }
             }
         }
