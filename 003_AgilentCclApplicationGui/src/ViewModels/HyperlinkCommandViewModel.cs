@@ -58,7 +58,9 @@ namespace Agilent.Ccl.Application.Gui.ViewModels
             {
                 // See: http://social.msdn.microsoft.com/Forums/en/wpf/thread/c0eeab29-781a-4e7b-93c2-ed8b2dc61bc6
                 var psi = new ProcessStartInfo { UseShellExecute = true, FileName = navigateUri.ToString() };
-                Process.Start(psi);
+                using (Process.Start(psi))
+                {
+                }
             }
             catch (Exception exception)
             {
