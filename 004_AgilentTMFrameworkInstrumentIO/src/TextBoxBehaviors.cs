@@ -27,11 +27,17 @@ namespace Agilent.TMFramework.InstrumentIO
 			// Elements that are not a TextBoxBase, such as a TextBlock, are ignored without error.
 			if (control != null)
 			{
-				control.TextChanged += (s, arg) =>
+				control.TextChanged -= OnTextChanged;
+				if ((bool)e.NewValue)
 				{
-					control.ScrollToEnd();
-				};
+					control.TextChanged += OnTextChanged;
+				}
 			}
+		}
+
+		private static void OnTextChanged(object sender, TextChangedEventArgs e)
+		{
+			((TextBoxBase)sender).ScrollToEnd();
 		}
 
 
