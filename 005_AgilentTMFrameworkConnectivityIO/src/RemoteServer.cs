@@ -35,9 +35,15 @@ namespace Agilent.TMFramework.Connectivity.IOServer
                 RemotingConfiguration.RegisterWellKnownServiceType(
                     wellKnownType, JalriLinInterface.ipcURIName, WellKnownObjectMode.SingleCall);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore.
+                if (mAppendTextDelegate != null)
+                {
+                    mAppendTextDelegate(string.Format(
+                        "RemoteServer: IPCPort={0} registration failed: {1}\n", this.mPort, ex.Message));
+                }
+
+                throw;
             }
 
             // Optional messaging
