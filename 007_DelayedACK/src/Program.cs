@@ -43,6 +43,7 @@ namespace DelayedACK
                     if (strInterfaceIPAddress == strDhcpIPAddress)
                     {
                         strInterfaceToModify = strInterfaceSubKeyName;
+                        rkInterfaceKeyOfInterest.Close();
                         break;
                     }
                 }
@@ -54,8 +55,10 @@ namespace DelayedACK
                 if (nEnableDhcp == 0 && strDhcpIPAddress != null && strDhcpIPAddress == strInterfaceIPAddress)
                 {
                     strInterfaceToModify = strInterfaceSubKeyName;
+                    rkInterfaceKeyOfInterest.Close();
                     break;
                 }
+                rkInterfaceKeyOfInterest.Close();
             }
             if (strInterfaceToModify != string.Empty)
             {
@@ -86,6 +89,7 @@ namespace DelayedACK
                         rkInterfaceModify.SetValue("TcpAckFrequency", nDelayedACKRegistryValue);
                         Console.WriteLine("Registry changed: reboot required.");
                     }
+                    rkInterfaceModify.Close();
                 }
                 catch (Exception exception)
                 {
@@ -99,6 +103,7 @@ namespace DelayedACK
             {
                 Console.WriteLine("No interface with that IP address found: no changes performed");
             }
+            rkInterfaces.Close();
         }
     }
 }
