@@ -1,7 +1,7 @@
 /*
  * Makes a TextBox select all its text whenever it gains focus, including focus given by a mouse
- * click. The click handler swallows the left button press and calls Focus, which raises GotFocus,
- * where SelectAll runs.
+ * click. When the box lacks focus, the click handler swallows the left button press and calls Focus,
+ * which raises GotFocus, where SelectAll runs.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -27,8 +27,10 @@ namespace Agilent.TMToolkit.Apps {
         /// which would otherwise undo the selection made on focus.
         /// </summary>
         private void AssociatedObject_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-            AssociatedObject.Focus();
-            e.Handled = true;
+            if (!AssociatedObject.IsKeyboardFocusWithin) {
+                AssociatedObject.Focus();
+                e.Handled = true;
+            }
         }
 
         private void OnGotFocus(object sender, RoutedEventArgs e) {
