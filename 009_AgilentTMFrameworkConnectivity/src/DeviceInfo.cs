@@ -371,7 +371,7 @@ namespace Agilent.TMFramework.Connectivity
 
 		private static long DeviceIdFromIBDF(int intf, int bus, int dev, int func)
 		{
-			long result = ((long)((intf & 0xFFFF) << 16) + (long)(bus & 0xFFFF) + (((dev & 0xFFFF) << 16)) + (long)(func & 0xFFFF));
+			long result = (((long)(intf & 0xFFFF) << 48) + ((long)(bus & 0xFFFF) << 32) + ((long)(dev & 0xFFFF) << 16) + (long)(func & 0xFFFF));
 			return result;
 		}
 
