@@ -210,7 +210,16 @@ namespace Keysight.Visa
 				_pendingResult = result;
 				
 				uint jobId;
-				bool completed = NativeWrapper.ReadAsync(_session.InternalHandle, pinnedBufferPointer, (int) count, out jobId);
+				bool completed;
+				try
+				{
+					completed = NativeWrapper.ReadAsync(_session.InternalHandle, pinnedBufferPointer, (int) count, out jobId);
+				}
+				catch
+				{
+					pinnedBuffer.Free();
+					throw;
+				}
 				
 				if (completed)
 				{	//	Job already completed. Done.
@@ -304,7 +313,16 @@ namespace Keysight.Visa
 				_pendingResult = result;
 				
 				uint jobId;
-				bool completed = NativeWrapper.WriteAsync(_session.InternalHandle, pinnedBufferPointer, (int) count, out jobId);
+				bool completed;
+				try
+				{
+					completed = NativeWrapper.WriteAsync(_session.InternalHandle, pinnedBufferPointer, (int) count, out jobId);
+				}
+				catch
+				{
+					pinnedBuffer.Free();
+					throw;
+				}
 				
 				if (completed)
 				{	//	Job already completed. Done.
