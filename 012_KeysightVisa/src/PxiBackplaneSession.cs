@@ -155,7 +155,7 @@ namespace Keysight.Visa
 		{
 			var destinationBus = _native.GetAttributeInt16(KeysightAttributeInt16.PxiBackplaneDestinationTriggerBus);
 			
-			UnmapTrigger(sourceBus, sourceLine, destinationBus, sourceLine);
+			UnmapTrigger(sourceBus, sourceLine, destinationBus, TriggerLine.All);
 		}
 
 		/// <summary>
