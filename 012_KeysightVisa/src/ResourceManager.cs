@@ -320,6 +320,7 @@ public class ResourceManager : IResourceManager, IDisposable
                         session = new GpibInterfaceSession(resourceName, accessModes, timeoutMilliseconds);
                         break;
                     case HardwareInterfaceType.GpibVxi:
+                        session = new GpibInterfaceSession(resourceName, accessModes, timeoutMilliseconds);
                         break;
                     default:
                         throw new ArgumentException(String.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.UnknownVisaInterfaceType, result.InterfaceType));
