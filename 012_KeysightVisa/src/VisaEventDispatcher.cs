@@ -104,7 +104,7 @@ namespace Keysight.Visa
             {
                 if (mEventListeners.ContainsKey(eventType))
                 {
-                    foreach (IVisaEventListener eventListener in mEventListeners[eventType])
+                    foreach (IVisaEventListener eventListener in mEventListeners[eventType].ToArray())
                     {
                         eventListener.OnEvent(mSession, eventType, context);
                     }
