@@ -150,9 +150,11 @@ namespace Keysight.Visa
 
         internal static bool IsResourceNameValidForSessionType(string resourceName, SessionType sessionType)
         {
-            var mgr = new ResourceManager();
-            var rsrc = mgr.Parse(resourceName);
-            mgr.Dispose();
+            ParseResult rsrc;
+            using (var mgr = new ResourceManager())
+            {
+                rsrc = mgr.Parse(resourceName);
+            }
 
             if (rsrc.ResourceClass == "INSTR" && rsrc.InterfaceType == HardwareInterfaceType.Gpib && sessionType == SessionType.GpibSession)
             {
