@@ -100,8 +100,8 @@ namespace RestoreIOLibConfig
 
 			DirectoryInfo dirIOReg_Intfcfg = new DirectoryInfo(strIORegInfoIntfcfgPath);
 			DirectoryInfo dirIOReg_Etc = new DirectoryInfo(strIORegInfoEtcPath);
-			FileInfo[] arrFiles = dirIOReg_Intfcfg.GetFiles();
-			DirectoryInfo[] arrSubDirs = dirIOReg_Etc.GetDirectories();
+			FileInfo[] arrFiles = dirIOReg_Intfcfg.Exists ? dirIOReg_Intfcfg.GetFiles() : new FileInfo[0];
+			DirectoryInfo[] arrSubDirs = dirIOReg_Etc.Exists ? dirIOReg_Etc.GetDirectories() : new DirectoryInfo[0];
 
 			// copy all the files
 			foreach (FileInfo fileTmp in arrFiles)
@@ -128,6 +128,7 @@ namespace RestoreIOLibConfig
 			ds.ReadXml (strIORegInfoXMLPath, XmlReadMode.ReadSchema);
 					
 			DataTable tables;
+			bool restoreFailed = false;
 			tables = ds.Tables["IORegEntries"];
 			foreach (DataRow row in tables.Rows)
 			{
@@ -142,6 +143,7 @@ namespace RestoreIOLibConfig
 				}
 				catch (Exception)
 				{
+					restoreFailed = true;
 				}
 			}
 
@@ -162,10 +164,12 @@ namespace RestoreIOLibConfig
 				}
 				catch (Exception)
 				{
+					restoreFailed = true;
 				}
 			}
 			
-			Directory.Delete(strIOInfoPath, true);
+			if (!restoreFailed)
+				Directory.Delete(strIOInfoPath, true);
 
 			// start "Agilent Instruments Discovery Service" 
 
