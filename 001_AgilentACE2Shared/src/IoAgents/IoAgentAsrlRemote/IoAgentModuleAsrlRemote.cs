@@ -893,7 +893,17 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
                             // set the I/O timeout.
                             ((IVisaIo)remoteClient).ViSetAttribute(theInstrumentHandle, VisaBase.VI_ATTR_TMO_VALUE, 2000);
 
-                            deviceData.ReadAndParseIdnStringData(remoteClient, theInstrumentHandle, visaAddress, false, 0, null);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(remoteClient, theInstrumentHandle, visaAddress, false, 0, null);
+                            }
+                            catch
+                            {
+                                remoteClient.ViClose(theInstrumentHandle);
+                                remoteClient.ViClose(defaultRM);
+                                factory.UngetRemoteClient(remoteClient);
+                                throw;
+                            }
 
                             // close the instrument session.
                             remoteClient.ViClose(theInstrumentHandle);

@@ -1038,7 +1038,25 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibNi488
                                 }
                             }
 
-                            deviceData.ReadAndParseIdnStringData(sessions, hVisaInstr, visaAddress, false, 5000, accessingDeviceName);
+                            try
+                            {
+                                deviceData.ReadAndParseIdnStringData(sessions, hVisaInstr, visaAddress, false, 5000, accessingDeviceName);
+                            }
+                            catch
+                            {
+                                sessions.ViClose(hVisaInstr);
+                                if (needUnlock)
+                                {
+                                    sessions.ViUnlock(hIntfcSession);
+                                }
+                                if (hIntfcSession > 0)
+                                {
+                                    sessions.ViClose(hIntfcSession);
+                                }
+                                sessions.ViClose(defaultRm);
+                                factory.UngetRemoteClient(sessions);
+                                throw;
+                            }
 
                             sessions.ViClose(hVisaInstr);
 
