@@ -182,9 +182,9 @@ namespace Agilent.ACE2.Shared
 
             if (remoteInterface != null)
             {
-                int iVendorId = int.Parse(VendorId);
-                int iModelId = int.Parse(ModelId);
-                int iUsbInterfaceNumber = int.Parse(UsbInterfaceNumber);
+                int iVendorId = TryParse(VendorId, 0);
+                int iModelId = TryParse(ModelId, 0);
+                int iUsbInterfaceNumber = TryParse(UsbInterfaceNumber, 0);
 
                 siclAddress = string.Format("{0}[{1}::{2}::{3}::{4}]", remoteInterface.LANName, iVendorId, iModelId, SerialNumber, iUsbInterfaceNumber);
             }
