@@ -96,7 +96,7 @@ namespace ACE2_UI.ModulesUiAgents
                     var usedInterfaceIds = ExtractUsedInterfaceIdsFromArgMap(arg, "GPIB");
                     AvailableSiclIds = GenerateAvailableInterfaceList("gpib", 0, 300, usedInterfaceIds.Item2, SiclInterfaceId);
                 },
-                error => _errors.Add(error)
+                error => { _errors.Add(error); this.NotificationText = error; }
             );
             
             Api.GetAllUsedLusAsync(arg =>
@@ -108,7 +108,7 @@ namespace ACE2_UI.ModulesUiAgents
 
                     AvailableLus = GenerateAvailableLuList(1, 300, luAssignments, LogicalUnit);
                 },
-                error => _errors.Add(error)
+                error => { _errors.Add(error); this.NotificationText = error; }
             );
 
             if (IsEdit())
