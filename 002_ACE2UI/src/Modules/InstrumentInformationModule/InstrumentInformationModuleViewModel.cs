@@ -126,6 +126,8 @@ namespace ACE2_UI.Modules.InstrumentInformationModule
             _model = model;
             _container = container;
             _ea = _container.Resolve<IEventAggregator>();
+            if (_container.IsRegistered<ILoggerFacade>())
+                _log = _container.Resolve<ILoggerFacade>();
             _api = api;
             this.TargetInstrument = new InstrumentBindable();
 
