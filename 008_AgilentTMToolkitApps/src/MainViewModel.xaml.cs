@@ -157,7 +157,8 @@ namespace Agilent.TMToolkit.Apps {
                             Hyperlink urlHomeLink = new Hyperlink(new Run("Keysight Home Page")) { NavigateUri = new Uri("http://www.keysight.example") };
                             urlHomeLink.RequestNavigate += delegate(object s, System.Windows.Navigation.RequestNavigateEventArgs e) {
                                 try {
-                                    System.Diagnostics.Process.Start(e.Uri.ToString());
+                                    using (System.Diagnostics.Process.Start(e.Uri.ToString())) {
+                                    }
                                 }
                                 catch {
                                 } // should never happened due to the URI pre-existance, but we must still ignore any failure

@@ -1218,7 +1218,9 @@ namespace ACE2_UI.Modules.InstrumentInformationModule
 
             try
             {
-                Process.Start(info.Url);
+                using (Process.Start(info.Url))
+                {
+                }
             }
             catch   
             {
