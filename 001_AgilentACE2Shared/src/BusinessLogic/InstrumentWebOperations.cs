@@ -30,7 +30,9 @@ namespace Agilent.ACE2.Shared.BusinessLogic
             try
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo(tmpString);
-                Process.Start(startInfo);
+                using (Process.Start(startInfo))
+                {
+                }
             }
             catch (Exception ex)
             {
