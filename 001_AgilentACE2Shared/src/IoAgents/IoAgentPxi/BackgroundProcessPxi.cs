@@ -58,8 +58,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
             }
             catch (Exception ex)
             {
-                _log.Message(String.Format("=== {0} IoAgentPxi failed to setup agPxiCfg.ini file watcher. Error message: " + ex.Message,
-                                                          LogUtils.MethodName(this)));
+                _log.Message(String.Format("=== {0} IoAgentPxi failed to setup agPxiCfg.ini file watcher. Error message: {1}",
+                                                          LogUtils.MethodName(this), ex.Message));
                 if (_AgPxiCfgWatcher != null)
                 {
                     _AgPxiCfgWatcher = null;
