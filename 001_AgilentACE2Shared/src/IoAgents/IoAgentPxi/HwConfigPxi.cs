@@ -436,16 +436,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                 {
                     if (_log != null)
                     {
-                        _log.Message(String.Format("{0} : Unauthorized access to the globally shared mutex. Message: " + unauthEx.Message,
-                                                                   LogUtils.MethodName(this)));
+                        _log.Message(String.Format("{0} : Unauthorized access to the globally shared mutex. Message: {1}",
+                                                                   LogUtils.MethodName(this), unauthEx.Message));
                     }
                 }
                 catch (Exception ex)
                 {
                     if (_log != null)
                     {
-                        _log.Message(String.Format("{0} : Open existing mutex raised an exception. Message: " + ex.Message,
-                                                                   LogUtils.MethodName(this)));
+                        _log.Message(String.Format("{0} : Open existing mutex raised an exception. Message: {1}",
+                                                                   LogUtils.MethodName(this), ex.Message));
                     }
                 }
 
@@ -464,8 +464,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                     {
                         if (_log != null)
                         {
-                            _log.Message(String.Format("{0} : Wait for globally shared mutex raised an exception. Message: " + ex.Message,
-                                                                       LogUtils.MethodName(this)));
+                            _log.Message(String.Format("{0} : Wait for globally shared mutex raised an exception. Message: {1}",
+                                                                       LogUtils.MethodName(this), ex.Message));
                         }
                     }
                 }
@@ -678,8 +678,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                         {
                             if (_log != null)
                             {
-                                _log.Message(String.Format("{0}: Releasing mutex handle raised an exception. Message: " + ex.Message,
-                                                                           LogUtils.MethodName(this)));
+                                _log.Message(String.Format("{0}: Releasing mutex handle raised an exception. Message: {1}",
+                                                                           LogUtils.MethodName(this), ex.Message));
                             }
                         }
                     }
