@@ -55,6 +55,23 @@ namespace Agents.Tests
         }
 
         [Fact]
+        public void ADeletedNi488BoardInterfaceIsConfiguredAgainByTheBackgroundCheck()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Environment["ACE_GPIB_NI488_BOARDS"] = "0,3,0,1";
+                server.Start();
+
+                // The agent's background process (every 10 s) finds the board in the kernel but not in the model and configures it anew.
+                Func<string> id = () => server.Call("Ace-GetManualEditParameters", new ArgMap { { "AgentName", "IoAgentGpibNi488" },
+                    { "DeviceIdentifier", "488.2 GPIB interface GPIB0" } }).GetArgMap("DeviceParameters").GetString("PersistentId", "");
+                string deleted = id();
+                server.Call("Ace-DeleteInstrument", new ArgMap { { "PersistentId", deleted } });
+                server.WaitFor(id, now => now != "" && now != deleted, "the deleted board's interface is configured again");
+            }
+        }
+
+        [Fact]
         public void AGpibInstrumentWhoseModelHasAMitigationIsAdvertised()
         {
             using (var server = new ServerRun())
