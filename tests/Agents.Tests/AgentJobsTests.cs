@@ -84,11 +84,12 @@ namespace Agents.Tests
         {
             using (var server = new ServerRun())
             {
-                server.Environment["ACE_SERIAL_PORTS"] = "1,2";
-                server.SeedRegistry(Ports, Value("COM1:", "9600,n,8,1"), Value("COM2:", "19200,e,7,2"));
+                server.Environment["ACE_SERIAL_PORTS"] = "1,2,3";
+                server.SeedRegistry(Ports, Value("COM1:", "9600,n,8,1"), Value("COM2:", "19200,e,7,2"), Value("COM3:", "9600,n"));
                 server.Start();
 
-                Assert.Equal(new[] { "ASRL1", "ASRL2" }, InterfaceIds(server).Where(id => id.StartsWith("ASRL")).OrderBy(id => id));
+                Assert.Equal(new[] { "ASRL1", "ASRL2", "ASRL3" }, InterfaceIds(server).Where(id => id.StartsWith("ASRL")).OrderBy(id => id));
+                Assert.Equal("9600", AddParameters(server, "IoAgentAsrl", "ASRL3").GetString("BaudRate"));     // a short COM3: setting still answers
                 ArgMap com2 = AddParameters(server, "IoAgentAsrl", "ASRL2");
                 Assert.Equal("19200", com2.GetString("BaudRate"));
                 Assert.Equal("EVEN", com2.GetString("Parity"));
