@@ -165,6 +165,10 @@ namespace Visa.Tests
                 Assert.True(alreadyMapped);
                 session.UnmapTrigger(1, TriggerLine.Tll2);
                 Assert.Equal(VI_ERROR_TRIG_NMAPPED, Assert.Throws<NativeVisaException>(() => session.UnmapTrigger(1, TriggerLine.Tll2)).ErrorCode);
+                session.MapTrigger(1, TriggerLine.Tll3, 2, TriggerLine.Tll5);
+                session.UnmapTrigger(1, TriggerLine.Tll3);
+                session.MapTrigger(1, TriggerLine.Tll3, 2, TriggerLine.Tll5, out alreadyMapped);
+                Assert.False(alreadyMapped);
             }
         }
 
