@@ -39,14 +39,10 @@ namespace Programs.Tests
             });
         }
 
-        [Fact]
-        public void RestoresTheBackupAndRestartsTheDiscoveryService()
+        void WriteBackup()
         {
-            string etcSub = "test-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.Combine(Backup, "intfcfg"));
             File.WriteAllText(Path.Combine(Backup, "intfcfg", "gpib0.cfg"), "gpib0 settings");
-            Directory.CreateDirectory(Path.Combine(Backup, "etc", etcSub));
-            File.WriteAllText(Path.Combine(Backup, "etc", etcSub, "hosts"), "etc entry");
             DataSet ds = new DataSet("IORegInfo");
             ds.Tables.Add("IORegEntries").Columns.Add("RegEntries");
             ds.Tables["IORegEntries"].Rows.Add(GpibKey);
@@ -57,6 +53,15 @@ namespace Programs.Tests
             values.Rows.Add(GpibKey, "SiclName", "gpib0");
             values.Rows.Add(GpibKey, "BusAddress", "21");
             ds.WriteXml(Path.Combine(Backup, "ioRegInfo.xml"), XmlWriteMode.WriteSchema);
+        }
+
+        [Fact]
+        public void RestoresTheBackupAndRestartsTheDiscoveryService()
+        {
+            string etcSub = "test-" + Guid.NewGuid().ToString("N");
+            WriteBackup();
+            Directory.CreateDirectory(Path.Combine(Backup, "etc", etcSub));
+            File.WriteAllText(Path.Combine(Backup, "etc", etcSub, "hosts"), "etc entry");
 
             using (CommonAppDataFolder etc = new CommonAppDataFolder("Keysight", "Keysight IO Libraries", "VXI", "etc"))
             {
@@ -80,6 +85,19 @@ namespace Programs.Tests
                         Directory.Delete(moved, true);
                 }
             }
+        }
+
+        [Fact]
+        public void RestoresABackupWithoutEtcFolderAndRestartsTheDiscoveryService()
+        {
+            WriteBackup();
+            var run = Run();
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal("gpib0 settings", File.ReadAllText(Path.Combine(Intfcfg, "gpib0.cfg")));
+            Assert.Equal("gpib0", MonoRegistry.Read(Reg, GpibKey, "SiclName"));
+            Assert.False(Directory.Exists(Backup));
+            Assert.Equal("The " + DiscoveryService + " service entered the Stopped state." + Environment.NewLine
+                + "The " + DiscoveryService + " service entered the Running state." + Environment.NewLine, run.Err);
         }
 
         [Fact]
