@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Agilent.ACE2.Shared;
 using Agilent.ACE2.Shared.BusinessLogic;
 using Agilent.ACE2.Shared.DataStore;
+using Agilent.ACE2.Shared.Interface_Definitions;
 using Agilent.ACE2.Shared.RemoteAPI;
 using Agilent.ACE2.SharedNames;
 using Agilent.Tlo.Kf.Comm;
@@ -129,6 +131,38 @@ namespace Core.Tests
             Assert.True(favorite[chosen.InstrumentKey]);
             Assert.False(favorite[rejected.InstrumentKey]);
             Assert.True(favorite[untouched.InstrumentKey]);
+        }
+
+        private sealed class Published : IPublishApiNotification
+        {
+            public readonly List<ArgMap> FavoritesUpdated = new List<ArgMap>();
+            public void PublishThis(string topic, ArgMap data) { if (topic == "Ace-FavoritesUpdated") FavoritesUpdated.Add(data); }
+        }
+
+        // A favourite device re-verified at a new address answers with a new identity: the favourite follows it,
+        // and the notification names it by its new key.
+        [Fact]
+        public void FavoriteFollowsADeviceWhoseAddressChangedAndIsAnnouncedUnderItsNewKey()
+        {
+            var model = new AceModel();
+            var intf = new ModelInterfaceGpibPci { VisaInterfaceId = "GPIB0" };
+            var before = Device(intf, 1, "s1");
+            model.AddElement(intf);
+            model.AddElement(before);
+            var after = (ModelDeviceGpib)before.MakeCopy();
+            after.PrimaryAddress = 2;
+            after.SerialNumber = "s2";
+            var container = Container();
+            var settings = new FavoriteSettings(container);
+            var published = new Published();
+            container.RegisterInstance<IFavoriteSettings>(settings);
+            container.RegisterInstance<IPublishApiNotification>(published);
+            settings.SetInstrumentFavoriteSetting(before.InstrumentKey, FavoriteValue.Enabled);
+
+            new FavoriteDeviceAddressChangeListener(container, model).TryProcess(after);
+
+            Assert.Equal(FavoriteValue.Enabled, settings.GetInstrumentFavoriteSettingValue(after.InstrumentKey));
+            Assert.Equal(after.InstrumentKey, Assert.Single(published.FavoritesUpdated).GetString("FavoriteID"));
         }
 
         [Fact]
