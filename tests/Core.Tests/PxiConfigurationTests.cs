@@ -11,12 +11,16 @@ namespace Core.Tests
         {
             using (var settings = new TestAppConfig())
             {
+                var managers = new ChassisActiveResourceAndTriggerManagers(settings, new TestLog());
+                // Without a configuration.ini no switch can succeed.
+                Assert.NotEqual(0, managers.SetActiveResourceManager("VendorC"));
+                Assert.NotEqual(0, managers.SetActiveTriggerManager("VendorC"));
+
                 File.WriteAllLines(Path.Combine(settings.PxiConfigBranch, "configuration.ini"), new[]
                 {
                     "[ResourceManager]", "Name = \"VendorA\"", "Method = \"Auto\"", "",
                     "[TriggerManager]", "Vendor = \"VendorB\"", "Method = \"Auto\""
                 });
-                var managers = new ChassisActiveResourceAndTriggerManagers(settings, new TestLog());
                 Assert.Equal("VendorA", managers.GetActiveResourceManager());
                 Assert.Equal("VendorB", managers.GetActiveTriggerManager());
 
