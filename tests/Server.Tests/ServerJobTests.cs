@@ -27,6 +27,7 @@ namespace Server.Tests
             _instrument = StartInstrument(port);
             Server.Environment["VISA_SIM_RESOURCES"] = "TCPIP0::127.0.0.1::inst0::INSTR=" + port;
             Server.Settings["ChassisRenumberPath"] = Server.Settings["ChassisDeletePath"] = "PXI";
+            Server.Settings["InstrumentInformationUrl"] = "InstrumentInfoJump.json";
             try
             {
                 Server.Start();
@@ -196,6 +197,21 @@ namespace Server.Tests
 
             ArgList lus = _server.Call("Ace-GetUsedLUs", new ArgMap()).GetArgList("LuAssignments");
             Assert.Contains(30, lus.Cast<int>());
+        }
+
+        [Fact]
+        public void InstrumentInfoOlderThanSixDaysIsCheckedAndUpdatedFromNewerPublishedData()
+        {
+            string data = Path.Combine(_server.Folder, "InstrumentInfoData.json"), local = Path.Combine(_server.Folder, "InstrumentInfo.sqlite");
+            File.WriteAllText(data, "{ \"T1\": \"\", \"T2\": \"\", \"RawData\": [] }");
+            File.WriteAllText(Path.Combine(_server.Folder, "InstrumentInfoJump.json"),
+                "{ \"LastUpdated\": \"" + DateTime.UtcNow.AddDays(-3).ToString("s") + "Z\", \"DataUrl\": \"" + new Uri(data).AbsoluteUri + "\" }");
+            File.WriteAllText(local, "");
+            File.SetLastWriteTime(local, DateTime.Now.AddDays(-10));
+
+            Assert.True(_server.Call("Ace-IsTimeForInstrumentInfoUpdateCheck", new ArgMap()).GetBool("IsTimeForCheck", false));
+            // The check does not make the local file look newer than the data published since it was written.
+            Assert.True(_server.Call("Ace-UpdateInstrumentInfoIfNewerAvailable", new ArgMap { { "DbPath", "" }, { "InstInfoUrl", "" } }).GetBool("Updated", false));
         }
 
         internal static bool WaitFor(Func<bool> condition)
