@@ -70,6 +70,14 @@ namespace Agents.Tests
         }
 
         [Fact]
+        public void ANewLanInterfaceGetsTheFirstNamesWhenTheModelHasNoLanInterface()
+        {
+            var parameters = new IoAgentModuleTcpip(new UnityContainer()).GetManualAddParameters("LAN interface", new AceModel());
+            Assert.Equal("TCPIP1", parameters.GetString("VisaName"));
+            Assert.Equal("lan1", parameters.GetString("Name"));
+        }
+
+        [Fact]
         public void MdnsMonitoringStaysOffWhileThereIsNoLanInterfaceSoALaterStartRuns()
         {
             var model = new AceModel();
