@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Agilent.ACE2.CommonUtilities;
 using Agilent.ACE2.Shared;
 using Xunit;
@@ -40,6 +41,23 @@ namespace Core.Tests
             // The lookup by VISA interface type goes by the address prefix ("GPIB"), whatever name the type is written with.
             Assert.Equal(new ModelElement[] { intf }, model.GetInterfacesOfVisaType(VisaInterfaceType.GpibPci));
             Assert.Equal(0, intf.MainBoardNumber);
+        }
+
+        [Fact]
+        public void AliasesFollowADeviceToItsNewAddress()
+        {
+            var intf = GpibInterface("GPIB0");
+            ModelDeviceGpib before = GpibDevice(intf, 9), after = GpibDevice(intf, 10);
+            var aliases = new VisaAliases();
+            aliases.AddVisaAlias("SiclOnly", "", before.SiclAddress);
+            aliases.AddVisaAlias("VisaOnly", "PXI0::5-0.0::INSTR", "");
+
+            var updated = aliases.UpdateAliasTargets(before.VisaName, before.SiclAddress, after);
+            Assert.Equal(new[] { "SiclOnly" }, updated.Select(a => a.Name));
+            Assert.Equal("gpib0,10", aliases.GetVisaAliasByAliasName("SiclOnly").SiclTarget);
+
+            // A device without a SICL address that moves touches no alias of another device.
+            Assert.Empty(aliases.UpdateAliasTargets("PXI0::3-0.0::INSTR", "", new ModelDevicePxi()));
         }
     }
 }
