@@ -151,6 +151,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                     AddParamsEntry(dataManager);
                     _nonconfigDataManager.SaveNonconfigData(dataManager);
                     _tulipParmsInitialized = true;
+                    returnCode = true;
                 }
             }
             return returnCode;
@@ -435,16 +436,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                 {
                     if (_log != null)
                     {
-                        _log.Message(String.Format("{0} : Unauthorized access to the globally shared mutex. Message: " + unauthEx.Message,
-                                                                   LogUtils.MethodName(this)));
+                        _log.Message(String.Format("{0} : Unauthorized access to the globally shared mutex. Message: {1}",
+                                                                   LogUtils.MethodName(this), unauthEx.Message));
                     }
                 }
                 catch (Exception ex)
                 {
                     if (_log != null)
                     {
-                        _log.Message(String.Format("{0} : Open existing mutex raised an exception. Message: " + ex.Message,
-                                                                   LogUtils.MethodName(this)));
+                        _log.Message(String.Format("{0} : Open existing mutex raised an exception. Message: {1}",
+                                                                   LogUtils.MethodName(this), ex.Message));
                     }
                 }
 
@@ -463,8 +464,8 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                     {
                         if (_log != null)
                         {
-                            _log.Message(String.Format("{0} : Wait for globally shared mutex raised an exception. Message: " + ex.Message,
-                                                                       LogUtils.MethodName(this)));
+                            _log.Message(String.Format("{0} : Wait for globally shared mutex raised an exception. Message: {1}",
+                                                                       LogUtils.MethodName(this), ex.Message));
                         }
                     }
                 }
@@ -677,11 +678,12 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
                         {
                             if (_log != null)
                             {
-                                _log.Message(String.Format("{0}: Releasing mutex handle raised an exception. Message: " + ex.Message,
-                                                                           LogUtils.MethodName(this)));
+                                _log.Message(String.Format("{0}: Releasing mutex handle raised an exception. Message: {1}",
+                                                                           LogUtils.MethodName(this), ex.Message));
                             }
                         }
                     }
+                    modulePxiMutexHandle.Close();
                 }
             }
             catch (Exception ex)
@@ -772,10 +774,16 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentPxi
         {
             DateTime lastBootUpTime = DateTime.MinValue;
             var query = new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'");
-            var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementObject mo in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                lastBootUpTime = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                foreach (ManagementObject mo in results)
+                {
+                    using (mo)
+                    {
+                        lastBootUpTime = ManagementDateTimeConverter.ToDateTime(mo.Properties["LastBootUpTime"].Value.ToString());
+                    }
+                }
             }
 
             return lastBootUpTime;
