@@ -879,7 +879,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentAsrlRemote
                 {
                     remoteClient.SetUseAgilentVisa(true);
 
-                    int ret = -1073807298;
+                    int ret = VisaBase.VI_ERROR_IO;
                     int defaultRM;
                     ret = remoteClient.ViOpenDefaultRM(out defaultRM);
 

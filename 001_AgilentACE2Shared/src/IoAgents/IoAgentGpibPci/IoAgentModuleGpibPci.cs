@@ -889,7 +889,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibPci
 				if(ioClient != null)
 				{
 					ioClient.SetUseAgilentVisa(true);
-					int status = -1073807298; // default to failure
+					int status = VisaBase.VI_ERROR_IO; // default to failure
 					int viDefaultRm;
 					status = ioClient.ViOpenDefaultRM(out viDefaultRm);
 					try

@@ -820,7 +820,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibRemote
                 {
                     client.SetUseAgilentVisa(true); // don't use the assembly bundled VISA library key user would have to install separately
 
-                    int status = -1073807298;
+                    int status = VisaBase.VI_ERROR_IO;
                     int viResourceMgr;
                     status = client.ViOpenDefaultRM(out viResourceMgr);
                     if (status >= VisaBase.VI_SUCCESS)

@@ -1193,7 +1193,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibUsb
                     visa.SetUseAgilentVisa(true);
                     // This starting status is overwritten by the call on the next line before it
                     // is read.
-                    int status = -1073807298;
+                    int status = VisaBase.VI_ERROR_IO;
                     int rsrcMgrId;
                     status = visa.ViOpenDefaultRM(out rsrcMgrId);
                     // VISA status codes at or above VI_SUCCESS mean success, and negative codes

@@ -1526,7 +1526,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
                             _log.Message(string.Format("{0}: *IDN? query to {1}.", LogUtils.MethodName(this), visaAddress));
                         }
                         rmClient.SetUseAgilentVisa(true);
-                        int status = -1073807298;
+                        int status = VisaBase.VI_ERROR_IO;
                         int defaultRM;
                         status = rmClient.ViOpenDefaultRM(out defaultRM);
                         try

@@ -742,7 +742,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentUsbRemote
                 if (remoteClient != null)
                 {
                     remoteClient.SetUseAgilentVisa(true);
-                    int status = -1073807298;
+                    int status = VisaBase.VI_ERROR_IO;
                     int defaultRm;
                     status = remoteClient.ViOpenDefaultRM(out defaultRm);
                     if (status >= VisaBase.VI_SUCCESS)
