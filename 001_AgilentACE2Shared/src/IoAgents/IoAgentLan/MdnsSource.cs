@@ -29,10 +29,9 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             m_timer = null;
             IsDue = false;
             m_dueEvent = dueEvent;
-            var randomDelay = s_randomDelay;
-            lock (randomDelay)
+            lock (s_randomDelay)
             {
-                m_millisecondsDelay = randomDelay.Next(2000, 3000);
+                m_millisecondsDelay = s_randomDelay.Next(2000, 3000);
             }
         }
 
