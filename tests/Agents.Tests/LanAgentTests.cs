@@ -97,5 +97,37 @@ namespace Agents.Tests
                 watcher.StopMonitoringMdnsEvents();
             }
         }
+
+        private class CountingMdnsWatcher : MDnsWatcher
+        {
+            public volatile int Starts, Stops;
+            public CountingMdnsWatcher(AceModel model) : base(model) { }
+            protected override void StartMdns() { Starts++; }
+            protected override void StopMdns() { Stops++; }
+        }
+
+        [Fact]
+        public void AutoDiscoverSwitchingStillWorksAfterTheLanInterfaceWasGoneForAWhile()
+        {
+            var model = new AceModel();
+            var lan = new ModelInterfaceTcpip { VisaInterfaceId = "TCPIP0", AutoDiscoverDevices = true };
+            model.AddElement(lan);
+            var watcher = new CountingMdnsWatcher(model);
+            try
+            {
+                watcher.StartMonitoringMdnsEvents();
+                Assert.Equal(1, watcher.Starts);
+
+                model.DeleteElement(lan, new AceModel());
+                System.Threading.Thread.Sleep(600);
+                model.AddElement(new ModelInterfaceTcpip { VisaInterfaceId = "TCPIP0", AutoDiscoverDevices = false });
+
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => watcher.Stops == 1, 5000), "the watcher no longer follows AutoDiscoverDevices");
+            }
+            finally
+            {
+                watcher.StopMonitoringMdnsEvents();
+            }
+        }
     }
 }

@@ -474,7 +474,7 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentLan
             while (s_monitoring)
             {
                 this.GetDefaultInterface();
-                bool newAutoDiscover = _interface.AutoDiscoverDevices;
+                bool newAutoDiscover = (_interface == null) ? autoDiscover : _interface.AutoDiscoverDevices;
                 if (autoDiscover != newAutoDiscover)
                 {
                     autoDiscover = newAutoDiscover;
