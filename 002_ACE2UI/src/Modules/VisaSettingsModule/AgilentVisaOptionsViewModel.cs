@@ -178,10 +178,14 @@ namespace ACE2_UI.Modules.VisaSettingsModule
             mSettings.SetBoolValue("DefaultLockWait", selectedLock.Value);
             mSettings.SetBoolValue("UseLegacyPxiInstrFormat", selectedPxi.Value);
 
-            // The page is set clean only when the service confirms the update.
+            // The page is set clean only when the service confirms the update; a rejected update
+            // replaces the accept message with the service's error and leaves the page dirty.
             mApi.UpdateVisaOptionsAsync(mSettings, map => {
                 SetClean();
             }, error => {
+                AcceptState = AcceptStates.Failed;
+                NotificationText = error;
+                SetDirty();
             });            
         }
 
