@@ -46,6 +46,11 @@ namespace Agents.Tests
                         "the three GPIB instruments are found and verified");
                     Assert.All(found, a => Assert.Equal("INSTRUMENT-SIMULATOR", server.Device(a).GetString("Model")));
                     Assert.Null(server.Device("GPIB0::9::INSTR"));
+
+                    // The adapter's own edit page tests the interface by hand.
+                    var edit = new ArgMap { { "AgentName", "IoAgentGpibUsb" }, { "DeviceIdentifier", "USB/GPIB interface GPIB0" } };
+                    edit["DeviceParameters"] = server.Call("Ace-GetManualEditParameters", edit).GetArgMap("DeviceParameters");
+                    Assert.Equal("Verified", server.Call("Ace-VerifyDeviceManually", edit).GetString("VerifyStatus", ""));
                 }
                 finally
                 {

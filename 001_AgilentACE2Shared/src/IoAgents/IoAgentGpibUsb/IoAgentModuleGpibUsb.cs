@@ -1272,9 +1272,12 @@ namespace Agilent.ACE2.Shared.IoAgents.IoAgentGpibUsb
         /// </summary>
         public ModelElement DoManuallyVerify(ModelElement element, AceModelRestricted model)
         {
-            (element as ModelDeviceGpib).IsManuallyVerify = true;
             // The flag is set on the caller's element before DoVerify copies it, so the copy
-            // carries it and the ID query runs even when the model checks would skip it.
+            // carries it and the ID query runs even when the model checks would skip it. An
+            // interface has no such flag and is verified as it is.
+            var manualDevice = element as ModelDeviceGpib;
+            if (manualDevice != null)
+                manualDevice.IsManuallyVerify = true;
             element = DoVerify(element, model);
             return element;
         }
