@@ -133,6 +133,19 @@ namespace Core.Tests
             Assert.True(favorite[untouched.InstrumentKey]);
         }
 
+        [Fact]
+        public void APublicConnectionOfAPxiModuleCarriesItsChassisAndSlot()
+        {
+            var pxi = new ModelInterfacePxi { VisaInterfaceId = "PXI0" };
+            var module = new ModelDevicePxi { Parent = pxi, ParentId = pxi.PersistentId, ChassisNumber = 1, SlotNumber = 4, SerialNumber = "p1" };
+            var devices = new Dictionary<string, List<ModelDevice>> { { module.InstrumentKey, new List<ModelDevice> { module } } };
+
+            ArgList instruments = ApiDataRepresentation.MakePublicUniqueInstrumentRepresentation(devices, new VisaAliases(), new FavoriteSettings(Container()));
+            var connection = (ArgMap)((ArgList)((ArgMap)instruments[0])["Connections"])[0];
+            Assert.Equal(1, connection["Chassis Number"]);
+            Assert.Equal(4, connection["Slot Number"]);
+        }
+
         private sealed class Published : IPublishApiNotification
         {
             public readonly List<ArgMap> FavoritesUpdated = new List<ArgMap>();

@@ -146,7 +146,7 @@ namespace Agilent.ACE2.Shared.RemoteAPI
                         int ch = (int)chassisInfo.GetValue(connDev, null);
                         connection["Chassis Number"] = ch;
                     }
-                    PropertyInfo slotInfo = connDev.GetType().GetProperty("Slot");
+                    PropertyInfo slotInfo = connDev.GetType().GetProperty("SlotNumber");
                     if (slotInfo != null)
                     {
                         int s = (int)slotInfo.GetValue(connDev, null);
